@@ -1,0 +1,172 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Garsaza.Client.Core.Tasks;
+
+namespace Garsaza.Client.Desktop.Experiment;
+
+sealed partial class ProductionEngineeringProjectAdapter : IEngineeringProjectAdapter
+{
+    /// <summary>
+    /// Builds a readback from a native result after ValidateDocuments has checked it against the
+    /// given hashes. Any missing or malformed property throws.
+    /// </summary>
+    internal static EngineeringReadback NativeReadback(EngineeringContext context, EngineeringState state, JsonElement result,
+        string operation, string modelHash, string drawingHash)
+    {
+        ValidateDocuments(context, state, result, modelHash, drawingHash, true);
+        var nativeObjects = result.GetProperty("nativeObjects").EnumerateArray().ToArray();
+        var prefix = new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            ["Length@BaseSketch"] = "length",
+            ["Width@BaseSketch"] = "width",
+            ["Thickness@BaseExtrude"] = "thickness",
+            ["HoleDiameter@HoleSketch"] = "holeDiameter",
+            ["HolePitch@HoleSketch"] = "holePitch"
+        };
+        var parameters = new Dictionary<string, double>(StringComparer.Ordinal);
+        foreach (var o in nativeObjects.Where(o => o.GetProperty("kind").GetString() == "parameter"))
+        {
+            var full = o.GetProperty("fullName").GetString();
+            // A name matches when it equals a known key or continues it after "@". The suffix
+            // comparison ignores case, but the exact match is ordinal. SingleOrDefault throws if a
+            // name matches more than one key.
+            var match = prefix.SingleOrDefault(p => full == p.Key || full.StartsWith(p.Key + "@", StringComparison.OrdinalIgnoreCase));
+            // An unknown name, a unit other than "mm", or a second value for the same parameter
+            // makes the whole readback fail.
+            if (match.Key == null || o.GetProperty("unit").GetString() != "mm" || !parameters.TryAdd(match.Value, o.GetProperty("value").GetDouble()))
+                throw new IOException("READBACK_FAILED");
+        }
+        var geometry = result.GetProperty("evidence").EnumerateArray().Single(e => e.GetProperty("kind").GetString() == "native_geometry").GetProperty("actual");
+        var holes = geometry.GetProperty("sketchHoleCount").GetInt32();
+        var solids = geometry.GetProperty("solidCount").GetInt32();
+        // The sketch hole count joins the parameter map so the ParameterKeys check below can
+        // require it like any named dimension.
+        parameters["holeCount"] = holes;
+        var drawing = result.GetProperty("evidence").EnumerateArray().Single(e => e.GetProperty("kind").GetString() == "linked_drawing").GetProperty("actual");
+        var linked = drawing.GetProperty("linkedDimensions").EnumerateObject().ToDictionary(p => p.Name, p => p.Value.GetDouble(), StringComparer.Ordinal);
+        // Each required key must appear both in the native parameters and in the linked drawing
+        // dimensions.
+        foreach (var key in ParameterKeys)
+            if (!parameters.ContainsKey(key) || !linked.ContainsKey(key)) throw new IOException("READBACK_FAILED");
+        var featureTypes = nativeObjects.Where(o => o.GetProperty("kind").GetString() == "feature").Select(o => o.GetProperty("nativeType").GetString()).Distinct(StringComparer.Ordinal).ToArray();
+        // The model counts as saved only when at least two native_open entries report zero errors
+        // and read-only true.
+        var saved = result.GetProperty("evidence").EnumerateArray().Count(e => e.GetProperty("kind").GetString() == "native_open" &&
+            e.GetProperty("actual").GetProperty("errors").GetInt32() == 0 && e.GetProperty("actual").GetProperty("readOnly").GetBoolean()) >= 2;
+        return new EngineeringReadback(operation, saved, modelHash, modelHash, parameters, holes, solids, featureTypes, linked);
+    }
+
+    /// <summary>
+    /// Returns null unless both recovery files exist, the stored revisions equal the current state,
+    /// and the registered evidence file still hashes to the recorded SHA-256.
+    /// </summary>
+    private JsonNode? RecoveryProjection(EngineeringContext context, EngineeringState state)
+    {
+        var evidence = Path.Combine(context.Directory, "recovery-observation.json");
+        if (!File.Exists(evidence) || !File.Exists(Path.Combine(context.Directory, "pending-recovery.json"))) return null;
+        var root = JsonNode.Parse(File.ReadAllText(evidence))!.AsObject();
+        if (root["stateRevision"]!.GetValue<string>() != state.Revision || root["sourceRevision"]!.GetValue<string>() != state.SourceRevision ||
+            root["parameterRevision"]!.GetValue<string>() != state.ParameterRevision) return null;
+        var relative = root["evidencePath"]!.GetValue<string>();
+        // The evidence path must be registered in the context before it is resolved and hashed.
+        if (!context.Registered(relative) || HashFile(context.Scope.Resolve(relative)) != root["evidenceSha256"]!.GetValue<string>()) return null;
+        return new JsonObject
+        {
+            ["priorOperationId"] = root["priorOperationId"]!.DeepClone(),
+            ["readbackOperationId"] = root["readbackOperationId"]!.DeepClone(),
+            ["evidenceId"] = root["evidenceId"]!.DeepClone(),
+            ["evidenceSha256"] = root["evidenceSha256"]!.DeepClone(),
+            ["stateRevision"] = state.Revision,
+            ["status"] = "awaiting_confirmation",
+            ["confirmationRequired"] = true,
+            ["executionStoppedConfirmed"] = true,
+            ["summary"] = "已独立读取停止后的实际文档与保留证据。确认后关闭旧操作为失败状态，需重新核对参数再发起新的操作。"
+        };
+    }
+
+    /// <summary>
+    /// Inspects an interrupted operation without changing the model. It persists the observation
+    /// and leaves the state awaiting user confirmation.
+    /// </summary>
+    private async Task<JsonElement> InspectRecoveryAsync(EngineeringContext context, JsonElement args, CancellationToken cancellationToken)
+    {
+        EngineeringProtocol.Exact(args, "operationId", "objectId", "expectedRevision", "priorOperationId");
+        var operation = RequiredId(args, "operationId"); var root = RequiredId(args, "priorOperationId");
+        var state = await Task.Run(() => context.Store().Read() ?? throw new IOException("STATE_NOT_INITIALIZED"), cancellationToken);
+        if (state.ObjectId != RequiredId(args, "objectId") || state.Revision != RequiredId(args, "expectedRevision")) throw new IOException("REVISION_CONFLICT");
+        var path = Path.Combine(context.Directory, "pending-recovery.json");
+        // Recovery applies only when the pending file names the same prior operation as the
+        // state's last operation, and that operation ended uncertain, running, failed or
+        // cancelled.
+        if (!File.Exists(path) || JsonNode.Parse(File.ReadAllText(path))!["priorOperationId"]!.GetValue<string>() != root || state.LastOperation?.OperationId != root ||
+            state.LastOperation.Status is not ("uncertain" or "running" or "failed" or "cancelled")) throw new IOException("RECOVERY_NOT_REQUIRED");
+        var planPath = Path.Combine(context.Directory, "native-" + root + ".json");
+        var plan = JsonNode.Parse(File.ReadAllText(planPath))!.AsObject();
+        var calls = plan["calls"]!.AsArray().Select(p => p!.GetValue<string>()).ToArray();
+        string? selected = null;
+        // Sessions are walked newest first, and only those whose run has a started.json count. The
+        // newest started session is kept as a fallback. A session that has no receipt, or whose
+        // receipt says "uncertain", and that has no resolution file yet replaces it and ends the
+        // search.
+        foreach (var session in calls.Reverse())
+        {
+            var run = AuditRun(context, session);
+            if (!File.Exists(Path.Combine(run, "started.json"))) continue;
+            // The helper must have exited before its run is inspected, so the receipt and
+            // resolution files cannot change underneath this loop.
+            EnsureHelperExited(run); selected ??= session;
+            var receiptPath = Path.Combine(run, "receipt.json");
+            if (File.Exists(receiptPath) && JsonNode.Parse(File.ReadAllText(receiptPath))!["status"]!.GetValue<string>() != "uncertain") continue;
+            if (!File.Exists(ResolutionPath(context, session))) { selected = session; break; }
+        }
+        if (selected == null) throw new IOException("RECOVERY_BINDING_INVALID");
+        var generation = context.CaptureGeneration();
+        // The captured generation must be strictly newer than the one stored with the plan.
+        // Otherwise this inspection could run under the same control generation as the interrupted
+        // operation.
+        if (generation <= plan["generation"]!.GetValue<long>()) throw new IOException("RECOVERY_REQUIRED");
+        // The recovery call is recorded and authorised before the transport call. The finally
+        // block below quiesces the generation whether the call succeeds or throws.
+        AppendRecoveryCall(context, root, operation); context.Authorize(operation, state.ObjectId, generation);
+        try
+        {
+            var request = Common(state, operation); request["uncertainOperationId"] = selected;
+            var response = await transport.CallAsync(context, "solidworks_inspect_recovery", request, generation, cancellationToken);
+            Successful(response, "solidworks_inspect_recovery", request);
+            VerifyNativeExecutionBinding(context, operation, state.ObjectId, generation, response);
+            // A newer generation may have been captured while awaiting the response. A stale
+            // response is then rejected before any evidence is written.
+            if (!context.Current(generation)) throw new IOException("CANCELLED");
+            var actual = response.GetProperty("evidence").EnumerateArray().Single(e => e.GetProperty("kind").GetString() == "recovery_observation").GetProperty("actual");
+            // Every flag must be true and the echoed controlGeneration must match. A missing
+            // property throws from GetProperty rather than passing.
+            if (!actual.GetProperty("executionStoppedConfirmed").GetBoolean() || !actual.GetProperty("documentsObserved").GetBoolean() || !actual.GetProperty("reconciliationSafe").GetBoolean() ||
+                !actual.GetProperty("solidCountObserved").GetBoolean() || actual.GetProperty("solidCount").ValueKind != JsonValueKind.Number || actual.GetProperty("controlGeneration").GetInt64() != generation)
+                throw new IOException("RECOVERY_REQUIRED");
+            VerifyRecoveryBindings(context, selected, state.ObjectId, actual.GetProperty("bindings"));
+            var evidencePath = Path.Combine("outputs", "engineering", "recovery-" + operation + ".json"); WriteNewEvidence(context, evidencePath, response);
+            var evidenceSha = HashFile(context.Scope.Resolve(evidencePath));
+            var readback = new EngineeringRecoveryReadback(operation, true, actual.GetProperty("nativeDocumentPresent").GetBoolean(), actual.GetProperty("savedAndReopened").GetBoolean(),
+                actual.GetProperty("documentRevision").GetString()!,
+                actual.GetProperty("parameters").EnumerateObject().ToDictionary(p => p.Name, p => p.Value.GetDouble(), StringComparer.Ordinal),
+                actual.GetProperty("solidCount").GetInt32(), actual.GetProperty("nativeFeatureTypes").EnumerateArray().Select(p => p.GetString()!).ToArray(),
+                context.Relative(evidencePath), evidenceSha, true);
+            // pending-recovery.json is rewritten with the original plan generation, not the new
+            // one, so the plan binding stays as it was before inspection.
+            Atomic(path, new { priorOperationId = root, objectId = state.ObjectId, generation = plan["generation"]!.GetValue<long>(), calls, planPath });
+            // This file is what RecoveryProjection reads back. It ties the observation to the
+            // state, source and parameter revisions and to the evidence file's SHA-256.
+            Atomic(Path.Combine(context.Directory, "recovery-observation.json"), new { priorOperationId = root, observedOperationId = selected, readbackOperationId = operation,
+                stateRevision = state.Revision, sourceRevision = state.SourceRevision, parameterRevision = state.ParameterRevision, generation,
+                evidenceId = "recovery-" + operation, evidencePath = context.Relative(evidencePath), evidenceSha256 = evidenceSha, bindings = actual.GetProperty("bindings"),
+                observedReadback = readback, mcpResolutionRequired = actual.GetProperty("mcpResolutionRequired").GetBoolean(),
+                priorAuditReceiptSha256 = HashFile(Path.Combine(AuditRun(context, operation), "receipt.json")) });
+            Notify(context, state);
+            return JsonSerializer.SerializeToElement(new { projection = Project(context, state), pendingRecoveryCreated = true, lockAcquired = true }, EngineeringStateStore.Json);
+        }
+        finally { context.Quiesce(generation); }
+    }
+}

@@ -42,7 +42,7 @@ public sealed class LocalExecutionReview
                 throw new IOException("LOCAL_REVIEW_ALREADY_CLOSED");
             return existing;
         }
-        var closure = new LocalClosure(id, snapshot.Hash, reason, Environment.UserName, DateTimeOffset.UtcNow);
+        var closure = new LocalClosure(id, snapshot.Hash, reason, System.Environment.UserName, DateTimeOffset.UtcNow);
         store.WriteNew(file, closure);
         return closure;
     }

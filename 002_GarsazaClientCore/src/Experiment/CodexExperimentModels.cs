@@ -44,7 +44,7 @@ public sealed record CodexExperimentOptions(
             throw new IOException("EXPERIMENT_PATH_REQUIRES_ABSOLUTE");
 
         var personalCodexHome = Path.GetFullPath(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile),
             ".codex"));
         // The trailing separator is trimmed so "…\.codex\" still equals the personal home;
         // appending a separator before StartsWith rejects "…\.codex\sub" but not a sibling like

@@ -157,7 +157,7 @@ public sealed class EngineeringStateStore
         if (profile is not ("bracket" or "drawing-plan")) throw Fail("PROJECT_PROFILE_INVALID");
         // For the bracket profile the hash leaves out the profile field. A bracket call with an
         // explicit "bracket" therefore hashes the same as one relying on the default.
-        var inputHash = Hash(JsonSerializer.SerializeToElement(profile == "bracket" ? new { objectId, sources, parameters, questions } : new { objectId, sources, parameters, questions, profile }, Json));
+        var inputHash = Hash(JsonSerializer.SerializeToElement(profile == "bracket" ? (object)new { objectId, sources, parameters, questions } : new { objectId, sources, parameters, questions, profile }, Json));
         var current = Load();
         if (current is not null)
         {

@@ -14,7 +14,7 @@ public sealed class PlateAssembly(WorkspaceScope scope, string configuration, st
         var store = new PlatePlanStore(scope);
         var files = new List<string> { scope.Resolve(sourceReceipt) };
         string? documentId = null;
-        long? expected = null;
+        string? expected = null;
         JsonObject request;
         if (action == "create")
         {

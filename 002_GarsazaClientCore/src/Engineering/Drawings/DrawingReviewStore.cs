@@ -91,7 +91,7 @@ public sealed class DrawingReviewStore(
             revision,
             expectedRevision,
             operation,
-            Environment.UserName,
+            System.Environment.UserName,
             DateTimeOffset.UtcNow,
             receipt.SourceHash,
             receipt.AnalysisHash,

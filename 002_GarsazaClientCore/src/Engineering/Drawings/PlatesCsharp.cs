@@ -12,7 +12,7 @@ namespace Garsaza.Client.Core.Engineering.Drawings;
 /// </summary>
 public sealed class IsolatedAnalysisProcess(string python, string packageDirectory)
 {
-    public async Task<JsonElement> ReviewAsync(object request, CancellationToken cancellation = default)
+    public async Task<JsonElement> ReviewAsync(DrawingReviewRequest request, CancellationToken cancellation = default)
     {
         var input = JsonSerializer.SerializeToUtf8Bytes(request);
         // Request size is capped at 16 MiB (16,777,216 bytes), the same limit applied to the

@@ -1,0 +1,3 @@
+namespace Garsaza.Client.Core.Engineering.AutoCad;
+
+public sealed record RectangleSize(double WidthMm, double HeightMm);

@@ -14,8 +14,9 @@ if [ -n "$missing" ]; then $sudo apt-get update -q && $sudo apt-get install -y -
 if [ "$(codex --version 2>/dev/null)" != "codex-cli 0.169.0" ]; then $sudo npm install -g @openai/codex@0.169.0; fi
 
 # One local test CA, trusted by the system store, and a server certificate for this machine that
-# every HTTPS stand-in in stubs/ serves.
-tls=.local/tls; mkdir -p "$tls"
+# every HTTPS stand-in in stubs/ serves. It lives outside the checkout so every checkout on the
+# machine shares it.
+tls="${GARSAZA_TEST_TLS:-$HOME/.garsaza-test-tls}"; mkdir -p "$tls"
 if [ ! -f "$tls/server.crt" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Garsaza local test CA" \
     -keyout "$tls/ca.key" -out "$tls/ca.crt" >/dev/null 2>&1

@@ -28,8 +28,9 @@ internal static class UpdateInstaller {
         // passes.
         for (string q = p; !string.IsNullOrEmpty(q); q = Path.GetDirectoryName(q)) if ((File.Exists(q) || Directory.Exists(q)) && (File.GetAttributes(q) & FileAttributes.ReparsePoint) != 0) throw new IOException("Linked update path");
         // Returns the extended-length form so paths past the classic length limit still open;
-        // relies on the switches set at startup.
-        return p.StartsWith("\\\\?\\", StringComparison.Ordinal) ? p : "\\\\?\\" + p;
+        // relies on the switches set at startup. That form is Windows only: where the separator
+        // is '/', the full path is returned as it is.
+        return Path.DirectorySeparatorChar == '/' || p.StartsWith("\\\\?\\", StringComparison.Ordinal) ? p : "\\\\?\\" + p;
     }
     private static void Atomic(string source, string target) {
         Directory.CreateDirectory(Path.GetDirectoryName(target)); string next = target + ".garsaza-update-new";

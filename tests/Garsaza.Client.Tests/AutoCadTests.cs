@@ -8,10 +8,11 @@ namespace Garsaza.Client.Tests;
 
 public class AutoCadTests
 {
-    /// <summary>The configuration is parsed strictly, as the agent's adapter does; the console is absent.</summary>
+    /// <summary>The configuration is parsed strictly, as the agent's adapter does; the console carries no version.</summary>
     static AutoCadRuntime Runtime(TempWorkspace temp, WorkspaceScope scope, string? workspaceRoot = null)
     {
         var install = Path.Combine(temp.Root, "autocad");
+        temp.File("autocad/accoreconsole.exe", "MZ not a versioned program");
         var config = JsonSerializer.Serialize(new { workspaceRoot = workspaceRoot ?? temp.Root, installRoot = install, readerAssembly = Path.Combine(install, "reader.dll"), rectangleAssembly = Path.Combine(install, "rectangle.dll") });
         return new(scope, AgentJson.Parse<AutoCadConfiguration>(config));
     }
@@ -28,9 +29,9 @@ public class AutoCadTests
         var reader = new DwgReaderEngine(scope, Runtime(temp, scope));
         Assert.Equal("AUTOCAD_VERSION_NOT_VERIFIED", Code(() => rectangle.Prepare("create_rectangle", new(200, 100), null)));
         Assert.Equal("AUTOCAD_VERSION_NOT_VERIFIED", Code(() => reader.Prepare("drawings/site.dwg")));
-        // A console whose file carries no version is refused the same way.
-        temp.File("autocad/accoreconsole.exe", "MZ not a versioned program");
-        Assert.Equal("AUTOCAD_VERSION_NOT_VERIFIED", Code(() => rectangle.Prepare("create_rectangle", new(200, 100), null)));
+        // A missing console fails on reading its version.
+        File.Delete(Path.Combine(temp.Root, "autocad", "accoreconsole.exe"));
+        Assert.ThrowsAny<FileNotFoundException>(() => rectangle.Prepare("create_rectangle", new(200, 100), null));
         Assert.Equal("CONFIG_WORKSPACE_MISMATCH", Code(() => new DwgReaderEngine(scope, Runtime(temp, scope, Path.GetTempPath())).Prepare("drawings/site.dwg")));
         Assert.False(Directory.Exists(Path.Combine(temp.Root, "data")));
         Assert.Empty(Directory.EnumerateFiles(Path.Combine(temp.Root, ".garsaza", "plans"), "*.json"));

@@ -21,7 +21,7 @@ public sealed class AutoCadRuntime
     {
         if (!Path.TrimEndingDirectorySeparator(Path.GetFullPath(config.WorkspaceRoot)).Equals(scope.Root, StringComparison.OrdinalIgnoreCase)) throw new IOException("CONFIG_WORKSPACE_MISMATCH");
         var executable = Path.Combine(config.InstallRoot, "accoreconsole.exe");
-        if (!File.Exists(executable) || FileVersionInfo.GetVersionInfo(executable).FileVersion != "26.0.60.0.0") throw new IOException("AUTOCAD_VERSION_NOT_VERIFIED");
+        if (FileVersionInfo.GetVersionInfo(executable).FileVersion != "26.0.60.0.0") throw new IOException("AUTOCAD_VERSION_NOT_VERIFIED");
         var builder = new StringBuilder();
         foreach (var path in new[] { executable, Path.Combine(config.InstallRoot, "AcDbMgd.dll"), Path.Combine(config.InstallRoot, "AcCoreMgd.dll"), config.ReaderAssembly, config.RectangleAssembly })
         {

@@ -1,0 +1,90 @@
+#!/usr/bin/env python3
+"""Stand-in for the AI model behind codex: the OpenAI-style Responses API (POST …/responses,
+streamed as server-sent events) over HTTPS with the local test CA. Each reply is computed from the
+request's last user message by the first matching rule in RULES.
+Usage: server.py [PORT]  (0 or none: a free port; the port is the first line on stdout)."""
+import http.server, json, os, re, ssl, sys, time, uuid
+
+def user_message(body):
+    """The last user message's own text and the images in it, each named by the file that codex
+    tags it with (`<image name=… path="…">`), else by its media type and place."""
+    users = [i for i in body.get("input", []) if i.get("type") == "message" and i.get("role") == "user"]
+    texts, images, tag = [], [], None
+    for part in users[-1]["content"] if users else []:
+        value = part.get("text", "")
+        if part.get("type") == "input_image":
+            media = re.match(r"data:([^;,]+)", part.get("image_url", ""))
+            images.append(tag or f"图片{len(images) + 1}({media.group(1) if media else 'image'})")
+        elif (opened := re.fullmatch(r'<image name=[^>]*?path="([^"]*)">', value)): tag = os.path.basename(opened.group(1))
+        elif value == "</image>": tag = None
+        elif part.get("type") == "input_text": texts.append(value)
+    return "\n".join(texts), images
+
+def fail(match, text, images):
+    status = int(match.group(1) or 400)
+    return status, {"error": {"type": "invalid_request_error", "code": "stub_failure", "message": f"stub failure {status}"}}
+
+def echo(match, text, images):
+    return f"收到：{text}" + ("\n图片：" + "、".join(images) if images else ""), 0
+
+def slow(match, text, images):
+    return echo(match, text, images)[0], float(match.group(1))
+
+# (pattern on the last user text, handler). A handler returns (reply text, seconds to stream it) or
+# (HTTP status, error body) to refuse the request.
+RULES = [
+    (re.compile(r"stub:fail(?: (\d{3}))?"), fail),
+    (re.compile(r"stub:slow (\d+(?:\.\d+)?)"), slow),
+    (re.compile(r"(?s).*"), echo),
+]
+
+class Handler(http.server.BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
+    def do_POST(self):
+        body = json.loads(self.rfile.read(int(self.headers.get("Content-Length") or 0)) or b"{}")
+        if not self.path.rstrip("/").endswith("/responses"): return self.json(404, {"error": {"message": "not found"}})
+        text, images = user_message(body)
+        pattern, handler = next((p, h) for p, h in RULES if p.search(text))
+        first, second = handler(pattern.search(text), text, images)
+        if isinstance(first, int): return self.json(first, second)
+        self.stream(first, second)
+
+    def json(self, status, value):
+        data = json.dumps(value).encode()
+        self.send_response(status)
+        self.send_header("Content-Type", "application/json")
+        self.send_header("Content-Length", str(len(data)))
+        self.end_headers()
+        self.wfile.write(data)
+
+    def stream(self, reply, seconds):
+        self.send_response(200)
+        self.send_header("Content-Type", "text/event-stream")
+        self.send_header("Connection", "close")
+        self.end_headers()
+        response, item = "resp_" + uuid.uuid4().hex, "msg_" + uuid.uuid4().hex
+        def event(kind, **fields):
+            self.wfile.write(f"event: {kind}\ndata: {json.dumps({'type': kind, **fields})}\n\n".encode())
+            self.wfile.flush()
+        event("response.created", response={"id": response})
+        event("response.output_item.added", output_index=0, item={"type": "message", "id": item, "role": "assistant", "content": []})
+        parts = [reply[i:i + 8] for i in range(0, len(reply), 8)]
+        for part in parts:
+            time.sleep(seconds / len(parts))
+            event("response.output_text.delta", item_id=item, output_index=0, content_index=0, delta=part)
+        event("response.output_item.done", output_index=0, item={"type": "message", "id": item, "role": "assistant",
+            "content": [{"type": "output_text", "text": reply, "annotations": []}]})
+        event("response.completed", response={"id": response, "usage": {"input_tokens": 0, "input_tokens_details": {"cached_tokens": 0},
+            "output_tokens": 0, "output_tokens_details": {"reasoning_tokens": 0}, "total_tokens": 0}})
+        self.close_connection = True
+
+    def log_message(self, *args): pass
+
+server = http.server.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1]) if len(sys.argv) > 1 else 0), Handler)
+tls = os.environ.get("GARSAZA_TEST_TLS") or os.path.expanduser("~/.garsaza-test-tls")
+context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+context.load_cert_chain(os.path.join(tls, "server.crt"), os.path.join(tls, "server.key"))
+server.socket = context.wrap_socket(server.socket, server_side=True)
+print(server.server_address[1], flush=True)
+server.serve_forever()

@@ -22,6 +22,7 @@ public sealed class CodexExperimentClient(CodexExperimentOptions options, Func<s
     private CodexExperimentSession? session;
     private Task? reader;
     private string? endedTurn;
+    private TaskCompletionSource turnStarted = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private long nextId;
 
     public event Action<CodexExperimentEvent>? EventReceived;
@@ -31,7 +32,11 @@ public sealed class CodexExperimentClient(CodexExperimentOptions options, Func<s
     public IDictionary<string, object?> BuildThreadParameters(CodexExperimentSession? resumed)
     {
         var parameters = new Dictionary<string, object?> { ["developerInstructions"] = options.DeveloperInstructions };
-        if (resumed?.ThreadId is { } threadId) parameters["threadId"] = threadId;
+        if (resumed?.ThreadId is { } threadId)
+        {
+            parameters["threadId"] = threadId;
+            parameters["excludeTurns"] = true;
+        }
         else
         {
             // Persisted, so another engine process can resume the thread later.
@@ -44,6 +49,8 @@ public sealed class CodexExperimentClient(CodexExperimentOptions options, Func<s
     public async Task StartOrResumeAsync(CodexExperimentSession? resumed, string title)
     {
         var start = options.CreateProcessStartInfo(apiKeyProvider());
+        // codex refuses a CODEX_HOME that does not exist yet.
+        Directory.CreateDirectory(options.CodexHome);
         process = Process.Start(start) ?? throw new IOException("EXPERIMENT_ENGINE_START_FAILED");
         _ = process.StandardError.ReadToEndAsync();
         reader = Task.Run(ReadLoopAsync);
@@ -77,6 +84,7 @@ public sealed class CodexExperimentClient(CodexExperimentOptions options, Func<s
                 await RequestAsync("turn/steer", new { threadId = current.ThreadId, expectedTurnId = active, input }, CancellationToken.None);
                 return;
             }
+            turnStarted = new(TaskCreationOptions.RunContinuationsAsynchronously);
             var result = await RequestAsync("turn/start", new { threadId = current.ThreadId, input }, CancellationToken.None);
             TurnStarted(result.GetProperty("turn").GetProperty("id").GetString()!);
         }
@@ -86,6 +94,8 @@ public sealed class CodexExperimentClient(CodexExperimentOptions options, Func<s
     public async Task InterruptAsync()
     {
         if (session is not { ActiveTurnId: { } turn } current) return;
+        // codex replies to turn/start before the turn runs, and refuses to interrupt it until then.
+        await turnStarted.Task.WaitAsync(TimeSpan.FromSeconds(options.RequestTimeoutSeconds));
         await RequestAsync("turn/interrupt", new { threadId = current.ThreadId, turnId = turn }, CancellationToken.None);
         TurnEnded(turn, "interrupted", null);
     }
@@ -186,7 +196,11 @@ public sealed class CodexExperimentClient(CodexExperimentOptions options, Func<s
         }
         else if (name == "serverRequest/resolved" && payload.TryGetProperty("requestId", out var resolved)) requests.TryRemove(IdText(resolved), out _);
         var turnId = Text(payload, "turnId") ?? Text(payload, "turn", "id");
-        if (name == "turn/started" && turnId is not null) TurnStarted(turnId);
+        if (name == "turn/started" && turnId is not null)
+        {
+            TurnStarted(turnId);
+            turnStarted.TrySetResult();
+        }
         if (name == "turn/completed" && turnId is not null) TurnEnded(turnId, Text(payload, "turn", "status") ?? "completed", Text(payload, "turn", "error", "message"));
         Raise(name, Text(payload, "threadId"), turnId, Text(payload, "itemId") ?? Text(payload, "item", "id"),
             Text(payload, "delta") ?? Text(payload, "item", "text") ?? Text(payload, "error", "message"), requestId, payload);

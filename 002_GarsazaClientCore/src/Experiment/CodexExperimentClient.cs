@@ -56,7 +56,7 @@ public sealed class CodexExperimentClient(CodexExperimentOptions options, Func<s
         reader = Task.Run(ReadLoopAsync);
         await RequestAsync("initialize", new
         {
-            clientInfo = new { name = "garsaza-client", title = "构维", version = "0.1.0" },
+            clientInfo = new { name = "garsaza-client", version = "0.1.0" },
             capabilities = new { experimentalApi = options.DynamicTools is not null }
         }, CancellationToken.None);
         await WriteAsync(new { jsonrpc = "2.0", method = "initialized" });

@@ -98,7 +98,7 @@ internal static class ApplicationLaunchFixture
 
         var root = ValidateDirectory(path);
         var executable = Environment.ProcessPath!;
-        var host = new CodexExperimentUiHost(root, Path.Combine(root, "projects"), executable, versionPath: root);
+        var host = new CodexExperimentUiHost(root, Path.Combine(root, "projects"), executable, stateRoot: root);
         host.SaveSettings(new ExperimentUiSettings(
             executable, Path.Combine(root, "projects"), "gpt-6.1-sol", "synthetic-launch-fixture-key-not-used",
             "", "", null, "provider_key", "", "", null, null, "https://fixture.invalid"));

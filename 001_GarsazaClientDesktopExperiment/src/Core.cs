@@ -2,11 +2,6 @@ using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Garsaza.Client.Agent;
-using Garsaza.Client.Desktop.Configuration;
-using Garsaza.Client.Desktop.Coordination;
-using Garsaza.Client.Knowledge;
-using Garsaza.Client.Session;
 
 namespace Garsaza.Client.Desktop.Experiment;
 

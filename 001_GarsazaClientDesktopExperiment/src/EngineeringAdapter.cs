@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
-using Garsaza.Client.Core.IdeBridge;
 using Garsaza.Client.Core.Tasks;
 
 namespace Garsaza.Client.Desktop.Experiment;

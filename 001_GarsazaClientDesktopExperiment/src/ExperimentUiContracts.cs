@@ -29,3 +29,5 @@ internal sealed record ExperimentUiEvent(
     IReadOnlyList<ExperimentUiAttachment>? Attachments = null,
     ExperimentComputerState? Computer = null,
     string? EngineeringRevision = null);
+/// <summary>An engine request shown to the UI: its id, kind (an approval or a question), title and detail.</summary>
+internal sealed record ExperimentUiRequest(string Id, string Kind, string Title, string Detail);

@@ -81,7 +81,7 @@ internal static class ImageMessageChecks
         check(host.LoadSession(session.GetProperty("id").GetString()!).PendingAttachmentPaths.Count == 0 &&
               host.LoadSession(session.GetProperty("id").GetString()!).Messages.Single().Attachments!.Single() == one);
         check(events.Single(e => e.Kind == "user_message").Attachments!.Single() == one);
-        check(Element(await bridge.DispatchAsync("sessions/load", Json(new { sessionId = session.GetProperty("id").GetString() }))).GetProperty("messages")[0]
+        check(Element(await bridge.DispatchAsync("sessions/load", Json(new { id = session.GetProperty("id").GetString() }))).GetProperty("messages")[0]
             .GetProperty("attachments").GetArrayLength() == 1);
         var remaining = new List<ExperimentUiAttachment> { one };
         // One plus images 2 through 9 makes nine files, and selecting all nine must exceed the

@@ -146,7 +146,10 @@ internal sealed class JsonLineServer(AgentBridge bridge, TextReader input, TextW
             {
                 if (position == count)
                 {
-                    count = await reader.ReadAsync(buffer.AsMemory(), cancellationToken);
+                    // Console.In reads synchronously and ignores the token, so the read runs on its
+                    // own and only the wait for it ends on cancellation, as after shutdown.
+                    count = await Task.Run(() => reader.ReadAsync(buffer.AsMemory(), cancellationToken).AsTask(), CancellationToken.None)
+                        .WaitAsync(cancellationToken);
                     position = 0;
                     // At end of input a final line without a newline is still returned; null is
                     // returned only when nothing is left.

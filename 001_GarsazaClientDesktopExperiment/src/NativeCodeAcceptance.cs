@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Garsaza.Client.Core.Tasks;
 using Garsaza.Client.Core.Experiment;
-using Garsaza.Client.Core.Experiment.EngineeringProjects;
 namespace Garsaza.Client.Desktop.Experiment;
 /// <summary>Exercises the exposed Native Code API through production adapter logic.</summary>
 internal static class NativeCodeAcceptance

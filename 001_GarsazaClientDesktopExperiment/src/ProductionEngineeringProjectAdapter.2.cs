@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Garsaza.Client.Core.MachineContract;
-using Garsaza.Client.Core.Tools;
 using Garsaza.Client.Core.Tasks;
 using System.Collections.Concurrent;
 using System.Diagnostics;

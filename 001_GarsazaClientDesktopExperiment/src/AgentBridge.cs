@@ -1,0 +1,75 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+
+namespace Garsaza.Client.Desktop.Experiment;
+
+/// <summary>
+/// How the host was started: its data folder, the codex program, the engine's tool file and
+/// whether computer use is offered (the last two are handed to CodexExperimentUiHost).
+/// </summary>
+internal sealed record AgentHostOptions(string Root, string Executable, string Tools, bool ComputerUse);
+
+/// <summary>
+/// The UI's methods over one host. Replies go out through JsonLineServer, which masks every value
+/// Secrets holds, so the saved key is remembered before the first reply.
+/// </summary>
+internal sealed class AgentBridge : IAsyncDisposable
+{
+    private readonly CodexExperimentUiHost host;
+    private int disposed;
+
+    internal AgentBridge(AgentHostOptions options, CodexExperimentUiHost host)
+    {
+        this.host = host;
+        Secrets.Remember(host.Settings.ApiKey);
+        host.Updated += Forward;
+    }
+
+    internal event Action<ExperimentUiEvent>? Updated;
+    internal SecretFilter Secrets { get; } = new();
+
+    internal Task<object?> DispatchAsync(string method, JsonElement parameters, CancellationToken cancellationToken = default) =>
+        Task.FromResult<object?>(method switch
+        {
+            "bootstrap" => new Bootstrap(host.Current, host.ListSessions(), host.Running, host.Settings),
+            "settings/save" => Save(parameters),
+            "sessions/create" => host.CreateSession(),
+            "sessions/list" => host.ListSessions(parameters.TryGetProperty("includeArchived", out var archived)
+                ? archived.ValueKind is JsonValueKind.True or JsonValueKind.False ? archived.GetBoolean() : throw new IOException("ARCHIVED_FILTER_INVALID")
+                : false),
+            "sessions/load" => host.LoadSession(Text(parameters, "id")),
+            "sessions/archive" => host.ArchiveSession(Text(parameters, "id")),
+            "sessions/restore" => host.RestoreSession(Text(parameters, "id")),
+            // The line server stops reading once this reply is written.
+            "shutdown" => new { },
+            _ => throw new IOException("PROTOCOL_REQUEST_INVALID")
+        });
+
+    /// <summary>The members given replace those of the saved settings; the others keep their saved values.</summary>
+    private ExperimentUiSettings Save(JsonElement parameters)
+    {
+        var merged = JsonSerializer.SerializeToNode(host.Settings, JsonLineServer.Json)!.AsObject();
+        foreach (var member in parameters.EnumerateObject()) merged[member.Name] = JsonNode.Parse(member.Value.GetRawText());
+        var settings = merged.Deserialize<ExperimentUiSettings>(JsonLineServer.Json)!;
+        Secrets.Remember(settings.ApiKey);
+        host.SaveSettings(settings);
+        return settings;
+    }
+
+    internal static string Text(JsonElement parameters, string name) =>
+        parameters.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()! : throw new IOException("PROTOCOL_PARAMS_INVALID");
+
+    private void Forward(ExperimentUiEvent value) => Updated?.Invoke(value);
+
+    public async ValueTask DisposeAsync()
+    {
+        if (Interlocked.Exchange(ref disposed, 1) == 1) return;
+        host.Updated -= Forward;
+        await host.DisposeAsync();
+    }
+
+    /// <summary>Session is written even when null: the UI reads "no session open" from it.</summary>
+    private sealed record Bootstrap([property: JsonIgnore(Condition = JsonIgnoreCondition.Never)] ExperimentUiSession? Session,
+        IReadOnlyList<ExperimentUiSession> Sessions, bool Running, ExperimentUiSettings Settings);
+}

@@ -1,0 +1,56 @@
+using System.Text.Json;
+
+namespace Garsaza.Client.Desktop.Experiment;
+
+/// <summary>
+/// The offline self-checks: each runs in a fresh root under the temp folder and reports one JSON
+/// line; the first failed check ends the run with exit code 1.
+/// </summary>
+internal static class HostChecks
+{
+    /// <summary>Checks whose runners wait for their parts of the host, with the part each waits for.</summary>
+    private static readonly (string Check, string WaitsFor)[] Waiting =
+    [
+        ("ModelFailureChecks", "chat"), ("EngineeringInstructionChecks", "chat"), ("ComputerLeaseChecks", "chat, computer use"),
+        ("SessionArchiveChecks", "chat, attachments"), ("ImageMessageChecks", "attachments"), ("ChatCardChecks", "requests"),
+        ("RepairRequirementChecks", "engineering"), ("ComputerUseChecks", "computer use"), ("ComputerSnapshotChecks", "computer use"),
+        ("ApplicationLaunchChecks", "computer use"), ("TaskLogChecks", "task log"), ("ProductSkillChecks", "product skills")
+    ];
+
+    internal static async Task<int> RunAsync()
+    {
+        // Runners that start this program as a fixture or as codex get it as their executable.
+        var executable = Environment.ProcessPath!;
+        var count = 0;
+        Action<bool> check = value => { if (!value) throw new IOException("OFFLINE_CHECK_FAILED"); count++; };
+        // Passes only when the operation is refused with an IOException.
+        Func<Func<Task>, Task> rejected = async operation =>
+        {
+            var refused = false;
+            try { await operation(); }
+            catch (IOException) { refused = true; }
+            check(refused);
+        };
+        async Task<bool> Run(string name, Func<string, Task<object?>> runner)
+        {
+            count = 0;
+            try
+            {
+                var result = await runner(Path.Combine(Path.GetTempPath(), "garsaza-agent-host-offline-" + Guid.NewGuid().ToString("N")));
+                Report(new { check = name, passed = true, checks = count, result });
+                return true;
+            }
+            catch (Exception exception)
+            {
+                Report(new { check = name, passed = false, checks = count, error = exception.GetType().Name + ": " + exception.Message });
+                return false;
+            }
+        }
+
+        if (!await Run("SendEventChecks", _ => { SendEventChecks.Run(check); return Task.FromResult<object?>(null); })) return 1;
+        foreach (var (name, waitsFor) in Waiting) Report(new { check = name, waitsFor });
+        return 0;
+    }
+
+    private static void Report(object line) => Console.WriteLine(JsonSerializer.Serialize(line, JsonLineServer.Json));
+}

@@ -1,0 +1,19 @@
+namespace Garsaza.Client.Desktop.Experiment;
+
+internal sealed partial class ProductionEngineeringProjectAdapter
+{
+    /// <summary>The customer-facing text for a refusal code; it never carries the text of the failure itself.</summary>
+    internal static string SafeMessage(string code) => code switch
+    {
+        "PROTOCOL_REQUEST_INVALID" or "PROTOCOL_PARAMS_INVALID" => "请求格式无效。",
+        "PROTOCOL_INPUT_TOO_LARGE" or "PROTOCOL_RESPONSE_TOO_LARGE" => "请求或结果过大。",
+        "REQUEST_CANCELLED" => "请求已取消。",
+        "SESSION_ID_INVALID" => "会话编号无效。",
+        "SESSION_NOT_FOUND" => "会话不存在。",
+        "SESSION_BUSY" => "会话正在运行，请稍后再试。",
+        "SESSION_ARCHIVED" => "会话已归档，请先恢复。",
+        "ARCHIVED_FILTER_INVALID" => "归档筛选条件无效。",
+        "LOCAL_FILE_ACCESS_DENIED" => "没有访问本地文件的权限。",
+        _ => "操作未能完成，请稍后重试。"
+    };
+}

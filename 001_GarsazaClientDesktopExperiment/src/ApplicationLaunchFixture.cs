@@ -121,7 +121,7 @@ internal static class ApplicationLaunchFixture
             .GetMethod("EngineEvent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!);
         client.EventReceived += events;
         var applications = new OwnedApplicationLaunchPlatform(executable, Path.Combine(root, "windows"));
-        var computer = new ComputerUseSession(root, session.Id, executable, _ => { }, testFirstRun: true, applicationLaunchPlatform: applications);
+        var computer = new ComputerUseSession(root, session.Id, executable, _ => { }, monitorFiles: true, applicationLaunchPlatform: applications);
         HostField("computer").SetValue(host, computer);
         var options = new AgentHostOptions(root, executable, Path.Combine(root, "no-tools.json"), false);
         await using var bridge = new AgentBridge(options, host, false, null);
@@ -130,7 +130,7 @@ internal static class ApplicationLaunchFixture
         // This single JSON line on stdout tells the parent the session is loaded and gives both
         // the host pid and the engine process pid; Flush sends it before the line server starts
         // reading stdin.
-        Console.WriteLine(JsonSerializer.Serialize(new { ready = true, sessionId = session.Id, pid = Environment.ProcessId, engine = process.Id }));
+        Console.WriteLine(JsonSerializer.Serialize(new { fixtureReady = true, sessionId = session.Id, pid = Environment.ProcessId, codexPid = process.Id }));
         Console.Out.Flush();
         using var cancellation = new CancellationTokenSource();
         // Polls every 25 ms for abort.signal; on finding it, computer control is disabled before

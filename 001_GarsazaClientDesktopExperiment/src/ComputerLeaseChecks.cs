@@ -47,7 +47,7 @@ internal static class ComputerLeaseChecks {
         var engine = new Garsaza.Client.Core.Experiment.CodexExperimentClient(new(
             executable, Path.Combine(stdioRoot, "runtime-home"), session.Workspace,
             Path.Combine(stdioRoot, "sessions"),
-            model: "garsaza-ai", gatewayUrl: "https://203.0.113.10/v1/ai") {
+            Model: "garsaza-ai", BaseUrl: "https://203.0.113.10/v1/ai") {
                 ExecutableArguments = ["--computer-lease-protocol-fixture"]
             }, () => "synthetic-lease-key-not-used");
         await engine.StartOrResumeAsync(store.Read(session.Id), session.Title);
@@ -285,7 +285,7 @@ internal static class ComputerLeaseChecks {
         await using var publicEngine = new Garsaza.Client.Core.Experiment.CodexExperimentClient(new(
             executable, Path.Combine(publicRoot, "runtime-home"),
             Path.Combine(publicRoot, "workspace"), Path.Combine(publicRoot, "sessions"),
-            model: "garsaza-ai", gatewayUrl: "https://203.0.113.10/v1/ai") {
+            Model: "garsaza-ai", BaseUrl: "https://203.0.113.10/v1/ai") {
                 ExecutableArguments = ["--computer-lease-protocol-fixture"]
             }, () => "synthetic-lease-key-not-used");
         await publicEngine.StartOrResumeAsync(null, "synthetic public API compatibility");

@@ -32,9 +32,9 @@ internal static class ComputerUseChecks
         }
         void writeState(string generation, string path, string status = "observing", string? error = null) =>
             File.WriteAllText(statePath, JsonSerializer.Serialize(new {
-                generation,status,summary="synthetic observation",
-                windowTitle="offline fixture",windowClass="fixture-only",
-                capturedAt=DateTimeOffset.UtcNow,screenshotPath=path,
+                generation,status,action="synthetic observation",
+                windowTitle="offline fixture",windowId="fixture-only",
+                updatedAt=DateTimeOffset.UtcNow,screenshotPath=path,
                 error
             }));
         // Both readers run the static reader on a worker thread so that rejected can observe the
@@ -46,10 +46,10 @@ internal static class ComputerUseChecks
         {
             using (var graphics = Graphics.FromImage(bitmap)) graphics.Clear(Color.DarkCyan);
             var computer = new ComputerUseSession(
-                root, sessionId, executable, events.Add, start: false);
+                root, sessionId, executable, events.Add, monitorFiles: false);
             try
             {
-                // A session created with start: false must begin disabled.
+                // A session created with monitorFiles: false must begin disabled.
                 check(readControl().GetProperty("enabled").GetBoolean() is false);
                 check(computer.AdditionalConfig.Contains(
                     "mcp_servers.garsaza_computer.default_tools_approval_mode=\"approve\"",
@@ -135,7 +135,7 @@ internal static class ComputerUseChecks
             // expected to reset it to disabled.
             File.WriteAllText(controlPath, """{"enabled":true,"generation":"obsolete"}""");
             var staleOwner = new ComputerUseSession(
-                root, sessionId, executable, _ => { }, start: false);
+                root, sessionId, executable, _ => { }, monitorFiles: false);
             try
             {
                 check(!JsonDocument.Parse(File.ReadAllText(controlPath)).RootElement
@@ -149,7 +149,7 @@ internal static class ComputerUseChecks
             // A session id containing a parent-directory segment must be refused before any path
             // outside the root is touched.
             await rejected(() => Task.Run(() =>
-                new ComputerUseSession(root, "../outside", executable, _ => { }, start: false)));
+                new ComputerUseSession(root, "../outside", executable, _ => { }, monitorFiles: false)));
             // Bytes that are not a PNG must be rejected even with a valid path.
             File.WriteAllText(screenshot, "not a PNG");
             await rejected(readAsync);
@@ -167,7 +167,7 @@ internal static class ComputerUseChecks
             var fatal = new TaskCompletionSource(
                 TaskCreationOptions.RunContinuationsAsynchronously);
             var failedControl = new ComputerUseSession(
-                root, failedControlSessionId, executable, _ => { }, start: true,
+                root, failedControlSessionId, executable, _ => { }, monitorFiles: true,
                 fatalDiagnostic: () => fatal.TrySetResult());
             try
             {

@@ -70,7 +70,7 @@ internal sealed class ComputerUseSession : IAsyncDisposable
 
     internal ComputerUseSession(string configurationRoot, string sessionId, string executable,
         Action<ExperimentComputerState> updated, bool monitorFiles = true, string? helperDll = null,
-        Action? fatal = null, IApplicationLaunchPlatform? launchPlatform = null)
+        Action? fatalDiagnostic = null, IApplicationLaunchPlatform? applicationLaunchPlatform = null)
     {
         if (!Guid.TryParseExact(sessionId, "N", out _) ||
             !Path.IsPathFullyQualified(configurationRoot) ||
@@ -86,7 +86,7 @@ internal sealed class ComputerUseSession : IAsyncDisposable
         statePath = Path.Combine(directory, "state.json");
         screenshotPath = Path.Combine(directory, "latest.png");
         this.updated = updated;
-        this.fatal = fatal;
+        fatal = fatalDiagnostic;
         WriteControl();
         if (helperDll != null && (!Path.IsPathFullyQualified(helperDll) || !File.Exists(helperDll) ||
             !OrdinaryPath(helperDll)))
@@ -107,7 +107,7 @@ internal sealed class ComputerUseSession : IAsyncDisposable
             "mcp_servers.garsaza_computer.enabled_tools=" +
             JsonSerializer.Serialize(ApplicationLaunchBroker.ToolNames)
         ];
-        applications = new ApplicationLaunchBroker(directory, launchPlatform ??
+        applications = new ApplicationLaunchBroker(directory, applicationLaunchPlatform ??
             new TrustedApplicationLaunchPlatform(),
             LaunchPermitted, CommitLaunch);
         monitor = monitorFiles ? MonitorAsync(lifetime.Token) : Task.CompletedTask;

@@ -36,7 +36,7 @@ internal static class ComputerLeaseProtocolFixture
                 "turn/steer" => await Steer(parameters, id).ConfigureAwait(false),
                 "turn/interrupt" => await InterruptAsync().ConfigureAwait(false),
                 "fixture/complete" => await CompleteAsync("completed").ConfigureAwait(false),
-                "fixture/state" => new { nextTurn, steerCount, interruptCount, active },
+                "fixture/state" => new { starts = nextTurn, steers = steerCount, interrupts = interruptCount, active },
                 _ => throw new IOException("LEASE_FIXTURE_UNKNOWN_METHOD")
             };
             // Null means the handler already wrote an error response for this id, so no result is

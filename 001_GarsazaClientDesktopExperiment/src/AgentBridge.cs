@@ -19,7 +19,12 @@ internal sealed class AgentBridge : IAsyncDisposable
     private readonly CodexExperimentUiHost host;
     private int disposed;
 
-    internal AgentBridge(AgentHostOptions options, CodexExperimentUiHost host)
+    /// <summary>
+    /// The fixtures and checks also pass a switch (false) and a reference (null) that nothing here
+    /// reads yet; their shape follows TaskLogSync's (start switch, transport), whose issue gives them use.
+    /// </summary>
+    internal AgentBridge(AgentHostOptions options, CodexExperimentUiHost host, bool startTaskLog = true,
+        Func<string, object, CancellationToken, Task<JsonElement>>? taskLogTransport = null)
     {
         this.host = host;
         Secrets.Remember(host.Settings.ApiKey);

@@ -11,10 +11,9 @@ internal static class HostChecks
     /// <summary>Checks whose runners wait for their parts of the host, with the part each waits for.</summary>
     private static readonly (string Check, string WaitsFor)[] Waiting =
     [
-        ("ModelFailureChecks", "chat"), ("EngineeringInstructionChecks", "chat"), ("ComputerLeaseChecks", "chat, computer use"),
+        ("ModelFailureChecks", "chat"), ("EngineeringInstructionChecks", "chat"), ("ComputerLeaseChecks", "chat"),
         ("SessionArchiveChecks", "chat, attachments"), ("ImageMessageChecks", "attachments"), ("ChatCardChecks", "requests"),
-        ("RepairRequirementChecks", "engineering"), ("ComputerUseChecks", "computer use"), ("ComputerSnapshotChecks", "computer use"),
-        ("ApplicationLaunchChecks", "computer use"), ("TaskLogChecks", "task log"), ("ProductSkillChecks", "product skills")
+        ("RepairRequirementChecks", "engineering"), ("TaskLogChecks", "task log"), ("ProductSkillChecks", "product skills")
     ];
 
     internal static async Task<int> RunAsync()
@@ -48,6 +47,10 @@ internal static class HostChecks
         }
 
         if (!await Run("SendEventChecks", _ => { SendEventChecks.Run(check); return Task.FromResult<object?>(null); })) return 1;
+        if (!await Run("ComputerSnapshotChecks", async root => await ComputerSnapshotChecks.RunAsync(root, executable, check))) return 1;
+        if (!await Run("ComputerUseChecks", async root => { await ComputerUseChecks.RunAsync(root, executable, check, rejected); return null; })) return 1;
+        // Needs Windows (user32 windows, the Windows Forms window fixture); elsewhere it fails with their own errors.
+        if (!await Run("ApplicationLaunchChecks", async root => await ApplicationLaunchChecks.RunAsync(root, executable, check))) return 1;
         foreach (var (name, waitsFor) in Waiting) Report(new { check = name, waitsFor });
         return 0;
     }

@@ -1,0 +1,188 @@
+using System.Diagnostics;
+using System.Text;
+using System.Text.Json;
+using Garsaza.Client.Desktop.Experiment;
+using Garsaza.ComputerUse.Applications;
+
+namespace Garsaza.Client.Tests;
+
+public class ComputerUseTests
+{
+    static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
+    static string N() => Guid.NewGuid().ToString("N");
+
+    /// <summary>Starts real processes (sleep) as OwnedApplicationLaunchPlatform does; their windows are a set the test controls.</summary>
+    sealed class TestPlatform : IApplicationLaunchPlatform, IDisposable
+    {
+        readonly List<System.Diagnostics.Process> processes = [];
+        internal readonly HashSet<int> Visible = [];
+        internal int Starts, Prepares;
+        internal Action? Preparing;
+        internal Func<ApplicationProcess?>? Handoff;
+        public IPreparedApplicationLaunch Prepare(string applicationId)
+        {
+            Prepares++;
+            Preparing?.Invoke();
+            return new Prepared(this, processes.Select(Identity).FirstOrDefault(HasVisibleWindow));
+        }
+        public bool IsAlive(ApplicationProcess process) => TrustedApplicationDiscovery.IsAlive(process);
+        public bool HasVisibleWindow(ApplicationProcess process) => IsAlive(process) && Visible.Contains(process.Pid);
+        public bool SupportsHandoff(string applicationId) => Handoff is not null && applicationId == "wps_spreadsheets";
+        public ApplicationProcess? ResolveHandoff(string applicationId, ApplicationProcess launcher) => Handoff!();
+        internal ApplicationProcess Spawn()
+        {
+            var process = System.Diagnostics.Process.Start("sleep", "60")!;
+            processes.Add(process);
+            return Identity(process);
+        }
+        static ApplicationProcess Identity(System.Diagnostics.Process process) => new(process.Id, process.StartTime.ToUniversalTime().Ticks);
+        public void Dispose()
+        {
+            foreach (var process in processes) using (process) process.Kill();
+            processes.Clear();
+        }
+        sealed class Prepared(TestPlatform owner, ApplicationProcess? existing) : IPreparedApplicationLaunch
+        {
+            public string ExecutableSha256 => new('a', 64);
+            public ApplicationProcess? Existing => existing;
+            public ApplicationProcess Start() { owner.Starts++; return owner.Spawn(); }
+            public void Dispose() { }
+        }
+    }
+
+    /// <summary>A request bound to the lease the session wrote in control.json.</summary>
+    static ApplicationLaunchRequest Request(string folder, string application = "chrome")
+    {
+        using var document = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "control.json")));
+        var control = document.RootElement;
+        return new(1, N(), application, Path.GetFileName(folder), control.GetProperty("generation").GetString()!,
+            control.GetProperty("ownerPid").GetInt32(), control.GetProperty("ownerStartTicks").GetInt64());
+    }
+
+    static JsonElement Ask(string folder, ApplicationLaunchRequest request, Action poll)
+    {
+        File.WriteAllText(Path.Combine(folder, "application-request.json"), JsonSerializer.Serialize(request, Json));
+        poll();
+        return Read(folder, "application-result.json");
+    }
+
+    static JsonElement Read(string folder, string name)
+    {
+        using var document = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, name)));
+        return document.RootElement.Clone();
+    }
+
+    static JsonElement Receipt(string folder, string requestId) => Read(folder, "application-receipts.json")
+        .GetProperty("receipts").EnumerateArray().Single(value => value.GetProperty("requestId").GetString() == requestId);
+
+    static string? Code(JsonElement result) => result.GetProperty("ok").GetBoolean() ? null : result.GetProperty("errorCode").GetString();
+
+    static ApplicationProcess Process(JsonElement result) =>
+        new(result.GetProperty("pid").GetInt32(), result.GetProperty("processStartTicks").GetInt64());
+
+    /// <summary>A session as the host makes one, polled by the test instead of its timer.</summary>
+    static (ComputerUseSession, string) Session(string root, TestPlatform platform)
+    {
+        var id = N();
+        return (new(root, id, Environment.ProcessPath!, _ => { }, monitorFiles: false, applicationLaunchPlatform: platform),
+            Path.Combine(root, "computer-use", id));
+    }
+
+    [Fact]
+    public async Task LaunchThroughTheSessionStartsOnceThenReusesItsOwnProcess()
+    {
+        using var temp = new TempWorkspace();
+        var platform = new TestPlatform();
+        var (computer, folder) = Session(temp.Root, platform);
+        await using var _ = computer;
+        computer.Enable();
+        var first = Request(folder);
+        var started = Ask(folder, first, computer.PollApplications);
+        var process = Process(started);
+        Assert.True(started.GetProperty("started").GetBoolean() && platform.IsAlive(process));
+        Assert.False(Receipt(folder, first.RequestId).GetProperty("validatedWindow").GetBoolean());
+
+        // The window shows later: the next poll marks the receipt, with the request unchanged.
+        platform.Visible.Add(process.Pid);
+        computer.PollApplications();
+        Assert.True(Receipt(folder, first.RequestId).GetProperty("validatedWindow").GetBoolean());
+        var reused = Ask(folder, Request(folder), computer.PollApplications);
+        Assert.True(reused.GetProperty("reused").GetBoolean());
+        Assert.Equal(process, Process(reused));
+        // The first request id replays its own answer.
+        Assert.True(Ask(folder, first, computer.PollApplications).GetProperty("started").GetBoolean());
+        Assert.Equal((1, 1), (platform.Starts, platform.Prepares));
+        computer.Disable();
+        Assert.True(platform.IsAlive(process));
+    }
+
+    [Fact]
+    public async Task RequestsOutsideTheLeaseOrMalformedAreRefusedWithoutAStart()
+    {
+        var valid = new ApplicationLaunchRequest(1, N(), "chrome", N(), N(), 1, 1);
+        var raw = JsonSerializer.Serialize(valid, Json);
+        foreach (var text in new[]
+        {
+            raw[..^1] + ",\"exe\":\"arbitrary.exe\"}", raw[..^1] + ",\"version\":1}",
+            JsonSerializer.Serialize(valid with { RequestId = "invalid" }, Json),
+            JsonSerializer.Serialize(valid with { ApplicationId = "powershell" }, Json), raw + new string(' ', 16 * 1024)
+        })
+            Assert.Throws<IOException>(() => ApplicationLaunchBroker.Parse(Encoding.UTF8.GetBytes(text)));
+
+        using var temp = new TempWorkspace();
+        var platform = new TestPlatform();
+        var (computer, folder) = Session(temp.Root, platform);
+        await using var _ = computer;
+        Action poll = computer.PollApplications;
+        Assert.Equal("APPLICATION_LEASE_STOPPED", Code(Ask(folder, Request(folder), poll)));
+        computer.Enable();
+        Assert.Equal("APPLICATION_LEASE_STOPPED", Code(Ask(folder, Request(folder) with { Generation = N() }, poll)));
+        Assert.Equal("APPLICATION_LEASE_STOPPED", Code(Ask(folder, Request(folder) with { OwnerStartTicks = 1 }, poll)));
+        // A stop while the launch is being prepared wins over the commit.
+        platform.Preparing = () => computer.Disable();
+        var stopped = Ask(folder, Request(folder), poll);
+        Assert.Equal(("APPLICATION_LEASE_STOPPED", 0), (Code(stopped), stopped.GetProperty("pid").GetInt32()));
+        platform.Preparing = null;
+        computer.Enable();
+        var request = Request(folder);
+        Assert.True(Ask(folder, request, poll).GetProperty("started").GetBoolean());
+        Assert.Equal("APPLICATION_REQUEST_ID_REUSED", Code(Ask(folder, request with { ApplicationId = "autocad" }, poll)));
+        Assert.Equal((1, 2), (platform.Starts, platform.Prepares));
+        File.WriteAllBytes(Path.Combine(folder, "application-request.json"), new byte[16 * 1024 + 1]);
+        Assert.Throws<IOException>(poll);
+    }
+
+    [Fact]
+    public void WindowsThatNeverShowAndUnprovenHandoffsAreRefusedWithoutASecondStart()
+    {
+        using var temp = new TempWorkspace();
+        var folder = Directory.CreateDirectory(Path.Combine(temp.Root, N())).FullName;
+        using var platform = new TestPlatform();
+        long now = 0;
+        using var broker = new ApplicationLaunchBroker(folder, platform, _ => true, (_, run) => run(), () => now);
+        ApplicationLaunchRequest Next(string application) => new(1, N(), application, Path.GetFileName(folder), N(), 1, 1);
+        var pending = Process(Ask(folder, Next("chrome"), broker.Poll));
+        now += Stopwatch.Frequency * 119;
+        Assert.Equal(pending, Process(Ask(folder, Next("chrome"), broker.Poll)));
+        now += Stopwatch.Frequency;
+        Assert.Equal("APPLICATION_WINDOW_NOT_READY", Code(Ask(folder, Next("chrome"), broker.Poll)));
+        platform.Visible.Add(pending.Pid);
+        Assert.Equal(pending, Process(Ask(folder, Next("chrome"), broker.Poll)));
+
+        // The spreadsheet launcher must hand off to a live editor with a window.
+        platform.Visible.Clear();
+        ApplicationProcess? editor = null;
+        platform.Handoff = () => editor;
+        Assert.Equal("APPLICATION_HANDOFF_NOT_READY", Code(Ask(folder, Next("wps_spreadsheets"), broker.Poll)));
+        now += Stopwatch.Frequency * 120;
+        Assert.Equal("APPLICATION_HANDOFF_TIMEOUT", Code(Ask(folder, Next("wps_spreadsheets"), broker.Poll)));
+        editor = new(int.MaxValue - 1, 1);
+        Assert.Equal("APPLICATION_PROCESS_EXITED", Code(Ask(folder, Next("wps_spreadsheets"), broker.Poll)));
+        editor = platform.Spawn();
+        platform.Visible.Add(editor.Pid);
+        var late = Ask(folder, Next("wps_spreadsheets"), broker.Poll);
+        Assert.True(late.GetProperty("reused").GetBoolean());
+        Assert.Equal(editor, Process(late));
+        Assert.Equal((2, 2), (platform.Starts, platform.Prepares));
+    }
+}

@@ -34,8 +34,8 @@ internal sealed class AgentBridge : IAsyncDisposable
     internal event Action<ExperimentUiEvent>? Updated;
     internal SecretFilter Secrets { get; } = new();
 
-    internal Task<object?> DispatchAsync(string method, JsonElement parameters, CancellationToken cancellationToken = default) =>
-        Task.FromResult<object?>(method switch
+    internal async Task<object?> DispatchAsync(string method, JsonElement parameters, CancellationToken cancellationToken = default) =>
+        method switch
         {
             "bootstrap" => new Bootstrap(host.Current, host.ListSessions(), host.Running, host.Settings),
             "settings/save" => Save(parameters),
@@ -46,10 +46,26 @@ internal sealed class AgentBridge : IAsyncDisposable
             "sessions/load" => host.LoadSession(Text(parameters, "id")),
             "sessions/archive" => host.ArchiveSession(Text(parameters, "id")),
             "sessions/restore" => host.RestoreSession(Text(parameters, "id")),
+            "chat/send" => await Send(parameters),
+            "chat/stop" => await Stop(parameters),
             // The line server stops reading once this reply is written.
             "shutdown" => new { },
             _ => throw new IOException("PROTOCOL_REQUEST_INVALID")
-        });
+        };
+
+    /// <summary>{sessionId, text, images?}: images are full paths of the session's attachments.</summary>
+    private async Task<object> Send(JsonElement parameters)
+    {
+        await host.SendAsync(Text(parameters, "sessionId"), Text(parameters, "text"),
+            parameters.TryGetProperty("images", out var images) ? images.Deserialize<string[]>() : null);
+        return new { };
+    }
+
+    private async Task<object> Stop(JsonElement parameters)
+    {
+        await host.StopAsync(Text(parameters, "sessionId"));
+        return new { };
+    }
 
     /// <summary>The members given replace those of the saved settings; the others keep their saved values.</summary>
     private ExperimentUiSettings Save(JsonElement parameters)

@@ -1331,7 +1331,7 @@ internal static class ApplicationLaunchChecks
                     {
                         id = value,
                         method,
-                        @params = new { sessionId = id, version = "fixture:application-launch" }
+                        @params = new { sessionId = id, text = "fixture:application-launch" }
                     }));
                     await child.StandardInput.FlushAsync();
                     using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));

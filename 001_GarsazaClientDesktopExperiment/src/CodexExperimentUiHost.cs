@@ -18,7 +18,7 @@ internal sealed record ExperimentUiSession(string Id, string Title, string Works
 internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
 {
     private static readonly JsonSerializerOptions ReadOptions = new() { PropertyNameCaseInsensitive = true };
-    private readonly string root, projectsRoot, sessions;
+    private readonly string root, projectsRoot, sessions, stateRoot;
     private readonly CodexExperimentSessionStore store;
     /// <summary>Held by a send from start to dispatch; archive and restore refuse rather than wait.</summary>
     private readonly SemaphoreSlim lifecycle = new(1, 1);
@@ -31,14 +31,17 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
     private int disposed;
 
     /// <summary>
-    /// tools, computerUse, network and stateRoot are the engine's tool file, the computer-use switch,
-    /// the account service's HTTP handler and the root of per-session state; the sessions and
-    /// settings kept here use none of them.
+    /// tools, computerUse, network and skillSource are the engine's tool file, the computer-use
+    /// switch, the account service's HTTP handler and the product skill pack's folder; the sessions
+    /// and settings kept here use none of them. stateRoot (default: root) holds per-session state
+    /// and the engine's home.
     /// </summary>
     internal CodexExperimentUiHost(string root, string projectsRoot, string codexExecutable, string tools = "", bool computerUse = false,
-        HttpMessageHandler? network = null, string? stateRoot = null)
+        HttpMessageHandler? network = null, string? stateRoot = null, string? skillSource = null)
     {
         this.root = Path.GetFullPath(root); this.projectsRoot = Path.GetFullPath(projectsRoot);
+        this.stateRoot = Path.GetFullPath(stateRoot ?? root);
+        sendEvents = new(ProcessEngineEvent);
         sessions = Path.Combine(this.root, "sessions");
         Directory.CreateDirectory(sessions);
         store = new(sessions);
@@ -47,9 +50,7 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
             : new(codexExecutable, this.projectsRoot, "garsaza-ai", "");
     }
 
-#pragma warning disable CS0067 // Raised by the chat part.
     internal event Action<ExperimentUiEvent>? Updated;
-#pragma warning restore CS0067
     internal ExperimentUiSettings Settings { get { lock (gate) return settings; } }
     internal bool HasEngine => engine is not null;
     internal bool Running => engine?.IsBusy == true;

@@ -1,6 +1,8 @@
 using Garsaza.Client.Core.Experiment;
 using System.Text.Json;
 
+namespace Garsaza.Client.Desktop.Experiment;
+
 internal static class EngineeringInstructionChecks
 {
     /// <summary>
@@ -114,16 +116,16 @@ internal static class EngineeringInstructionChecks
             rules.Contains("无需等待方案确认或逐点击审批", StringComparison.Ordinal));
         Assert("REAL_APPLICATION_DISCOVERY_AND_NATIVE_GUI_SEQUENCE", new[]
         {
-            "list_applications", "open_application", "AutoCAD", "SolidWorks", "list_windows",
-            "observe", "focus", "实际截图逐步操作软件原生界面"
+            "engineering_native_code", "AutoCAD/SolidWorks COM API", "操作独立文档",
+            "engineering_capabilities.nativeActionCode", "helperVerified", "不据此拒绝已授权的 SolidWorks 任务"
         }.All(value => rules.Contains(value, StringComparison.Ordinal)));
         Assert("STANDARD_CAD_COMMANDS_AND_COORDINATES_ARE_NATIVE_UI", rules.Contains(
-            "AutoCAD 内通过命令栏逐步输入标准命令与坐标属于原生界面操作",
+            "模型不得通过 shell、宏、SendCommand 或修改控制文件绕过动作入口",
             StringComparison.Ordinal));
         Assert("PREFABRICATED_IMPORT_CANNOT_REPLACE_VISIBLE_MODELING", rules.Contains(
             "不得用预制 STEP 导入替代原生草图、拉伸、孔或关联图纸",
             StringComparison.Ordinal) && rules.Contains("独立读取真实尺寸与特征", StringComparison.Ordinal)
-            && rules.Contains("不能冒充 GUI 绘图或建模成果", StringComparison.Ordinal));
+            && rules.Contains("API 和 GUI 路径都要保存原生", StringComparison.Ordinal));
         Assert("SAVE_NATIVE_REOPEN_AND_VALIDATE_ACTUAL_GEOMETRY", new[]
         {
             "DWG", "SLDPRT", "SLDDRW", "关闭重开核验", "真实尺寸与特征", "不等于已完成重开核验"
@@ -142,18 +144,17 @@ internal static class EngineeringInstructionChecks
             instructions.Contains(rules, StringComparison.Ordinal) &&
             ((string)firstParameters["developerInstructions"]).Contains(rules, StringComparison.Ordinal) &&
             ((string)resumedParameters["developerInstructions"]).Contains(rules, StringComparison.Ordinal) &&
-            ("原生软件执行模式：Computer Use 已移除，不使用鼠标键盘、截图找控件或发送命令字符串。" +
+            instructions.Contains("原生软件执行模式：Computer Use 已移除，不使用鼠标键盘、截图找控件或发送命令字符串。" +
                 "客户可查看目标软件中的真实图元和特征变化。" +
-                "原生操作只针对当前任务新建的文档，停止后先读回，不盲目重放。").Contains(
-                "其他通用任务可使用适合的文件/API/工程工具", StringComparison.Ordinal));
+                "原生操作只针对当前任务新建的文档，停止后先读回，不盲目重放。", StringComparison.Ordinal));
         Assert("NATIVE_API_REQUIRES_USER_ALLOWANCE_AND_DISCOVERED_CAPABILITY",
             rules.Contains("只有用户允许 API", StringComparison.Ordinal) &&
             rules.Contains("engineering_capabilities", StringComparison.Ordinal) &&
             rules.Contains("tools/list", StringComparison.Ordinal) &&
             rules.Contains("不自动开启原先未授权的 capability flag", StringComparison.Ordinal));
         Assert("EXPLICIT_GUI_TASK_RETAINS_VISIBLE_NATIVE_OPERATIONS",
-            rules.Contains("用户明确要求 GUI 时保持可见操作", StringComparison.Ordinal) &&
-            rules.Contains("API 运行结果不能冒充 GUI", StringComparison.Ordinal));
+            rules.Contains("逐步刷新软件并展示阶段进度", StringComparison.Ordinal) &&
+            rules.Contains("原生 API 可见变化不表述为鼠标 GUI 操作", StringComparison.Ordinal));
         Assert("ANSWERS_PERSIST_OLD_RESULTS_EXPIRE_NO_UNCERTAIN_REPLAY", new[]
         {
             "不重复询问已知值", "旧结果立即失效", "recovery_required", "不自动重放修改",

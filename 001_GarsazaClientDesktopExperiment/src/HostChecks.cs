@@ -11,8 +11,7 @@ internal static class HostChecks
     /// <summary>Checks whose runners wait for their parts of the host, with the part each waits for.</summary>
     private static readonly (string Check, string WaitsFor)[] Waiting =
     [
-        ("ModelFailureChecks", "chat"), ("EngineeringInstructionChecks", "chat"), ("ComputerLeaseChecks", "chat"),
-        ("SessionArchiveChecks", "chat, attachments"), ("ImageMessageChecks", "attachments"), ("ChatCardChecks", "requests"),
+        ("ComputerLeaseChecks", "computer use (the lease at a turn's start and end)"), ("SessionArchiveChecks", "attachments"), ("ImageMessageChecks", "attachments"), ("ChatCardChecks", "requests"),
         ("RepairRequirementChecks", "engineering"), ("TaskLogChecks", "task log"), ("ProductSkillChecks", "product skills")
     ];
 
@@ -47,6 +46,8 @@ internal static class HostChecks
         }
 
         if (!await Run("SendEventChecks", _ => { SendEventChecks.Run(check); return Task.FromResult<object?>(null); })) return 1;
+        if (!await Run("ModelFailureChecks", async root => await ModelFailureChecks.RunAsync(root))) return 1;
+        if (!await Run("EngineeringInstructionChecks", async root => await EngineeringInstructionChecks.RunAsync(root, executable, check))) return 1;
         if (!await Run("ComputerSnapshotChecks", async root => await ComputerSnapshotChecks.RunAsync(root, executable, check))) return 1;
         if (!await Run("ComputerUseChecks", async root => { await ComputerUseChecks.RunAsync(root, executable, check, rejected); return null; })) return 1;
         // Needs Windows (user32 windows, the Windows Forms window fixture); elsewhere it fails with their own errors.

@@ -14,6 +14,9 @@ internal sealed partial class ProductionEngineeringProjectAdapter
         "SESSION_ARCHIVED" => "会话已归档，请先恢复。",
         "ARCHIVED_FILTER_INVALID" => "归档筛选条件无效。",
         "LOCAL_FILE_ACCESS_DENIED" => "没有访问本地文件的权限。",
+        "MESSAGE_TEXT_REQUIRED" => "请输入消息内容。",
+        "MESSAGE_IMAGES_TOO_MANY" => "一条消息最多附带 8 张图片。",
+        "MESSAGE_STOPPED" => "已停止，消息未发送。",
         _ => "操作未能完成，请稍后重试。"
     };
 }

@@ -72,13 +72,18 @@ public sealed class CodexExperimentClient(CodexExperimentOptions options, Func<s
 
     public Task SendAsync(string text) => SendAsync(text, []);
 
-    public async Task SendAsync(string text, string[] imagePaths)
+    /// <summary>
+    /// dispatching runs once the send holds operationGate, just before the request goes out, with
+    /// true for a steer; what it throws ends the send undispatched.
+    /// </summary>
+    public async Task SendAsync(string text, string[] imagePaths, Action<bool>? dispatching = null)
     {
         object[] input = [new { type = "text", text }, .. imagePaths.Select(static path => new { type = "localImage", path })];
         await operationGate.WaitAsync();
         try
         {
             var current = session ?? throw new IOException("EXPERIMENT_SESSION_NOT_STARTED");
+            dispatching?.Invoke(current.ActiveTurnId is not null);
             if (current.ActiveTurnId is { } active)
             {
                 await RequestAsync("turn/steer", new { threadId = current.ThreadId, expectedTurnId = active, input }, CancellationToken.None);

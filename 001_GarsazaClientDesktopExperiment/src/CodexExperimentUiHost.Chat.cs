@@ -1,0 +1,224 @@
+using System.Text.Json;
+using Garsaza.Client.Core.Experiment;
+
+namespace Garsaza.Client.Desktop.Experiment;
+
+/// <summary>A message checked for sending: the text the engine gets, the images it carries and the attachments they are.</summary>
+internal sealed record PreparedMessage(string Text, string[] ImagePaths, IReadOnlyList<ExperimentUiAttachment>? Attachments);
+
+/// <summary>
+/// Chat: one engine (codex app-server) at a time, made on demand for the session a message goes
+/// to. Its events reach the UI through sendEvents, which holds them while a message is dispatched,
+/// so the user's message shows before the turn it starts; a turn's end is taken at once.
+/// </summary>
+internal sealed partial class CodexExperimentUiHost
+{
+    internal const int MaximumImages = 8;
+    /// <summary>The settings revision the engine was made under; -1 once its process is gone.</summary>
+    private long engineSettingsRevision;
+    private readonly SendEventGate sendEvents;
+    /// <summary>True from the moment a message holds the engine's dispatch until its held events are released.</summary>
+    private volatile bool dispatchingMessage;
+    /// <summary>Counts stops; a send that sees the count change before it dispatches is dropped.</summary>
+    private long stops;
+    private readonly Lock turns = new();
+    private string? endedTurn;
+    private readonly HashSet<string> terminals = [];
+
+    /// <summary>
+    /// Starts a turn, or steers the running one; the user message is recorded and shown only once
+    /// the engine accepted it. Holds lifecycle from start to dispatch.
+    /// </summary>
+    internal async Task SendAsync(string id, string text, string[]? images = null)
+    {
+        var stop = Interlocked.Read(ref stops);
+        void NotStopped() { if (Interlocked.Read(ref stops) != stop) throw new IOException("MESSAGE_STOPPED"); }
+        await lifecycle.WaitAsync();
+        try
+        {
+            NotStopped();
+            var prepared = PrepareMessage(id, text, images);
+            var client = await EngineAsync(id);
+            var steered = false;
+            try
+            {
+                await client.SendAsync(prepared.Text, prepared.ImagePaths, steer =>
+                {
+                    NotStopped();
+                    sendEvents.Begin(id);
+                    dispatchingMessage = true; steered = steer;
+                });
+                lock (turns)
+                    if (!steered && client.Session?.ActiveTurnId is { } turn && turn != endedTurn) TurnStarted(id, turn);
+                RecordAcceptedMessage(id, text, prepared);
+            }
+            catch
+            {
+                TurnEnded(id);
+                throw;
+            }
+            finally
+            {
+                if (dispatchingMessage) { dispatchingMessage = false; sendEvents.Release(); }
+            }
+        }
+        finally { lifecycle.Release(); }
+    }
+
+    /// <summary>Drops sends not yet dispatched, ends what the turn was granted, then interrupts it; waits for no send.</summary>
+    internal async Task StopAsync(string id)
+    {
+        Existing(id);
+        Interlocked.Increment(ref stops);
+        TurnEnded(id);
+        if (engine is { } client && client.Session?.Id == id) await client.InterruptAsync();
+    }
+
+    /// <summary>
+    /// Image-only messages get a default text; empty text without images and more than
+    /// MaximumImages paths are refused, and each path must be one of the session's attachments.
+    /// </summary>
+    internal PreparedMessage PrepareMessage(string id, string text, string[]? images = null)
+    {
+        var session = Read(id);
+        if (session.Archived) throw new IOException("SESSION_ARCHIVED");
+        images ??= [];
+        if (images.Length > MaximumImages) throw new IOException("MESSAGE_IMAGES_TOO_MANY");
+        if (string.IsNullOrWhiteSpace(text) && images.Length == 0) throw new IOException("MESSAGE_TEXT_REQUIRED");
+        ExperimentUiAttachment[] attachments = [.. images.Distinct(StringComparer.Ordinal).Select(path =>
+            session.Attachments.FirstOrDefault(attachment => attachment.FullPath == path) ?? throw new IOException("ATTACHMENT_NOT_FOUND"))];
+        return new(string.IsNullOrWhiteSpace(text) ? "请查看这些图片。" : text, [.. attachments.Select(attachment => attachment.FullPath)], attachments);
+    }
+
+    /// <summary>Keeps the accepted message with its attachments, takes its images off the pending list and shows it.</summary>
+    internal void RecordAcceptedMessage(string id, string text, PreparedMessage prepared)
+    {
+        var attachments = prepared.Attachments is { Count: > 0 } list ? list : null;
+        AddMessage(id, new("user", text, DateTimeOffset.UtcNow, attachments), prepared.ImagePaths);
+        Updated?.Invoke(new(id, "user_message", text, Attachments: attachments));
+    }
+
+    /// <summary>
+    /// The engine for this session under the saved settings: the running one while it still
+    /// matches, else a new one (an idle engine of another session or older settings is closed
+    /// first) that starts the session's thread or resumes it.
+    /// </summary>
+    private async Task<CodexExperimentClient> EngineAsync(string id)
+    {
+        ExperimentUiSettings current; long revision;
+        lock (gate) (current, revision) = (settings, settingsRevision);
+        if (engine is { } running && running.Session?.Id == id && Interlocked.Read(ref engineSettingsRevision) == revision) return running;
+        if (string.IsNullOrEmpty(current.ApiKey)) throw new CustomerAccountException("MODEL_NOT_CONNECTED", "模型尚未连接，请先在设置中保存模型连接。");
+        if (engine?.IsBusy == true) throw new IOException("SESSION_BUSY");
+        if (Interlocked.Exchange(ref engine, null) is { } old)
+        {
+            old.EventReceived -= EngineEvent;
+            await old.DisposeAsync();
+        }
+        var session = Read(id);
+        var client = new CodexExperimentClient(EngineOptions(current, session), () => Settings.ApiKey);
+        client.EventReceived += EngineEvent;
+        try { await client.StartOrResumeAsync(store.Read(id), session.Title); }
+        catch
+        {
+            await client.DisposeAsync();
+            throw;
+        }
+        Interlocked.Exchange(ref engineSettingsRevision, revision);
+        return engine = client;
+    }
+
+    /// <summary>
+    /// Join point for what the engine is given: the saved connection ("provider_key": the
+    /// provider's own endpoint and model; otherwise the service's alias) and the engineering rules
+    /// as the thread's developer instructions.
+    /// </summary>
+    private CodexExperimentOptions EngineOptions(ExperimentUiSettings current, ExperimentUiSession session)
+    {
+        var options = new CodexExperimentOptions(current.CodexExecutable, Path.Combine(stateRoot, "runtime-home"), session.Workspace, sessions)
+        {
+            DeveloperInstructions = EngineeringInstructions.Build("")
+        };
+        return current.CredentialKind == "provider_key" ? options with { Model = current.Model, BaseUrl = current.BaseUrl, DirectProvider = true } : options;
+    }
+
+    /// <summary>Join point: a new turn runs (a steer joins the running one). Called under turns, never after that turn's end.</summary>
+    private void TurnStarted(string sessionId, string turnId) { }
+
+    /// <summary>
+    /// Join point: what a turn of the session was granted ends here: on its terminal event, before
+    /// the UI hears of it; on a stop, before the interrupt; and when a send fails.
+    /// </summary>
+    private void TurnEnded(string sessionId) { }
+
+    /// <summary>The engine's events, on its read loop, for the session it runs.</summary>
+    private void EngineEvent(CodexExperimentEvent value)
+    {
+        if (engine?.Session?.Id is not { } id) return;
+        if (value.Method is "turn/completed" or "garsaza/engine/disconnected")
+            lock (turns)
+            {
+                endedTurn = value.TurnId;
+                if (value.Method == "garsaza/engine/disconnected") Interlocked.Exchange(ref engineSettingsRevision, -1);
+                TurnEnded(id);
+            }
+        sendEvents.Receive(id, value);
+    }
+
+    /// <summary>
+    /// One engine event for the UI: text deltas and tool items as progress, the reply kept as a
+    /// message, and a turn's end as completed, or as failed plus error with the customer's message
+    /// and a diagnostic id (kept as a system message). Each turn ends once.
+    /// </summary>
+    private void ProcessEngineEvent(string sessionId, CodexExperimentEvent value)
+    {
+        var item = Member(Member(value.Payload, "item"), "type") is { ValueKind: JsonValueKind.String } type ? type.GetString() : null;
+        switch (value.Method)
+        {
+            case "item/agentMessage/delta":
+                Emit(sessionId, "progress", value.Text);
+                break;
+            case "item/started" when item is not (null or "userMessage" or "agentMessage" or "reasoning"):
+                Emit(sessionId, "progress", item switch { "commandExecution" => "正在运行命令", "fileChange" => "正在修改文件", _ => "正在使用工具" });
+                break;
+            case "item/completed" when item == "agentMessage" && !string.IsNullOrEmpty(value.Text):
+                AddMessage(sessionId, new("assistant", value.Text, DateTimeOffset.UtcNow));
+                break;
+            case "turn/completed" or "garsaza/engine/disconnected" when value.TurnId is { } turnId:
+                var diagnostic = sessionId + "/" + turnId;
+                lock (terminals)
+                    if (!terminals.Add(diagnostic)) return;
+                var turn = Member(value.Payload, "turn");
+                if (value.Method == "turn/completed" && Member(turn, "status") is { ValueKind: JsonValueKind.String } status && status.GetString() != "failed")
+                {
+                    Emit(sessionId, "completed", status.GetString()!);
+                    break;
+                }
+                var code = value.Method == "turn/completed" ? ModelFailure.Code(turn) : "ENGINE_DISCONNECTED";
+                var message = $"{ModelFailure.Message(code)}（诊断编号：{diagnostic}）";
+                AddMessage(sessionId, new("system", message, DateTimeOffset.UtcNow));
+                Emit(sessionId, "failed", code);
+                Emit(sessionId, "error", message);
+                break;
+        }
+    }
+
+    private static JsonElement Member(JsonElement value, string name) =>
+        value.ValueKind == JsonValueKind.Object && value.TryGetProperty(name, out var found) ? found : default;
+
+    private void Emit(string sessionId, string kind, string text) => Updated?.Invoke(new(sessionId, kind, text));
+
+    /// <summary>Appends a message to the session's .ui.json; sent paths leave the pending list.</summary>
+    private void AddMessage(string id, ExperimentUiMessage message, string[]? sent = null)
+    {
+        lock (gate)
+        {
+            var metadata = Metadata(id);
+            Write(MetadataPath(id), JsonSerializer.Serialize(metadata with
+            {
+                Messages = [.. metadata.Messages ?? [], message], UpdatedAt = message.At,
+                PendingAttachmentPaths = [.. (metadata.PendingAttachmentPaths ?? []).Except(sent ?? [])]
+            }));
+        }
+    }
+}

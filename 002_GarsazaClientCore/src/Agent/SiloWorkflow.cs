@@ -45,7 +45,7 @@ internal sealed class SiloWorkflow
     /// The cone's bottom diameter is the outlet and its top matches the cylinder diameter, so the
     /// two parts share one interface diameter.
     /// </summary>
-    private static CadTask[] Parts(SiloSize s) => new[] { Task("envelope.create", new { kind = "cone", diameterMm = s.OutletDiameterMm, diameterTopMm = s.DiameterMm, heightMm = s.ConeHeightMm }), Task("envelope.create", new { kind = "cylinder", diameterMm = s.DiameterMm, diameterTopMm = s.DiameterMm, heightMm = s.CylinderHeightMm }) };
+    private static CadTask[] Parts(SiloSize s) => new[] { Task("envelope.create", new { profile = "cone", lowerDiameterMm = s.OutletDiameterMm, upperDiameterMm = s.DiameterMm, heightMm = s.ConeHeightMm }), Task("envelope.create", new { profile = "cylinder", lowerDiameterMm = s.DiameterMm, upperDiameterMm = s.DiameterMm, heightMm = s.CylinderHeightMm }) };
     public SiloPlan Validate(string id, bool completed)
     {
         var plan = Store.Read<SiloPlan>(Store.FileFor(id, ".plan.json"));
@@ -88,13 +88,13 @@ internal sealed class SiloWorkflow
             // Edits the height by 1%, at most 10 mm, upward; from 19900 mm on it goes 10 mm down
             // instead. Example: 800 gives 808, 5000 gives 5010.
             var original = await Run(label, task); var next = height < 19900 ? height + Math.Min(10d, height * 0.01) : height - 10d;
-            await Run(label + "-edit", Task("envelope.change", new { target = original, heightMm = next }));
-            return await Run(label + "-restore", Task("envelope.restore", new { target = original })); }
+            await Run(label + "-edit", Task("envelope.change", new { sourceReceipt = original, heightMm = next }));
+            return await Run(label + "-restore", Task("envelope.restore", new { sourceReceipt = original })); }
         var cone = await RunSize("cone", parts[0], p.Size.ConeHeightMm); var cylinder = await RunSize("cylinder", parts[1], p.Size.CylinderHeightMm);
         // The cylinder sits on top of the cone, offset in Y by the cone height, with the cone
         // outlet centre as origin.
-        var asm = await Run("assembly", Task("envelopeAssembly.create", new { members = new[] { new { name = "cone", partId = cone }, new { name = "cylinder", partId = cylinder } }, placements = new[] { new { name = "cone-root", member = "cone", xMm = 0d, yMm = 0d, zMm = 0d }, new { name = "cylinder-body", member = "cylinder", xMm = 0d, yMm = p.Size.ConeHeightMm, zMm = 0d } }, rootPlacement = "" }));
-        var relocated = await Run("relocate", Task("envelopeAssembly.relocate", new { sourceAssemblyId = asm })); var bundle = await Run("bundle", Task("delivery.bundle", new { sourceAssemblyId = relocated })); var bundleReceipt = Store.Read<BundleReceipt>(scope.Resolve(bundle));
+        var asm = await Run("assembly", Task("envelopeAssembly.create", new { definitions = new[] { new { id = "cone", receiptFile = cone }, new { id = "cylinder", receiptFile = cylinder } }, instances = new[] { new { id = "cone-root", definitionId = "cone", xMm = 0d, yMm = 0d, zMm = 0d }, new { id = "cylinder-body", definitionId = "cylinder", xMm = 0d, yMm = p.Size.ConeHeightMm, zMm = 0d } }, previousReceipt = "" }));
+        var relocated = await Run("relocate", Task("envelopeAssembly.relocate", new { sourceReceipt = asm })); var bundle = await Run("bundle", Task("delivery.bundle", new { sourceReceipt = relocated })); var bundleReceipt = Store.Read<BundleReceipt>(scope.Resolve(bundle));
         var report = Path.Combine(p.Directory, "尺寸核对与交付.html"); var prop = SiloProposals.Read(scope, p.ProposalFile);
         static string Html(object value) => WebUtility.HtmlEncode(value.ToString()) ?? ""; var rows = string.Join("", new[] { ("筒体直径", p.Size.DiameterMm, "图纸直径标注"), ("筒体高度", p.Size.CylinderHeightMm, "图纸高度标注"), ("锥斗高度", p.Size.ConeHeightMm, "双视图轮廓量测"), ("锥斗下口直径", p.Size.OutletDiameterMm, "双视图轮廓量测") }.Select(x => $"<tr><td>{Html(x.Item1)}</td><td>{Html(x.Item2)} mm</td><td>{x.Item3}</td><td>本机回读通过</td></tr>"));
         var html = $"<!doctype html><meta charset='utf-8'><title>jalririx · 主体模型验收</title><style>body{{font:16px 'Microsoft YaHei',sans-serif;max-width:1000px;margin:50px auto;line-height:1.8;color:#17304a}}table{{border-collapse:collapse;width:100%}}td,th{{padding:12px;border:1px solid #dbe3ee}}code{{word-break:break-all}}</style><h1>主体模型已生成并核验</h1><p>可编辑外形协调模型：锥斗、筒体两个原生参数化零件及装配。单位 mm；原点为锥斗下口中心，Y 向上。</p><table><tr><th>项目</th><th>确认值</th><th>依据</th><th>核对</th></tr>{rows}</table><h2>完成的核验</h2><p>创建、尺寸回读、修改副本并恢复、装配重建、引用检查、干涉检查及换目录重开已通过。完整证据保存在本工程操作记录。</p><h2>交付</h2><p>模型包：<code>{Html(bundleReceipt.File)}</code></p><p>SHA256：<code>{bundleReceipt.Sha256}</code></p><h2>修改入口与范围</h2><p>零件草图 GARSAZA_EnvelopeProfile；高度 EnvelopeHeight，圆柱半径 EnvelopeRadius，锥斗半径 EnvelopeBottomRadius / EnvelopeTopRadius。改锥斗高度后须同步装配的圆柱定位距离；接口直径须同步两零件。</p><p>这是实心外形协调包络，未包含壁厚、支架、平台、管口或内部结构。图形量测及邻近文字不能证明制造尺寸或设备归属。本结果不代表制造、结构或工艺批准。</p><h2>图纸依据</h2><p>源文件 SHA256：<code>{Html(prop.SourceHash)}</code></p><pre>{Html(JsonSerializer.Serialize(prop.Candidate, new JsonSerializerOptions(AgentJson.Options) { WriteIndented = true }))}</pre>";

@@ -158,8 +158,8 @@ public sealed class PlateAssemblyEvidence : IWorkflowEvidence
         };
         return JsonSerializer.SerializeToElement(new
         {
-            phase = "verified",
-            fingerprints,
+            status = "verified",
+            files = fingerprints,
             bom,
             exitCode = 0,
         });

@@ -114,7 +114,7 @@ public sealed class DrawingEvidence : IWorkflowEvidence
         return JsonSerializer.SerializeToElement(new
         {
             status = "native_validated_pending_visual_review",
-            artifacts,
+            files = artifacts,
             sourceHash = source.GetProperty("sha256").GetString(),
             visualConfirmed = false,
         });

@@ -118,7 +118,7 @@ public sealed class DrawingRevisionEvidence(bool migrate) : IWorkflowEvidence
         // Field checks run only when the request carries a non-null environment object.
         if (request.TryGetProperty("environment", out var fields) && fields.ValueKind != JsonValueKind.Null)
             DrawingFields.Verify(after, fields);
-        return JsonSerializer.SerializeToElement(new { status = "native_validated_pending_visual_review", artifacts, sourceHash = source.GetProperty("sha256").GetString(), templateChanged = false, updated = migrate, thicknessMm = thickness });
+        return JsonSerializer.SerializeToElement(new { status = "native_validated_pending_visual_review", files = artifacts, sourceHash = source.GetProperty("sha256").GetString(), templateChanged = false, updated = migrate, thicknessMm = thickness });
     }
 
     internal static string Key(JsonElement d) => $"{d.GetProperty("view").GetString()}|{d.GetProperty("name").GetString()}";

@@ -72,7 +72,7 @@ public sealed class StepEvidence : IWorkflowEvidence
         return JsonSerializer.SerializeToElement(new
         {
             status = "validated",
-            artifacts = new[] { new { name = Path.GetFileName(artifact), path = artifact, sha256 = PlatePlanStore.HashFile(artifact) } },
+            files = new[] { new { name = Path.GetFileName(artifact), path = artifact, sha256 = PlatePlanStore.HashFile(artifact) } },
             sourceHash = source.GetProperty("sha256").GetString()
         });
     }

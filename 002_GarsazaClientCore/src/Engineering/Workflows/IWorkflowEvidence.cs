@@ -8,7 +8,7 @@ public sealed record FileDependency(string File, string Sha256);
 
 /// <summary>
 /// Checks a native workflow result against its request and the files in the operation directory,
-/// and returns the report every consumer reads.
+/// and returns the report every consumer reads: <c>{status, files:[{name, path, sha256}], …}</c>.
 /// </summary>
 public interface IWorkflowEvidence
 {

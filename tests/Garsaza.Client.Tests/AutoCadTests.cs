@@ -20,19 +20,20 @@ public class AutoCadTests
     static string Code(Action action) => Assert.ThrowsAny<IOException>(action).Message;
 
     [Fact]
-    public void PrepareWritesNothingWhenTheConsoleIsMissingOrUnsupported()
+    public void CadPrepareStopsAtTheConsoleFingerprintAndWritesNothing()
     {
-        using var temp = new TempWorkspace();
-        var scope = new WorkspaceScope(temp.Root);
+        using var cad = new CadWorkspace();
+        var temp = cad.Temp;
         temp.File("drawings/site.dwg", "AC1032 drawing bytes");
-        var rectangle = new RectangleEngine(scope, Runtime(temp, scope));
-        var reader = new DwgReaderEngine(scope, Runtime(temp, scope));
-        Assert.Equal("AUTOCAD_VERSION_NOT_VERIFIED", Code(() => rectangle.Prepare("create_rectangle", new(200, 100), null)));
-        Assert.Equal("AUTOCAD_VERSION_NOT_VERIFIED", Code(() => reader.Prepare("drawings/site.dwg")));
+        string Config(string workspaceRoot) => temp.File("autocad/autocad-" + Guid.NewGuid().ToString("N") + ".json", JsonSerializer.Serialize(new { workspaceRoot, installRoot = Path.Combine(temp.Root, "autocad"), readerAssembly = Path.Combine(temp.Root, "autocad", "reader.dll"), rectangleAssembly = Path.Combine(temp.Root, "autocad", "rectangle.dll") }));
+        AgentPlanService Agent(string configuration) => new(cad.Settings with { AutoCadConfiguration = configuration });
+        var agent = Agent(Config(temp.Root));
         // A missing console fails on reading its version.
-        File.Delete(Path.Combine(temp.Root, "autocad", "accoreconsole.exe"));
-        Assert.ThrowsAny<FileNotFoundException>(() => rectangle.Prepare("create_rectangle", new(200, 100), null));
-        Assert.Equal("CONFIG_WORKSPACE_MISMATCH", Code(() => new DwgReaderEngine(scope, Runtime(temp, scope, Path.GetTempPath())).Prepare("drawings/site.dwg")));
+        Assert.ThrowsAny<FileNotFoundException>(() => agent.Call("cad.prepare", cad.Prepare("rectangle.create", new { widthMm = 200.0, heightMm = 100.0 })));
+        temp.File("autocad/accoreconsole.exe", "MZ not a versioned program");
+        Assert.Equal("AUTOCAD_VERSION_NOT_VERIFIED", Code(() => agent.Call("cad.prepare", cad.Prepare("rectangle.create", new { widthMm = 200.0, heightMm = 100.0 }))));
+        Assert.Equal("AUTOCAD_VERSION_NOT_VERIFIED", Code(() => agent.Call("cad.prepare", cad.Prepare("dwg.read", new { sourceFile = "drawings/site.dwg" }))));
+        Assert.Equal("CONFIG_WORKSPACE_MISMATCH", Code(() => Agent(Config(Path.GetTempPath())).Call("cad.prepare", cad.Prepare("dwg.read", new { sourceFile = "drawings/site.dwg" }))));
         Assert.False(Directory.Exists(Path.Combine(temp.Root, "data")));
         Assert.Empty(Directory.EnumerateFiles(Path.Combine(temp.Root, ".garsaza", "plans"), "*.json"));
     }

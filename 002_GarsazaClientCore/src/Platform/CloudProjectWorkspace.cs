@@ -30,8 +30,8 @@ public static class CloudProjectWorkspace
     root[field]=Open(value1,endpoint,deviceId,projectId).Configuration;
    }
   }
-  var binding=new {Service=service,DeviceId=deviceId,ProjectId=projectId};
-  // The scope name is the first 32 hex characters of the hash of the service, device and project,
+  var binding=new {Origin=service,DeviceId=deviceId,ProjectId=projectId};
+  // The scope name is the first 32 hex characters of the hash of the origin, device and project,
   // so each combination gets its own folder.
   string scopeName=Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(binding))).ToLowerInvariant()[..32];
   string workspaceRoot=baseScope.Resolve(Path.Combine("data","cloud-projects",scopeName));
@@ -41,7 +41,7 @@ public static class CloudProjectWorkspace
   PlatePlanStore store=new(scope);using var mutation=store.Lock();
   string bindingPath=scope.Resolve(Path.Combine(".garsaza","cloud-binding.json"));
   if(File.Exists(bindingPath)){
-   using var existing=JsonDocument.Parse(File.ReadAllBytes(bindingPath));using var expected=JsonSerializer.SerializeToDocument(binding);
+   using var existing=JsonDocument.Parse(File.ReadAllBytes(bindingPath));using var expected=JsonSerializer.SerializeToDocument(binding,PlatePlanStore.Json);
    if(!JsonElement.DeepEquals(existing.RootElement,expected.RootElement))throw new IOException("CLOUD_PROJECT_BINDING_MISMATCH");
   }else store.WriteNew(bindingPath,binding);
   // The configuration is stored under the SHA-256 of its bytes. An existing file must still match,

@@ -116,7 +116,7 @@ public sealed class HandoffOutbox
             if (!view.TryGetProperty("planId", out var planId)) continue;
             // Summaries contain only identifiers and public statuses, never review document content.
             var result = view.GetProperty("result");
-            var summaryResult = result.ValueKind == JsonValueKind.Null ? null : new HandoffSummaryResult(result.GetProperty("documentId").GetString(), result.GetProperty("revision").GetString(), result.GetProperty("receiptHash").GetString(), result.GetProperty("evidenceHash").GetString());
+            var summaryResult = result.ValueKind == JsonValueKind.Null ? null : new HandoffSummaryResult(result.GetProperty("documentId").GetString(), result.GetProperty("revision").GetString(), result.GetProperty("resultHash").GetString(), result.GetProperty("evidenceHash").GetString());
             // The sequence 1 is a placeholder; Enqueue assigns the real one.
             Enqueue(new HandoffSummary(Binding.ProjectId, Binding.DeviceId, request.Id, request.RequestId, planId.GetString()!, view.GetProperty("planHash").GetString()!, 1, view.GetProperty("status").GetString()!, summaryResult));
         }

@@ -74,13 +74,18 @@ public class PlatformTests(PlatformServer server) : IClassFixture<PlatformServer
         var project = await server.ProjectAsync(device);
         using var client = new DeviceClient(server.Endpoint, device.Token);
         Assert.Equal("法兰", (await client.ProjectAsync(device.Id, project)).Project.Name);
-        var configuration = temp.File("garsaza.json", JsonSerializer.Serialize(new { workspaceRoot = temp.Root }));
+        var native = temp.File("solidworks.json", JsonSerializer.Serialize(new { workspaceRoot = temp.Root, partTemplate = "C:/templates/part.prtdot" }));
+        var configuration = temp.File("garsaza.json", JsonSerializer.Serialize(new { workspaceRoot = temp.Root, solidWorksConfiguration = native }));
         var first = CloudProjectWorkspace.Open(configuration, server.Endpoint, device.Id, project);
         var second = CloudProjectWorkspace.Open(configuration, server.Endpoint, device.Id, project);
         Assert.Equal((first.Scope.Root, first.Configuration), (second.Scope.Root, second.Configuration));
         var binding = JsonSerializer.Deserialize<HandoffOutboxBinding>(File.ReadAllBytes(first.Scope.Resolve(".garsaza/cloud-binding.json")), PlatePlanStore.Json)!;
         Assert.Equal(new HandoffOutboxBinding(client.Endpoint, device.Id, project), binding);
-        Assert.Equal(first.Scope.Root, JsonDocument.Parse(File.ReadAllBytes(first.Configuration)).RootElement.GetProperty("workspaceRoot").GetString());
+        var stored = JsonDocument.Parse(File.ReadAllBytes(first.Configuration)).RootElement;
+        Assert.Equal(first.Scope.Root, stored.GetProperty("workspaceRoot").GetString());
+        var storedNative = stored.GetProperty("solidWorksConfiguration").GetString()!;
+        Assert.Equal(first.Scope.Resolve(".garsaza/configuration"), Path.GetDirectoryName(storedNative));
+        Assert.Equal(first.Scope.Root, JsonDocument.Parse(File.ReadAllBytes(storedNative)).RootElement.GetProperty("workspaceRoot").GetString());
     }
 
     [Fact]

@@ -89,6 +89,32 @@ public class PlatformTests(PlatformServer server) : IClassFixture<PlatformServer
     }
 
     [Fact]
+    public async Task CompletedPlatePlanIsReportedForItsClaimedJob()
+    {
+        using var cad = new CadWorkspace();
+        var device = await server.PairAsync();
+        using var client = new DeviceClient(server.Endpoint, device.Token);
+        await server.AddAsync("jobs", new { projectId = await server.ProjectAsync(device), parameters = Plate });
+        var job = (await client.ClaimAsync())!;
+        var configuration = cad.Temp.File("garsaza.json", JsonSerializer.Serialize(new { workspaceRoot = cad.Temp.Root, solidWorksConfiguration = cad.Settings.SolidWorksConfiguration }));
+        var workspace = CloudProjectWorkspace.Open(configuration, server.Endpoint, device.Id, job.ProjectId);
+        var solidWorks = JsonDocument.Parse(File.ReadAllBytes(workspace.Configuration)).RootElement.GetProperty("solidWorksConfiguration").GetString()!;
+        var engine = new PlateEngine(workspace.Scope, solidWorks, cad.Settings.SolidWorksHost, new NativeRunner(cad.Settings.SolidWorksHost, "plate"));
+        var plan = engine.Prepare("create_plate", job.Parameters, null);
+        var approval = engine.ApprovalHash(plan.Id);
+        CloudCompletionReport.Bind(workspace.Scope, job, plan, approval);
+        await client.ProgressAsync(job, "running", 1);
+        var receipt = await engine.ExecuteAsync(plan.Id, approval);
+        var blocking = (await client.StatusAsync(device.Id)).BlockingJobs.Single();
+        Assert.Equal("CLOUD_BINDING_MISMATCH", Assert.Throws<IOException>(() => CloudCompletionReport.Validate(workspace.Scope, solidWorks, cad.Settings.SolidWorksHost, blocking with { InputHash = PlatformServer.Sha256("other") })).Message);
+        var report = CloudCompletionReport.Validate(workspace.Scope, solidWorks, cad.Settings.SolidWorksHost, blocking);
+        Assert.Equal((job.InputHash, plan.Id, receipt.Revision), (report.InputHash, report.PlanId, report.Revision));
+        await client.ReportCompletionAsync(blocking, report);
+        Assert.Empty((await client.StatusAsync(device.Id)).BlockingJobs);
+        Assert.Equal("PLATFORM_HTTP_409", (await Assert.ThrowsAsync<IOException>(() => client.ReportCompletionAsync(blocking, report))).Message);
+    }
+
+    [Fact]
     public async Task AgentCallIsClaimedOnceAndReportedWithoutExecutionAuthority()
     {
         var device = await server.PairAsync();

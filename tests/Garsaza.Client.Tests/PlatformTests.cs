@@ -133,6 +133,34 @@ public class PlatformTests(PlatformServer server) : IClassFixture<PlatformServer
     }
 
     [Fact]
+    public async Task HandoffSummariesAreFlushedOnceAndOldOnesArchived()
+    {
+        using var temp = new TempWorkspace();
+        var device = await server.PairAsync();
+        var project = await server.ProjectAsync(device);
+        using var client = new DeviceClient(server.Endpoint, device.Token);
+        var workspace = CloudProjectWorkspace.Open(temp.File("garsaza.json", JsonSerializer.Serialize(new { workspaceRoot = temp.Root })), server.Endpoint, device.Id, project);
+        var outbox = new HandoffOutbox(workspace.Scope);
+        string Id() => Guid.NewGuid().ToString("N");
+        var waiting = new HandoffSummary(project, device.Id, Id(), Id(), Id(), PlatformServer.Sha256("plan"), 1, "awaiting_local_confirmation", null);
+        var completed = waiting with { Status = "completed", Result = new(Id(), Id(), PlatformServer.Sha256("receipt"), PlatformServer.Sha256("evidence")) };
+        outbox.Enqueue(waiting);
+        outbox.Enqueue(completed);
+        outbox.Enqueue(completed);
+        Assert.Equal(2, await outbox.FlushAsync(client.ReportHandoffAsync));
+        Assert.Equal(0, await outbox.FlushAsync(client.ReportHandoffAsync));
+        Assert.Empty(outbox.PreviewArchive().Items);
+        var first = workspace.Scope.Resolve($".garsaza/handoff-outbox/{waiting.RequestId}-0000001.event.json");
+        File.SetLastWriteTimeUtc(first + ".ack", DateTime.UtcNow.AddDays(-HandoffOutbox.ArchiveAfterDays - 1));
+        var preview = outbox.PreviewArchive();
+        Assert.Equal(Path.GetFileName(first), preview.Items.Single().File);
+        Assert.Equal("ARCHIVE_PREVIEW_CHANGED", Assert.Throws<IOException>(() => outbox.Archive(PlatformServer.Sha256("other"), true)).Message);
+        Assert.Equal(1, outbox.Archive(preview.Hash, true));
+        Assert.False(File.Exists(first));
+        Assert.Equal(0, await outbox.FlushAsync(client.ReportHandoffAsync));
+    }
+
+    [Fact]
     public async Task EndpointTokenAndBindingRefusals()
     {
         foreach (var endpoint in new[] { "http://127.0.0.1:1/", "https://user:secret@127.0.0.1/", "https://127.0.0.1/?a=1", "https://127.0.0.1/#x", "/v1" })

@@ -2,7 +2,7 @@ using System;
 
 namespace Garsaza.Client.Core.Engineering;
 
-public sealed record ReviewFile(string Path, string Sha256);
+public sealed record ReviewFile(string Path, string? Sha256);
 /// <summary>
 /// Record equality compares Files by array reference, not by element contents.
 /// </summary>

@@ -89,8 +89,9 @@ public static class McpProcessClient
             await process.StandardInput.FlushAsync(token);
             var output = new StringBuilder(); var one = new char[1];
             // Responses are read one character at a time up to a newline, so nothing past the line
-            // is consumed, and each line is limited to 65536 characters.
-            while (await process.StandardOutput.ReadAsync(one, token) > 0) { if (one[0] == '\n') break; if (output.Length >= 65536) throw new IOException("MCP_OUTPUT_LIMIT"); output.Append(one[0]); }
+            // is consumed, and each line is limited to 65536 characters. Output that ends before the
+            // newline means the server exited.
+            while (true) { if (await process.StandardOutput.ReadAsync(one, token) == 0) throw new IOException("MCP_EXIT_FAILED"); if (one[0] == '\n') break; if (output.Length >= 65536) throw new IOException("MCP_OUTPUT_LIMIT"); output.Append(one[0]); }
             using var document = JsonDocument.Parse(output.ToString());
             // Checks the whole response for duplicate property names before any field is read.
             AgentJson.Unique(document.RootElement, 0);

@@ -72,7 +72,7 @@ public sealed class DrawingHandoffService
             var updated = await reviews.ApplyAsync(receipt, input.ExpectedRevision, "reconstruction_save", JsonSerializer.SerializeToElement(new
             {
                 input.PartId, kind = "plate_geometry", input.ContextHash, rationale = "指定版本的网页交接，仅准备待本机确认计划",
-            }), cancellation);
+            }, PlatePlanStore.Json), cancellation);
             var built = await new DrawingBuildService(scope, reviews, engine).PrepareAsync(receipt, updated.Revision, input.PartId);
             store.WriteNew(FileFor(input.RequestId, ".plan.json"), new DrawingHandoffPlan(built.Id, engine.ApprovalHash(built.Id), built.Drawing!.ReviewRevision));
         }

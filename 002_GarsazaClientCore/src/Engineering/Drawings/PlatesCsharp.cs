@@ -53,10 +53,13 @@ public sealed class IsolatedAnalysisProcess(string python, string packageDirecto
             var stdout = Read(process.StandardOutput, 16_777_216, timeout.Token);
             var stderr = Read(process.StandardError, 64_000, timeout.Token);
             await Task.WhenAll(stdout, stderr, Write(), process.WaitForExitAsync(timeout.Token));
-            using var document = JsonDocument.Parse(await stdout);
+            var output = await stdout;
             if (process.ExitCode != 0)
             {
-                var error = document.RootElement.TryGetProperty("error", out var value) ? value.GetString() : null;
+                // The exit code comes first, so a refusal whose output is no JSON fails with REVIEW_FAILED.
+                string? error = null;
+                try { using var failure = JsonDocument.Parse(output); error = failure.RootElement.TryGetProperty("error", out var value) ? value.GetString() : null; }
+                catch (JsonException) { }
                 error ??= "REVIEW_FAILED";
                 // The child's error code is passed on only if it is at most 80 characters of
                 // uppercase ASCII letters and underscores; anything else becomes REVIEW_FAILED.
@@ -64,6 +67,7 @@ public sealed class IsolatedAnalysisProcess(string python, string packageDirecto
                     error = "REVIEW_FAILED";
                 throw new IOException(error);
             }
+            using var document = JsonDocument.Parse(output);
             // A reply that claims execution authority is rejected; the review result must be
             // advisory.
             if (document.RootElement.GetProperty("executionAuthorized").GetBoolean())
@@ -98,16 +102,16 @@ public static class SinglePlateReview
 {
     public const string PartId = "guided-plate";
     /// <summary>
-    /// Throws only when an existing review is already entirely within the guided single-plate
-    /// shape; a null record or any other part, region, key or origin passes.
+    /// Throws when an existing review holds any other part, region, key or origin than the guided
+    /// single plate's; a null record or a review within the guided shape passes.
     /// </summary>
     public static void CheckScope(DrawingReviewRecord? current)
     {
         if (current is null) return;
         var mapping = current.Detail.GetProperty("mapping");
-        if (!mapping.GetProperty("parts").EnumerateArray().Any(p => p.GetProperty("id").GetString() != PartId)
-            && !mapping.GetProperty("regions").EnumerateArray().Any(p => p.GetProperty("id").GetString() != "guided-region")
-            && !current.Detail.GetProperty("parameters").GetProperty("rows").EnumerateArray()
+        if (mapping.GetProperty("parts").EnumerateArray().Any(p => p.GetProperty("id").GetString() != PartId)
+            || mapping.GetProperty("regions").EnumerateArray().Any(p => p.GetProperty("id").GetString() != "guided-region")
+            || current.Detail.GetProperty("parameters").GetProperty("rows").EnumerateArray()
                 .Any(p => p.GetProperty("partId").GetString() != PartId
                     || p.GetProperty("key").GetString() is not ("length" or "width" or "thickness")
                     || p.GetProperty("origin").GetString() is not ("user" or "drawing" or "missing")))

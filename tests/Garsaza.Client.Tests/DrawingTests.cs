@@ -97,6 +97,13 @@ public class DrawingTests
         var done = JsonSerializer.SerializeToElement(d.Handoffs.Read(receipt.Id, request.RequestId));
         Assert.Equal("completed", done.GetProperty("status").GetString());
         Assert.Equal(result.DocumentId, done.GetProperty("result").GetProperty("DocumentId").GetString());
+        // The outbox captures the completed hand-off as a summary for the platform.
+        var outbox = new Garsaza.Client.Core.Platform.HandoffOutbox(d.Scope);
+        outbox.Capture(d.Handoffs);
+        var sent = new List<Garsaza.Client.Core.Platform.HandoffSummary>();
+        Assert.Equal(1, await outbox.FlushAsync((summary, _) => { sent.Add(summary); return Task.FromResult(new Garsaza.Client.Core.Platform.HandoffSummaryAck(summary, false)); }));
+        Assert.Equal(("completed", selection.PlanId, result.Revision), (sent[0].Status, sent[0].PlanId, sent[0].Result!.Revision));
+        Assert.Equal(done.GetProperty("result").GetProperty("resultHash").GetString(), sent[0].Result!.ReceiptHash);
         // A replay of the request reports the same plan.
         Assert.Equal(selection.PlanId, JsonSerializer.SerializeToElement(await d.Handoffs.CreateAsync(receipt, request)).GetProperty("planId").GetString());
     }

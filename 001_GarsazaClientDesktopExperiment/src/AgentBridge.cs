@@ -29,8 +29,8 @@ internal sealed class AgentBridge : IAsyncDisposable
     internal event Action<ExperimentUiEvent>? Updated;
     internal SecretFilter Secrets { get; } = new();
 
-    internal Task<object?> DispatchAsync(string method, JsonElement parameters, CancellationToken cancellationToken = default) =>
-        Task.FromResult<object?>(method switch
+    internal async Task<object?> DispatchAsync(string method, JsonElement parameters, CancellationToken cancellationToken = default) =>
+        method switch
         {
             "bootstrap" => new Bootstrap(host.Current, host.ListSessions(), host.Running, host.Settings),
             "settings/save" => Save(parameters),
@@ -41,10 +41,16 @@ internal sealed class AgentBridge : IAsyncDisposable
             "sessions/load" => host.LoadSession(Text(parameters, "id")),
             "sessions/archive" => host.ArchiveSession(Text(parameters, "id")),
             "sessions/restore" => host.RestoreSession(Text(parameters, "id")),
+            "attachments/import" => host.ImportAttachment(Text(parameters, "sessionId"), Text(parameters, "sourcePath")),
+            "attachments/importClipboardImage" => host.ImportClipboardImage(Text(parameters, "sessionId"), Text(parameters, "pngBase64")),
+            "attachments/unqueue" => host.UnqueueAttachment(Text(parameters, "sessionId"), Text(parameters, "fullPath")),
+            "attachments/open" => new { path = host.OpenAttachment(Text(parameters, "sessionId"), Text(parameters, "path")) },
+            "attachments/preview" => await host.PreviewAttachmentAsync(Text(parameters, "sessionId"), Text(parameters, "path"), cancellationToken),
+            "artifacts/list" => host.ListArtifacts(Text(parameters, "sessionId")),
             // The line server stops reading once this reply is written.
             "shutdown" => new { },
             _ => throw new IOException("PROTOCOL_REQUEST_INVALID")
-        });
+        };
 
     /// <summary>The members given replace those of the saved settings; the others keep their saved values.</summary>
     private ExperimentUiSettings Save(JsonElement parameters)

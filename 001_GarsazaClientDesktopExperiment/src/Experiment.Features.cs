@@ -38,6 +38,35 @@ internal static class DwgThumbnail
     }
 
     /// <summary>
+    /// A DWG keeps the address of its image data at byte 0x0D. The data starts with the sentinel,
+    /// the overall size and the entry count; each entry is a code (2 = BMP/DIB, 3 = WMF, 6 = PNG),
+    /// the start and the size. Returns the first usable BMP file or PNG, or null.
+    /// </summary>
+    internal static byte[] Read(Stream dwg)
+    {
+        byte[] At(long offset, int count)
+        {
+            if (offset + count > dwg.Length) return null;
+            var bytes = new byte[count];
+            dwg.Position = offset;
+            dwg.ReadExactly(bytes);
+            return bytes;
+        }
+        if (At(0x0D, 4) is not { } address) return null;
+        var start = BinaryPrimitives.ReadUInt32LittleEndian(address);
+        if (At(start, 21) is not { } head || !head.AsSpan(0, 16).SequenceEqual(Sentinel) || At(start + 21, head[20] * 9) is not { } entries) return null;
+        for (var i = 0; i < head[20]; i++)
+        {
+            var entry = entries.AsSpan(i * 9, 9);
+            var size = BinaryPrimitives.ReadUInt32LittleEndian(entry[5..]);
+            if (entry[0] is not (2 or 6) || size > MaximumPayload || At(BinaryPrimitives.ReadUInt32LittleEndian(entry[1..]), (int)size) is not { } image) continue;
+            if ((entry[0] == 2 ? BitmapFromDib(image) : PreviewImage.IsPng(image) && PreviewImage.HeaderDimensionsSafe(image) ? image : null) is { } found)
+                return found;
+        }
+        return null;
+    }
+
+    /// <summary>
     /// Accepts only uncompressed or bitfield DIBs with 40, 108 or 124 byte headers, and reports
     /// where the pixel data starts relative to the header.
     /// </summary>
@@ -207,6 +236,13 @@ internal static class DxfPreview
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return null; }
     }
+
+    /// <summary>
+    /// The helper records the PNG's SHA-256 beside it in {png}.sha256 (DrawingPreviewProtocol);
+    /// returned in upper case like Convert.ToHexString, null when there is no record.
+    /// </summary>
+    private static string ReadHash(string path) => File.Exists(path + ".sha256") && AttachmentPreview.NoReparse(path + ".sha256")
+        ? File.ReadAllText(path + ".sha256").Trim().ToUpperInvariant() : null;
 
     private static async Task<byte[]> ReadBoundedAsync(Stream stream, int limit, string name, CancellationToken token)
     {

@@ -12,7 +12,7 @@ internal static class HostChecks
     private static readonly (string Check, string WaitsFor)[] Waiting =
     [
         ("ModelFailureChecks", "chat"), ("EngineeringInstructionChecks", "chat"), ("ComputerLeaseChecks", "chat, computer use"),
-        ("SessionArchiveChecks", "chat, attachments"), ("ImageMessageChecks", "attachments"), ("ChatCardChecks", "requests"),
+        ("SessionArchiveChecks", "chat"), ("ImageMessageChecks", "chat"), ("ChatCardChecks", "requests"),
         ("RepairRequirementChecks", "engineering"), ("ComputerUseChecks", "computer use"), ("ComputerSnapshotChecks", "computer use"),
         ("ApplicationLaunchChecks", "computer use"), ("TaskLogChecks", "task log"), ("ProductSkillChecks", "product skills")
     ];

@@ -14,6 +14,9 @@ internal sealed partial class ProductionEngineeringProjectAdapter
         "SESSION_ARCHIVED" => "会话已归档，请先恢复。",
         "ARCHIVED_FILTER_INVALID" => "归档筛选条件无效。",
         "LOCAL_FILE_ACCESS_DENIED" => "没有访问本地文件的权限。",
+        "CURRENT_SESSION_REQUIRED" => "请先打开这个会话。",
+        "CLIPBOARD_IMAGE_INVALID" => "剪贴板图片无效，请使用 PNG 图片。",
+        "ATTACHMENT_NOT_IN_SESSION" or "ATTACHMENT_MISSING" or "ATTACHMENT_CHANGED" or "ATTACHMENT_PATH_NOT_SAFE" => "附件已变化或不可用，请重新添加。",
         _ => "操作未能完成，请稍后重试。"
     };
 }

@@ -70,7 +70,7 @@ internal static class SessionArchiveChecks
             File.WriteAllText(source, "archive fixture attachment");
             var imported = Json(await bridge.DispatchAsync(
                 "attachments/import",
-                Parameters(new { sessionId = id, path = source })));
+                Parameters(new { sessionId = id, sourcePath = source })));
             var attachment = imported.GetProperty("fullPath").GetString()!;
             var artifact = Path.Combine(workspace, "outputs", "result.txt");
             File.WriteAllText(artifact, "archive fixture result");
@@ -173,14 +173,14 @@ internal static class SessionArchiveChecks
             // refused.
             Check(Json(preview).GetProperty("dataUrl").GetString() == "");
             await ExpectRejectedAsync(() => bridge.DispatchAsync(
-                "attachments/import", Parameters(new { sessionId = id, path = source })), "SESSION_ARCHIVED");
+                "attachments/import", Parameters(new { sessionId = id, sourcePath = source })), "SESSION_ARCHIVED");
             // The data URL is deliberately malformed: the check only passes if the archived flag
             // is tested before the image data is parsed.
             await ExpectRejectedAsync(() => bridge.DispatchAsync(
                 "attachments/importClipboardImage",
-                Parameters(new { sessionId = id, dataUrl = "invalid-but-archive-checked-first" })), "SESSION_ARCHIVED");
+                Parameters(new { sessionId = id, pngBase64 = "invalid-but-archive-checked-first" })), "SESSION_ARCHIVED");
             await ExpectRejectedAsync(() => bridge.DispatchAsync(
-                "attachments/unqueue", Parameters(new { sessionId = id, path = attachment })), "SESSION_ARCHIVED");
+                "attachments/unqueue", Parameters(new { sessionId = id, fullPath = attachment })), "SESSION_ARCHIVED");
             // The refused calls above must have left every protected file and the archived
             // metadata byte for byte unchanged.
             Check(protectedPaths.All(path => HashFile(path).SequenceEqual(protectedHashes[path]))
@@ -372,7 +372,7 @@ internal static class SessionArchiveChecks
                 Parameters(new
                 {
                     sessionId = first,
-                    path = Path.Combine(isolation, "not-an-attachment.txt")
+                    fullPath = Path.Combine(isolation, "not-an-attachment.txt")
                 })), "CURRENT_SESSION_REQUIRED");
             await isolatedBridge.DispatchAsync(
                 "sessions/restore", Parameters(new { id = first }));

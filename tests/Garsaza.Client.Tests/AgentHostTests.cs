@@ -12,7 +12,7 @@ public class AgentHostTests
     /// JsonLineServer over the real bridge and host, fed through a pipe read the way Console.In
     /// reads (synchronously), one request at a time.
     /// </summary>
-    sealed class Server : IAsyncDisposable
+    internal sealed class Server : IAsyncDisposable
     {
         readonly AnonymousPipeServerStream input = new(PipeDirection.Out), output = new(PipeDirection.In);
         readonly StreamWriter writer;

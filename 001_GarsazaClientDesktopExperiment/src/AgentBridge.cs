@@ -34,8 +34,8 @@ internal sealed class AgentBridge : IAsyncDisposable
     internal event Action<ExperimentUiEvent>? Updated;
     internal SecretFilter Secrets { get; } = new();
 
-    internal Task<object?> DispatchAsync(string method, JsonElement parameters, CancellationToken cancellationToken = default) =>
-        Task.FromResult<object?>(method switch
+    internal async Task<object?> DispatchAsync(string method, JsonElement parameters, CancellationToken cancellationToken = default) =>
+        method switch
         {
             "bootstrap" => new Bootstrap(host.Current, host.ListSessions(), host.Running, host.Settings),
             "settings/save" => Save(parameters),
@@ -46,10 +46,11 @@ internal sealed class AgentBridge : IAsyncDisposable
             "sessions/load" => host.LoadSession(Text(parameters, "id")),
             "sessions/archive" => host.ArchiveSession(Text(parameters, "id")),
             "sessions/restore" => host.RestoreSession(Text(parameters, "id")),
+            "computer/takeover" => await host.TakeoverAsync(Text(parameters, "sessionId")),
             // The line server stops reading once this reply is written.
             "shutdown" => new { },
             _ => throw new IOException("PROTOCOL_REQUEST_INVALID")
-        });
+        };
 
     /// <summary>The members given replace those of the saved settings; the others keep their saved values.</summary>
     private ExperimentUiSettings Save(JsonElement parameters)

@@ -33,7 +33,7 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
     /// <summary>
     /// tools, computerUse, network and stateRoot are the engine's tool file, the computer-use switch,
     /// the account service's HTTP handler and the root of per-session state; the sessions and
-    /// settings kept here use none of them.
+    /// settings kept here use none of them, the computer-use leases the switch and the state root.
     /// </summary>
     internal CodexExperimentUiHost(string root, string projectsRoot, string codexExecutable, string tools = "", bool computerUse = false,
         HttpMessageHandler? network = null, string? stateRoot = null)
@@ -42,14 +42,13 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
         sessions = Path.Combine(this.root, "sessions");
         Directory.CreateDirectory(sessions);
         store = new(sessions);
+        computerRoot = computerUse ? Path.GetFullPath(stateRoot ?? root) : null;
         var saved = Path.Combine(this.root, "settings.json");
         settings = File.Exists(saved) ? JsonSerializer.Deserialize<ExperimentUiSettings>(File.ReadAllText(saved), JsonLineServer.Json)!
             : new(codexExecutable, this.projectsRoot, "garsaza-ai", "");
     }
 
-#pragma warning disable CS0067 // Raised by the chat part.
     internal event Action<ExperimentUiEvent>? Updated;
-#pragma warning restore CS0067
     internal ExperimentUiSettings Settings { get { lock (gate) return settings; } }
     internal bool HasEngine => engine is not null;
     internal bool Running => engine?.IsBusy == true;
@@ -73,6 +72,7 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
         var now = DateTimeOffset.UtcNow;
         store.Save(new(id, "新对话", workspace, null, null, "idle", now, now));
         activeSession = id;
+        OpenComputer(id);
         return Read(id);
     }
 
@@ -81,6 +81,7 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
     {
         var session = Read(id);
         activeSession = id;
+        if (!session.Archived) OpenComputer(id);
         return session;
     }
 
@@ -144,7 +145,8 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         if (Interlocked.Exchange(ref disposed, 1) == 1) return;
-        if (Interlocked.Exchange(ref engine, null) is { } running) await running.DisposeAsync();
+        try { if (Interlocked.Exchange(ref computer, null) is { } lease) await lease.DisposeAsync(); }
+        finally { if (Interlocked.Exchange(ref engine, null) is { } running) await running.DisposeAsync(); }
     }
 
     private sealed record SessionMetadata(IReadOnlyList<ExperimentUiMessage>? Messages, IReadOnlyList<ExperimentUiAttachment>? Attachments,

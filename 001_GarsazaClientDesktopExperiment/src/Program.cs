@@ -21,7 +21,7 @@ internal static partial class Program
         }
         var root = args is [var folder] ? Path.GetFullPath(folder)
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Garsaza", "agent-host");
-        var options = new AgentHostOptions(root, "codex", "", false);
+        var options = new AgentHostOptions(root, "codex", "", true);
         var host = new CodexExperimentUiHost(options.Root, Path.Combine(options.Root, "projects"), options.Executable, options.Tools, options.ComputerUse);
         await new JsonLineServer(new AgentBridge(options, host), Console.In, Console.Out).RunAsync();
         return 0;

@@ -12,11 +12,13 @@ internal sealed partial class CodexExperimentUiHost
     private ComputerUseSession? computer;
 
     /// <summary>
-    /// Ends the previous session's lease and opens one for the session that became current. Without
-    /// the installed component the UI is told so, and chat goes on without computer use.
+    /// Ends the previous session's lease and opens one for the session becoming current (the current
+    /// one keeps its lease). Without the installed component the UI is told so, and chat goes on
+    /// without computer use.
     /// </summary>
     private void OpenComputer(string sessionId)
     {
+        if (computer is not null && sessionId == activeSession) return;
         if (Interlocked.Exchange(ref computer, null) is { } previous) previous.DisposeAsync().AsTask().GetAwaiter().GetResult();
         if (computerRoot is null) return;
         if (!ComputerUseSession.IsPackagedAvailable)
@@ -30,27 +32,37 @@ internal sealed partial class CodexExperimentUiHost
             helperDll: ComputerUseSession.PackagedHelper, fatalDiagnostic: AbortEngine);
     }
 
-    /// <summary>
-    /// The user takes the mouse and keyboard back: the lease is revoked and the running turn
-    /// interrupted. A lease that cannot be revoked ends the engine.
-    /// </summary>
+    /// <summary>The user takes the mouse and keyboard back: the lease is revoked and the running turn interrupted.</summary>
     internal async Task<ExperimentComputerState?> TakeoverAsync(string sessionId)
     {
         Existing(sessionId);
         if (sessionId != activeSession) throw new IOException("CURRENT_SESSION_REQUIRED");
-        try { computer?.Disable("用户已接管电脑操作"); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            AbortEngine();
-            throw;
-        }
+        await RevokeComputerAsync("用户已接管电脑操作");
         if (engine is { IsBusy: true } running) await running.InterruptAsync();
         return computer?.Current;
     }
 
-    /// <summary>Ends the engine at once, so nothing acts on the computer without a lease.</summary>
+    /// <summary>
+    /// Revokes the lease. When control.json cannot be written the engine is ended at once and the
+    /// lease closed without another write, so nothing acts on the computer under a stale lease.
+    /// </summary>
+    private async Task RevokeComputerAsync(string action)
+    {
+        try { computer?.Disable(action); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            var lease = computer;
+            AbortEngine();
+            try { await lease!.DisposeAsync(); }
+            catch (Exception closing) when (closing is IOException or UnauthorizedAccessException) { }
+            throw;
+        }
+    }
+
+    /// <summary>Ends the engine at once and drops the lease (its own monitor stops itself).</summary>
     private void AbortEngine()
     {
+        Interlocked.Exchange(ref computer, null);
         if (Interlocked.Exchange(ref engine, null) is { } running) running.AbortForSafety();
     }
 }

@@ -71,8 +71,8 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
         Directory.CreateDirectory(Path.Combine(workspace, "outputs"));
         var now = DateTimeOffset.UtcNow;
         store.Save(new(id, "新对话", workspace, null, null, "idle", now, now));
-        activeSession = id;
         OpenComputer(id);
+        activeSession = id;
         return Read(id);
     }
 
@@ -80,8 +80,8 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
     internal ExperimentUiSession LoadSession(string id)
     {
         var session = Read(id);
-        activeSession = id;
         if (!session.Archived) OpenComputer(id);
+        activeSession = id;
         return session;
     }
 

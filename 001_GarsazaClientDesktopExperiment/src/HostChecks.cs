@@ -49,10 +49,9 @@ internal static class HostChecks
         if (!await Run("SendEventChecks", _ => { SendEventChecks.Run(check); return Task.FromResult<object?>(null); })) return 1;
         if (!await Run("ComputerSnapshotChecks", async root => await ComputerSnapshotChecks.RunAsync(root, executable, check))) return 1;
         if (!await Run("ComputerUseChecks", async root => { await ComputerUseChecks.RunAsync(root, executable, check, rejected); return null; })) return 1;
-        // Needs Windows (user32 windows, the Windows Forms window fixture); elsewhere it fails with their own errors.
-        if (!await Run("ApplicationLaunchChecks", async root => await ApplicationLaunchChecks.RunAsync(root, executable, check))) return 1;
         foreach (var (name, waitsFor) in Waiting) Report(new { check = name, waitsFor });
-        return 0;
+        // Last: it needs Windows (user32 windows, the Windows Forms window fixture) and elsewhere fails with their own errors.
+        return await Run("ApplicationLaunchChecks", async root => await ApplicationLaunchChecks.RunAsync(root, executable, check)) ? 0 : 1;
     }
 
     private static void Report(object line) => Console.WriteLine(JsonSerializer.Serialize(line, JsonLineServer.Json));

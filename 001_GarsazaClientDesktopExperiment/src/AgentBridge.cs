@@ -19,7 +19,12 @@ internal sealed class AgentBridge : IAsyncDisposable
     private readonly CodexExperimentUiHost host;
     private int disposed;
 
-    internal AgentBridge(AgentHostOptions options, CodexExperimentUiHost host)
+    /// <summary>
+    /// The fixtures and checks also pass a switch (false) and a reference (null) that nothing here
+    /// reads yet; their shape follows TaskLogSync's (start switch, transport), whose issue gives them use.
+    /// </summary>
+    internal AgentBridge(AgentHostOptions options, CodexExperimentUiHost host, bool startTaskLog = true,
+        Func<string, object, CancellationToken, Task<JsonElement>>? taskLogTransport = null)
     {
         this.host = host;
         Secrets.Remember(host.Settings.ApiKey);
@@ -47,6 +52,7 @@ internal sealed class AgentBridge : IAsyncDisposable
             "attachments/open" => new { path = host.OpenAttachment(Text(parameters, "sessionId"), Text(parameters, "path")) },
             "attachments/preview" => await host.PreviewAttachmentAsync(Text(parameters, "sessionId"), Text(parameters, "path"), cancellationToken),
             "artifacts/list" => host.ListArtifacts(Text(parameters, "sessionId")),
+            "computer/takeover" => await host.TakeoverAsync(Text(parameters, "sessionId")),
             // The line server stops reading once this reply is written.
             "shutdown" => new { },
             _ => throw new IOException("PROTOCOL_REQUEST_INVALID")

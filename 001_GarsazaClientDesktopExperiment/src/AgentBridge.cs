@@ -46,6 +46,13 @@ internal sealed class AgentBridge : IAsyncDisposable
             "sessions/load" => host.LoadSession(Text(parameters, "id")),
             "sessions/archive" => host.ArchiveSession(Text(parameters, "id")),
             "sessions/restore" => host.RestoreSession(Text(parameters, "id")),
+            "attachments/import" => host.ImportAttachment(Text(parameters, "sessionId"), Text(parameters, "sourcePath")),
+            "attachments/importClipboardImage" => host.ImportClipboardImage(Text(parameters, "sessionId"), Text(parameters, "pngBase64")),
+            "attachments/unqueue" => host.UnqueueAttachment(Text(parameters, "sessionId"), Text(parameters, "fullPath")),
+            "attachments/open" => new { path = host.OpenAttachment(Text(parameters, "sessionId"), Text(parameters, "path")) },
+            "attachments/preview" => await host.PreviewAttachmentAsync(Text(parameters, "sessionId"), Text(parameters, "path"), cancellationToken),
+            "artifacts/list" => host.ListArtifacts(Text(parameters, "sessionId")),
+            "computer/takeover" => await host.TakeoverAsync(Text(parameters, "sessionId")),
             "chat/send" => await Send(parameters),
             "chat/stop" => await Stop(parameters),
             // The line server stops reading once this reply is written.

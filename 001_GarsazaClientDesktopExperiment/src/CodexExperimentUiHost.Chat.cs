@@ -3,9 +3,6 @@ using Garsaza.Client.Core.Experiment;
 
 namespace Garsaza.Client.Desktop.Experiment;
 
-/// <summary>A message checked for sending: the text the engine gets, the images it carries and the attachments they are.</summary>
-internal sealed record PreparedMessage(string Text, string[] ImagePaths, IReadOnlyList<ExperimentUiAttachment>? Attachments);
-
 /// <summary>
 /// Chat: one engine (codex app-server) at a time, made on demand for the session a message goes
 /// to. Its events reach the UI through sendEvents, which holds them while a message is dispatched,
@@ -13,7 +10,6 @@ internal sealed record PreparedMessage(string Text, string[] ImagePaths, IReadOn
 /// </summary>
 internal sealed partial class CodexExperimentUiHost
 {
-    internal const int MaximumImages = 8;
     /// <summary>The settings revision the engine was made under; -1 once its process is gone.</summary>
     private long engineSettingsRevision;
     private readonly SendEventGate sendEvents;
@@ -26,8 +22,8 @@ internal sealed partial class CodexExperimentUiHost
     private readonly HashSet<string> terminals = [];
 
     /// <summary>
-    /// Starts a turn, or steers the running one; the user message is recorded and shown only once
-    /// the engine accepted it. Holds lifecycle from start to dispatch.
+    /// Starts a turn in the session, or steers the running one; the user message is recorded
+    /// and shown only once the engine accepted it. Holds lifecycle from start to dispatch.
     /// </summary>
     internal async Task SendAsync(string id, string text, string[]? images = null)
     {
@@ -37,6 +33,7 @@ internal sealed partial class CodexExperimentUiHost
         try
         {
             NotStopped();
+            if (Read(id).Archived) throw new IOException("SESSION_ARCHIVED");
             var prepared = PrepareMessage(id, text, images);
             var client = await EngineAsync(id);
             var steered = false;
@@ -72,22 +69,6 @@ internal sealed partial class CodexExperimentUiHost
         Interlocked.Increment(ref stops);
         TurnEnded(id);
         if (engine is { } client && client.Session?.Id == id) await client.InterruptAsync();
-    }
-
-    /// <summary>
-    /// Image-only messages get a default text; empty text without images and more than
-    /// MaximumImages paths are refused, and each path must be one of the session's attachments.
-    /// </summary>
-    internal PreparedMessage PrepareMessage(string id, string text, string[]? images = null)
-    {
-        var session = Read(id);
-        if (session.Archived) throw new IOException("SESSION_ARCHIVED");
-        images ??= [];
-        if (images.Length > MaximumImages) throw new IOException("MESSAGE_IMAGES_TOO_MANY");
-        if (string.IsNullOrWhiteSpace(text) && images.Length == 0) throw new IOException("MESSAGE_TEXT_REQUIRED");
-        ExperimentUiAttachment[] attachments = [.. images.Distinct(StringComparer.Ordinal).Select(path =>
-            session.Attachments.FirstOrDefault(attachment => attachment.FullPath == path) ?? throw new IOException("ATTACHMENT_NOT_FOUND"))];
-        return new(string.IsNullOrWhiteSpace(text) ? "请查看这些图片。" : text, [.. attachments.Select(attachment => attachment.FullPath)], attachments);
     }
 
     /// <summary>Keeps the accepted message with its attachments, takes its images off the pending list and shows it.</summary>

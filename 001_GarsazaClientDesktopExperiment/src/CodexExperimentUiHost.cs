@@ -33,8 +33,8 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
     /// <summary>
     /// tools, computerUse, network and skillSource are the engine's tool file, the computer-use
     /// switch, the account service's HTTP handler and the product skill pack's folder; the sessions
-    /// and settings kept here use none of them. stateRoot (default: root) holds per-session state
-    /// and the engine's home.
+    /// and settings kept here use none of them, the computer-use leases the switch. stateRoot
+    /// (default: root) holds per-session state and the engine's home.
     /// </summary>
     internal CodexExperimentUiHost(string root, string projectsRoot, string codexExecutable, string tools = "", bool computerUse = false,
         HttpMessageHandler? network = null, string? stateRoot = null, string? skillSource = null)
@@ -45,6 +45,7 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
         sessions = Path.Combine(this.root, "sessions");
         Directory.CreateDirectory(sessions);
         store = new(sessions);
+        computerRoot = computerUse ? Path.GetFullPath(stateRoot ?? root) : null;
         var saved = Path.Combine(this.root, "settings.json");
         settings = File.Exists(saved) ? JsonSerializer.Deserialize<ExperimentUiSettings>(File.ReadAllText(saved), JsonLineServer.Json)!
             : new(codexExecutable, this.projectsRoot, "garsaza-ai", "");
@@ -73,6 +74,7 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
         Directory.CreateDirectory(Path.Combine(workspace, "outputs"));
         var now = DateTimeOffset.UtcNow;
         store.Save(new(id, "新对话", workspace, null, null, "idle", now, now));
+        OpenComputer(id);
         activeSession = id;
         return Read(id);
     }
@@ -81,6 +83,7 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
     internal ExperimentUiSession LoadSession(string id)
     {
         var session = Read(id);
+        if (!session.Archived) OpenComputer(id);
         activeSession = id;
         return session;
     }
@@ -145,7 +148,8 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         if (Interlocked.Exchange(ref disposed, 1) == 1) return;
-        if (Interlocked.Exchange(ref engine, null) is { } running) await running.DisposeAsync();
+        try { if (Interlocked.Exchange(ref computer, null) is { } lease) await lease.DisposeAsync(); }
+        finally { if (Interlocked.Exchange(ref engine, null) is { } running) await running.DisposeAsync(); }
     }
 
     private sealed record SessionMetadata(IReadOnlyList<ExperimentUiMessage>? Messages, IReadOnlyList<ExperimentUiAttachment>? Attachments,

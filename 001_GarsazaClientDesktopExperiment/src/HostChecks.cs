@@ -11,7 +11,7 @@ internal static class HostChecks
     /// <summary>Checks whose runners wait for their parts of the host, with the part each waits for.</summary>
     private static readonly (string Check, string WaitsFor)[] Waiting =
     [
-        ("ComputerLeaseChecks", "computer use (the lease at a turn's start and end)"), ("SessionArchiveChecks", "attachments"), ("ImageMessageChecks", "attachments"), ("ChatCardChecks", "requests"),
+        ("ComputerLeaseChecks", "computer use (the lease at a turn's start and end)"), ("ChatCardChecks", "requests"),
         ("RepairRequirementChecks", "engineering"), ("TaskLogChecks", "task log"), ("ProductSkillChecks", "product skills")
     ];
 
@@ -48,12 +48,19 @@ internal static class HostChecks
         if (!await Run("SendEventChecks", _ => { SendEventChecks.Run(check); return Task.FromResult<object?>(null); })) return 1;
         if (!await Run("ModelFailureChecks", async root => await ModelFailureChecks.RunAsync(root))) return 1;
         if (!await Run("EngineeringInstructionChecks", async root => await EngineeringInstructionChecks.RunAsync(root, executable, check))) return 1;
+        if (!await Run("SessionArchiveChecks", async root => await SessionArchiveChecks.RunAsync(root, executable, check))) return 1;
+        if (!await Run("ImageMessageChecks", async root =>
+        {
+            var host = new CodexExperimentUiHost(root, Path.Combine(root, "projects"), executable);
+            await using var bridge = new AgentBridge(new(root, executable, "", false), host);
+            await ImageMessageChecks.RunAsync(bridge, host, root, check, rejected);
+            return null;
+        })) return 1;
         if (!await Run("ComputerSnapshotChecks", async root => await ComputerSnapshotChecks.RunAsync(root, executable, check))) return 1;
         if (!await Run("ComputerUseChecks", async root => { await ComputerUseChecks.RunAsync(root, executable, check, rejected); return null; })) return 1;
-        // Needs Windows (user32 windows, the Windows Forms window fixture); elsewhere it fails with their own errors.
-        if (!await Run("ApplicationLaunchChecks", async root => await ApplicationLaunchChecks.RunAsync(root, executable, check))) return 1;
         foreach (var (name, waitsFor) in Waiting) Report(new { check = name, waitsFor });
-        return 0;
+        // Last: it needs Windows (user32 windows, the Windows Forms window fixture) and elsewhere fails with their own errors.
+        return await Run("ApplicationLaunchChecks", async root => await ApplicationLaunchChecks.RunAsync(root, executable, check)) ? 0 : 1;
     }
 
     private static void Report(object line) => Console.WriteLine(JsonSerializer.Serialize(line, JsonLineServer.Json));

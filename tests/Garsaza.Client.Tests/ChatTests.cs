@@ -101,8 +101,9 @@ public sealed class ChatTests : IAsyncDisposable
         var refused = await Assert.ThrowsAsync<CustomerAccountException>(() => Call("chat/send", new { sessionId = id, text = "你好" }));
         Assert.Equal("MODEL_NOT_CONNECTED", refused.Code);
         Assert.StartsWith("模型尚未连接", refused.Message);
-        Assert.Equal("MESSAGE_TEXT_REQUIRED", (await Assert.ThrowsAsync<IOException>(() => Call("chat/send", new { sessionId = id, text = " " }))).Message);
-        Assert.Equal("MESSAGE_IMAGES_TOO_MANY", Assert.Throws<IOException>(() => host.PrepareMessage(id, "图", Enumerable.Repeat("a.png", 9).ToArray())).Message);
+        Assert.Equal("MESSAGE_EMPTY", (await Assert.ThrowsAsync<IOException>(() => Call("chat/send", new { sessionId = id, text = " " }))).Message);
+        Assert.Equal("MESSAGE_FILES_TOO_MANY", (await Assert.ThrowsAsync<IOException>(() =>
+            Call("chat/send", new { sessionId = id, text = "图", images = Enumerable.Repeat("a.png", 21) }))).Message);
         host.ArchiveSession(id);
         Assert.Equal("SESSION_ARCHIVED", (await Assert.ThrowsAsync<IOException>(() => host.SendAsync(id, "你好"))).Message);
         Assert.False(host.HasEngine);

@@ -45,7 +45,7 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
         sessions = Path.Combine(this.root, "sessions");
         Directory.CreateDirectory(sessions);
         store = new(sessions);
-        computerRoot = computerUse ? Path.GetFullPath(stateRoot ?? root) : null;
+        computerRoot = computerUse ? this.stateRoot : null;
         var saved = Path.Combine(this.root, "settings.json");
         settings = File.Exists(saved) ? JsonSerializer.Deserialize<ExperimentUiSettings>(File.ReadAllText(saved), JsonLineServer.Json)!
             : new(codexExecutable, this.projectsRoot, "garsaza-ai", "");

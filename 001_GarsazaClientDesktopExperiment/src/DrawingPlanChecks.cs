@@ -50,7 +50,7 @@ internal static class DrawingPlanChecks
         var adapter=new ProductionEngineeringProjectAdapter(Path.Combine(root,"host"),Csn);adapter.NativeProgress+=(_,label)=>Console.Error.WriteLine(label);adapter.EnableTurn(session);
         var checks=new List<string>();
         void Check(string label,bool value){if(!value)throw new IOException("GENERAL_CHECK_FAILED_"+label);checks.Add(label);}
-        var creation=S(new{operation="proposal",objectId=obj,poseVersion=0,adjustments=Array.Empty<string>(),plan});
+        var creation=S(new{operationId="proposal",objectId=obj,messageIndex=0,attachmentPaths=Array.Empty<string>(),plan});
         var first=await adapter.ModelCallAsync(session,"engineering_propose_drawing_plan",creation);
         if(!first.TryGetProperty("state",out var state))throw new IOException(first.GetRawText());
         Check("DYNAMIC_PARAMETERS_WITHOUT_BRACKET_DEFAULTS",state.GetProperty("parameters").GetArrayLength()==plan["parameters"]!.AsArray().Count&&state.GetProperty("profile").GetString()=="drawing-plan");
@@ -83,7 +83,7 @@ internal static class DrawingPlanChecks
         Check("CUSTOMER_CONFIRMATION_PERSISTED",state.GetProperty("parameters").EnumerateArray().All(p=>p.GetProperty("status").GetString()=="confirmed"));
         // Sends a confirmed general plan to the fixed action path; it must be refused with
         // PLAN_REQUIRES_NATIVE_CODE.
-        var generic=await adapter.ModelCallAsync(session,"engineering_native_action",S(new{operation="legacy",objectId=obj,revision=state.GetProperty("revision").GetString(),parameterRevision=state.GetProperty("parameterRevision").GetString(),sourceRevision=state.GetProperty("sourceRevision").GetString(),action="create_model"}));
+        var generic=await adapter.ModelCallAsync(session,"engineering_native_action",S(new{requestId="legacy",objectId=obj,revision=state.GetProperty("revision").GetString(),parameterRevision=state.GetProperty("parameterRevision").GetString(),sourceRevision=state.GetProperty("sourceRevision").GetString(),action="create_model"}));
         Check("GENERAL_PLAN_CANNOT_ENTER_FIXED_BRACKET_EXECUTOR",generic.GetProperty("error").GetProperty("code").GetString()=="PLAN_REQUIRES_NATIVE_CODE");
         JsonElement? native=null;
         // Native CAD runs only when a template is supplied; without one, realCadSaveReopenVerified
@@ -98,7 +98,7 @@ internal static class DrawingPlanChecks
             Check("CURRENT_NATIVE_RESULT_PREVIEW",preview.TryGetProperty("previews",out _)||preview.TryGetProperty("pages",out _));
             // Adds 10 to the first parameter's value, so the geometry has to differ from the
             // original run; the command uses the revision of the just-confirmed state.
-            var param=state.GetProperty("parameters")[0];var changed=await adapter.CommandAsync(session,new EngineeringCommand(obj,"parameter-change",state.GetProperty("revision").GetString()!,"update_parameter",S(new{key=param.GetProperty("key").GetString(),value=param.GetProperty("value").GetDouble()+10,unit=param.GetProperty("unit").GetString(),reason="Synthetic native acceptance: geometry must change with the parameter",adjustments=Array.Empty<string>()})));
+            var param=state.GetProperty("parameters")[0];var changed=await adapter.CommandAsync(session,new EngineeringCommand(obj,"parameter-change",state.GetProperty("revision").GetString()!,"update_parameter",S(new{key=param.GetProperty("key").GetString(),value=param.GetProperty("value").GetDouble()+10,unit=param.GetProperty("unit").GetString(),reason="Synthetic native acceptance: geometry must change with the parameter",sourceIds=Array.Empty<string>()})));
             state=changed.State;
             var stale=await adapter.ModelCallAsync(session,"engineering_native_code_status",S(new{requestId="native-original"}));
             // The original run is not deleted by the change; its status must report "stale".
@@ -118,7 +118,7 @@ internal static class DrawingPlanChecks
         // Values are cleared so the revision itself carries no numbers; any value present
         // afterwards is an answer kept from earlier.
         foreach(var p in revisedPlan["parameters"]!.AsArray())p!["value"]=null;
-        var revised=await adapter.ModelCallAsync(session,"engineering_revise_drawing_plan",S(new{operation="revision",objectId=obj,expectedRevision=state.GetProperty("revision").GetString(),poseVersion=0,adjustments=Array.Empty<string>(),plan=revisedPlan}));
+        var revised=await adapter.ModelCallAsync(session,"engineering_revise_drawing_plan",S(new{operationId="revision",objectId=obj,expectedRevision=state.GetProperty("revision").GetString(),messageIndex=0,attachmentPaths=Array.Empty<string>(),plan=revisedPlan}));
         if(!revised.TryGetProperty("state",out state))throw new IOException(revised.GetRawText());
         // After a revision every parameter must be back at "known", so the earlier confirmation
         // does not carry across the new plan.
@@ -141,7 +141,7 @@ internal static class DrawingPlanChecks
         Check("PARAMETERS_MUST_DRIVE_NATIVE_GEOMETRY",rejectedUnused);
         // A second plan revision with an unresolved item must block execution.
         var structured=(JsonObject)revisedPlan.DeepClone();structured["unresolved"]=new JsonArray("测试：缺少侧视图依据");
-        var conflicted=await adapter.ModelCallAsync(session,"engineering_revise_drawing_plan",S(new{operation="unresolved",objectId=obj,expectedRevision=state.GetProperty("revision").GetString(),poseVersion=0,adjustments=Array.Empty<string>(),plan=structured}));
+        var conflicted=await adapter.ModelCallAsync(session,"engineering_revise_drawing_plan",S(new{operationId="unresolved",objectId=obj,expectedRevision=state.GetProperty("revision").GetString(),messageIndex=0,attachmentPaths=Array.Empty<string>(),plan=structured}));
         // Confirms the plan that has an unresolved item, so the later rejection comes from the
         // unresolved item and not from a missing confirmation.
         state=conflicted.GetProperty("state");state=await Command("confirm-unresolved",state);
@@ -156,8 +156,8 @@ internal static class DrawingPlanChecks
         // Confirms exactly the keys captured before the first confirm; the parameter and source
         // revisions come from the state passed in, so a stale state is sent as it stands and the
         // adapter decides.
-        async Task<JsonElement> Command(string op,JsonElement st)=>(await adapter.CommandAsync(session,new EngineeringCommand(obj,op,st.GetProperty("revision").GetString()!,"confirm_parameters",S(new{parameterRevision=st.GetProperty("parameterRevision").GetString(),sourceRevision=st.GetProperty("sourceRevision").GetString(),confirmedKeys=keys})))).State;
-        object CodeArgs(string op,JsonElement st)=>new{operation=op,objectId=obj,revision=st.GetProperty("revision").GetString(),parameterRevision=st.GetProperty("parameterRevision").GetString(),sourceRevision=st.GetProperty("sourceRevision").GetString(),application=plan["application"]!.GetValue<string>(),code="ctx.BuildPlan();\nctx.CreateDrawing();\nctx.Verify();"};
+        async Task<JsonElement> Command(string op,JsonElement st)=>(await adapter.CommandAsync(session,new EngineeringCommand(obj,op,st.GetProperty("revision").GetString()!,"confirm_parameters",S(new{parameterRevision=st.GetProperty("parameterRevision").GetString(),sourceRevision=st.GetProperty("sourceRevision").GetString(),parameterKeys=keys})))).State;
+        object CodeArgs(string op,JsonElement st)=>new{requestId=op,objectId=obj,revision=st.GetProperty("revision").GetString(),parameterRevision=st.GetProperty("parameterRevision").GetString(),sourceRevision=st.GetProperty("sourceRevision").GetString(),application=plan["application"]!.GetValue<string>(),code="ctx.BuildPlan();\nctx.CreateDrawing();\nctx.Verify();"};
     }
     /// <summary>
     /// Serializes with the store's own options, so property names match the shape the adapter

@@ -18,8 +18,8 @@ internal sealed partial class ProductionEngineeringProjectAdapter : IEngineering
   var context = Context(session); context.RegisterAttachments(session);
   // The snapshot runs off the calling thread, and the cancellation token applies only before that
   // work starts.
-  var state = await Task.Run(context.Snapshot, cancellationToken);
-  var question = state?.Questions.SingleOrDefault(q => q.Id == questionId);
+  var state = await Task.Run(() => context.Store().Read(), cancellationToken);
+  var question = state?.Questions.SingleOrDefault(q => q.QuestionId == questionId);
   // An unknown question or missing state ends the call quietly without sending anything.
   if (state is null || question is null) return;
   // The answer always binds to the first parameter of the host-exposed question, never to a key
@@ -38,7 +38,7 @@ internal sealed partial class ProductionEngineeringProjectAdapter : IEngineering
   var answerId = HashText($"{session.Id}\n{requestId}\n{questionId}\n{answer}")[..32];
   // The command carries the revision that was read in the snapshot, so it targets the state the
   // question was taken from.
-  var command = new EngineeringCommand(state.ObjectId, $"runtime-{answerId}", state.Revision, "answer_question", JsonSerializer.SerializeToElement(new { questionId, answerId = $"answer-{answerId}", value, unit, selectedOptions = Array.Empty<string>() }));
+  var command = new EngineeringCommand(state.ObjectId, $"runtime-{answerId}", state.Revision, "answer_question", JsonSerializer.SerializeToElement(new { questionId, answerId = $"answer-{answerId}", value, unit, sourceIds = Array.Empty<string>() }));
   var outcome = await CommandAsync(session, command, cancellationToken);
   // Listeners receive the revision reported by the outcome, not the one that was submitted.
   Changed?.Invoke(session.Id, outcome.State.GetProperty("revision").GetString()!);

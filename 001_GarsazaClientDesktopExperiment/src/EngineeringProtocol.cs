@@ -29,8 +29,8 @@ internal static class EngineeringProtocol {
  /// Text already caps length at 128 and refuses control characters; the pattern further requires a
  /// leading letter or digit.
  /// </summary>
- private static string Id(JsonElement value,string name){var result=Text(value,name);if(!Regex.IsMatch(result,@"^[A-Za-z0-9][A-Za-z0-9_.:-]{0,127}$",RegexOptions.CultureInvariant))throw new IOException("ENGINEERING_PARAMETER_INVALID");return result;}
- private static void Strings(JsonElement value,string name,bool identifiers=true){if(!value.TryGetProperty(name,out var raw)||raw.ValueKind!=JsonValueKind.Array||raw.GetArrayLength()>100)throw new IOException("ENGINEERING_PARAMETER_INVALID");foreach(var item in raw.EnumerateArray())if(item.ValueKind!=JsonValueKind.String||item.GetString() is not {Length:>0,Length:<=128}s||s.Any(char.IsControl)||(identifiers&&!Regex.IsMatch(s,@"^[A-Za-z0-9][A-Za-z0-9_.:-]{0,127}$",RegexOptions.CultureInvariant)))throw new IOException("ENGINEERING_PARAMETER_INVALID");}
+ private static string Id(JsonElement value,string name){var result=Text(value,name);if(!Regex.IsMatch(result,@"^[A-Za-z0-9][A-Za-z0-9_-]{0,127}$",RegexOptions.CultureInvariant))throw new IOException("ENGINEERING_PARAMETER_INVALID");return result;}
+ private static void Strings(JsonElement value,string name,bool identifiers=true){if(!value.TryGetProperty(name,out var raw)||raw.ValueKind!=JsonValueKind.Array||raw.GetArrayLength()>100)throw new IOException("ENGINEERING_PARAMETER_INVALID");foreach(var item in raw.EnumerateArray())if(item.ValueKind!=JsonValueKind.String||item.GetString() is not {Length:>0,Length:<=128}s||s.Any(char.IsControl)||(identifiers&&!Regex.IsMatch(s,@"^[A-Za-z0-9][A-Za-z0-9_-]{0,127}$",RegexOptions.CultureInvariant)))throw new IOException("ENGINEERING_PARAMETER_INVALID");}
  /// <summary>
  /// Numbers must be finite doubles; strings may hold up to 2000 characters, with only the NUL
  /// character refused.

@@ -13,7 +13,7 @@ internal static class HostChecks
     [
         ("ModelFailureChecks", "chat"), ("EngineeringInstructionChecks", "chat"), ("ComputerLeaseChecks", "chat, computer use"),
         ("SessionArchiveChecks", "chat, attachments"), ("ImageMessageChecks", "attachments"), ("ChatCardChecks", "requests"),
-        ("RepairRequirementChecks", "engineering"), ("ComputerUseChecks", "computer use"), ("ComputerSnapshotChecks", "computer use"),
+        ("ComputerUseChecks", "computer use"), ("ComputerSnapshotChecks", "computer use"),
         ("ApplicationLaunchChecks", "computer use"), ("TaskLogChecks", "task log")
     ];
 
@@ -49,6 +49,7 @@ internal static class HostChecks
 
         if (!await Run("SendEventChecks", _ => { SendEventChecks.Run(check); return Task.FromResult<object?>(null); })) return 1;
         if (!await Run("ProductSkillChecks", async root => { await ProductSkillChecks.RunAsync(root, check, rejected); return null; })) return 1;
+        if (!await Run("RepairRequirementChecks", RepairRequirementChecks.RunAsync)) return 1;
         foreach (var (name, waitsFor) in Waiting) Report(new { check = name, waitsFor });
         return 0;
     }

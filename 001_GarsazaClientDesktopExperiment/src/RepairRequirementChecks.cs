@@ -29,19 +29,19 @@ internal static class RepairRequirementChecks {
         // The only user message is in the session, so an initialize call carrying other text must
         // be refused and no project state may be written.
         var prose = await adapter.ModelCallAsync(session, "engineering_initialize_requirement",
-            Dynamic(new { requirement = "bad", profile = "bracket", revision = 1 }), CancellationToken.None);
+            Dynamic(new { operationId = "bad", objectId = "bracket", messageIndex = 1 }), CancellationToken.None);
         Check("MODEL_PROSE_CANNOT_BECOME_CUSTOMER_SOURCE",
             prose.GetProperty("error").GetProperty("code").GetString() == "CUSTOMER_MESSAGE_REQUIRED" &&
             adapter.Read(session) is null);
-        var args = Dynamic(new { requirement = "initialize", profile = "bracket", revision = 0 });
+        var args = Dynamic(new { operationId = "initialize", objectId = "bracket", messageIndex = 0 });
         var initialize = await adapter.ModelCallAsync(session, "engineering_initialize_requirement", args, CancellationToken.None);
         JsonElement state = initialize.GetProperty("state");
         var model = await adapter.ModelCallAsync(session, "engineering_native_code", Dynamic(new {
-            confirmationState = "unconfirmed", profile = "bracket",
+            requestId = "unconfirmed", objectId = "bracket",
             revision = state.GetProperty("revision").GetString(),
             parameterRevision = state.GetProperty("parameterRevision").GetString(),
             sourceRevision = state.GetProperty("sourceRevision").GetString(),
-            target = "autocad", actionCode = "ctx.CreateDrawing();\nctx.Verify();" }), CancellationToken.None);
+            application = "autocad", code = "ctx.CreateDrawing();\nctx.Verify();" }), CancellationToken.None);
         Check("NATIVE_EXECUTION_REJECTS_UNCONFIRMED_PARAMETERS",
             model.GetProperty("error").GetProperty("code").GetString() == "PARAMETERS_NOT_CONFIRMED" &&
             !Directory.Exists(Path.Combine(root, "host", "engineering-sessions", session.Id, "code-unconfirmed")));
@@ -74,7 +74,7 @@ internal static class RepairRequirementChecks {
             if (!state.GetProperty("questions").EnumerateArray().Any(q => q.GetProperty("questionId").GetString() == "q-" + pair.Key)) continue;
             var answered = await adapter.CommandAsync(session, new EngineeringCommand("bracket", "answer-" + pair.Key,
                 state.GetProperty("revision").GetString()!, "answer_question", Dynamic(new { questionId = "q-" + pair.Key,
-                    inputId = "customer-" + pair.Key, value = pair.Value, unit = pair.Key == "holeCount" ? "count" : "mm", acceptedAssumptions = Array.Empty<string>() })), CancellationToken.None);
+                    answerId = "customer-" + pair.Key, value = pair.Value, unit = pair.Key == "holeCount" ? "count" : "mm", sourceIds = Array.Empty<string>() })), CancellationToken.None);
             // Each answer bumps the revision, so the next command must carry the state it
             // returned.
             state = answered.State;
@@ -83,7 +83,7 @@ internal static class RepairRequirementChecks {
             state.GetProperty("revision").GetString()!, "confirm_parameters", Dynamic(new {
                 parameterRevision = state.GetProperty("parameterRevision").GetString(),
                 sourceRevision = state.GetProperty("sourceRevision").GetString(),
-                confirmedParameterKeys = ProductionEngineeringProjectAdapter.ParameterKeys })), CancellationToken.None);
+                parameterKeys = ProductionEngineeringProjectAdapter.ParameterKeys })), CancellationToken.None);
         Check("CUSTOMER_ANSWERS_AND_CONFIRMATION_USE_EXISTING_LEDGER",
             confirmed.State.GetProperty("parameters").EnumerateArray().All(p => p.GetProperty("value").ValueKind == JsonValueKind.Number));
         state = confirmed.State;
@@ -92,9 +92,9 @@ internal static class RepairRequirementChecks {
         // with confirmed parameters.
         adapter.DisableTurn(session.Id);
         var stopped = await adapter.ModelCallAsync(session, "engineering_native_code", Dynamic(new {
-            confirmationState = "stopped", profile = "bracket", revision = state.GetProperty("revision").GetString(),
+            requestId = "stopped", objectId = "bracket", revision = state.GetProperty("revision").GetString(),
             parameterRevision = state.GetProperty("parameterRevision").GetString(), sourceRevision = state.GetProperty("sourceRevision").GetString(),
-            target = "autocad", actionCode = "ctx.CreateDrawing();\nctx.Verify();" }), CancellationToken.None);
+            application = "autocad", code = "ctx.CreateDrawing();\nctx.Verify();" }), CancellationToken.None);
         Check("STOP_GATE_PREVENTS_NATIVE_PROCESS_LAUNCH",
             stopped.GetProperty("error").GetProperty("code").GetString() == "CANCELLED" &&
             !Directory.Exists(Path.Combine(root, "host", "engineering-sessions", session.Id, "code-stopped")));

@@ -14,6 +14,23 @@ internal sealed partial class ProductionEngineeringProjectAdapter
         "SESSION_ARCHIVED" => "会话已归档，请先恢复。",
         "ARCHIVED_FILTER_INVALID" => "归档筛选条件无效。",
         "LOCAL_FILE_ACCESS_DENIED" => "没有访问本地文件的权限。",
+        "CUSTOMER_MESSAGE_REQUIRED" => "工程任务只能依据客户本人的消息建立。",
+        "STATE_NOT_INITIALIZED" => "工程任务尚未建立。",
+        "REVISION_CONFLICT" => "工程状态已更新，请刷新后重试。",
+        "IDEMPOTENCY_CONFLICT" => "同一操作编号已用于不同内容。",
+        "PARAMETERS_NOT_CONFIRMED" => "参数尚未经客户确认。",
+        "PARAMETER_OUT_OF_RANGE" => "参数超出允许范围。",
+        "ENGINEERING_PARAMETER_INVALID" or "PARAMETER_UNIT_INVALID" or "PARAMETER_VALUE_INVALID" or "COMMAND_PAYLOAD_INVALID" => "工程参数无效。",
+        "ENGINEERING_ACTION_NOT_SUPPORTED" or "TOOL_NOT_SUPPORTED" or "ACTION_CODE_NOT_SUPPORTED" => "不支持该工程操作。",
+        "QUESTION_NOT_FOUND" or "QUESTION_ALREADY_ANSWERED" => "该问题不存在或已回答。",
+        "MISSING_PARAMETER" => "当前操作所需参数尚未明确。",
+        "SOURCE_CHANGED" => "来源资料已变更，请核对当前依据。",
+        "RECOVERY_REQUIRED" => "上次操作状态尚未核实，请先完成恢复检查。",
+        "NATIVE_NOT_AVAILABLE" => "原生建模软件当前不可用。",
+        "CANCELLED" => "操作已停止。",
+        "PLAN_UNRESOLVED" => "方案仍有未解决的结构，暂不能执行。",
+        "PLAN_REQUIRES_NATIVE_CODE" => "按图方案须通过原生动作代码执行。",
+        _ when code.StartsWith("PLAN_", StringComparison.Ordinal) => "建模方案不符合契约。",
         _ => "操作未能完成，请稍后重试。"
     };
 }

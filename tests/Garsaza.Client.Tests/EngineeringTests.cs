@@ -1,0 +1,83 @@
+using System.Text.Json;
+using Garsaza.Client.Desktop.Experiment;
+
+namespace Garsaza.Client.Tests;
+
+public class EngineeringTests
+{
+    static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value);
+    static string? Code(JsonElement reply) => reply.TryGetProperty("error", out var error) ? error.GetProperty("code").GetString() : null;
+    static async Task<string> Refused(Func<Task> call)
+    {
+        try { await call(); }
+        catch (IOException exception) { return exception.Message; }
+        throw new Xunit.Sdk.XunitException("not refused");
+    }
+
+    /// <summary>A drawing plan of one plate with a hole whose diameter the drawing leaves open.</summary>
+    static object Plan(string[]? unresolved = null) => new
+    {
+        application = "autocad", summary = "带中心孔的矩形板",
+        parameters = new object[]
+        {
+            new { key = "width", label = "板宽", value = (double?)120, unit = "mm", sourceLocation = "主视图 120" },
+            new { key = "hole", label = "孔径", value = (double?)null, unit = "mm", sourceLocation = "主视图 中心孔（未标注）" }
+        },
+        steps = new object[]
+        {
+            new { id = "outline", kind = "line", label = "底边", layer = "0", start = new object[] { 0, 0 }, end = new object[] { new { parameter = "width" }, 0 } },
+            new { id = "hole1", kind = "circle", label = "中心孔", layer = "0", center = new object[] { 60, 40 }, radius = new { parameter = "hole", scale = 0.5 } }
+        },
+        expectedSolidCount = 0,
+        sourceCoverage = new[] { new { sourceLocation = "主视图", featureIds = new[] { "outline", "hole1" }, description = "轮廓与孔" } },
+        unresolved = unresolved ?? []
+    };
+
+    [Fact]
+    public async Task ModelToolsAndCustomerCommandsAreRefusedWithTheirCodes()
+    {
+        using var temp = new TempWorkspace();
+        var workspace = Directory.CreateDirectory(Path.Combine(temp.Root, "project")).FullName;
+        var session = new ExperimentUiSession("s1", "试验", workspace,
+            [new("user", "请按图画安装板，板宽120 mm", DateTimeOffset.UtcNow), new("assistant", "好的", DateTimeOffset.UtcNow)], [], []);
+        var adapter = new ProductionEngineeringProjectAdapter(Path.Combine(temp.Root, "host"), () => "");
+        adapter.EnableTurn(session);
+        var proposal = new { operationId = "p1", objectId = "plate", messageIndex = 0, attachmentPaths = Array.Empty<string>(), plan = Plan() };
+
+        // Only a customer's message founds a task, and a plan must hold to its contract.
+        Assert.Equal("CUSTOMER_MESSAGE_REQUIRED", Code(await adapter.ModelCallAsync(session, "engineering_propose_drawing_plan", Json(proposal with { messageIndex = 1 }))));
+        var uncovered = JsonSerializer.SerializeToNode(Plan())!;
+        uncovered["sourceCoverage"]![0]!["featureIds"] = new System.Text.Json.Nodes.JsonArray("outline");
+        Assert.Equal("PLAN_COVERAGE_INCOMPLETE", Code(await adapter.ModelCallAsync(session, "engineering_propose_drawing_plan", Json(new { proposal.operationId, proposal.objectId, proposal.messageIndex, proposal.attachmentPaths, plan = uncovered }))));
+        Assert.Null(adapter.Read(session));
+        Assert.Equal("TOOL_NOT_SUPPORTED", Code(await adapter.ModelCallAsync(session, "engineering_anything", Json(new { }))));
+
+        var state = (await adapter.ModelCallAsync(session, "engineering_propose_drawing_plan", Json(proposal))).GetProperty("state");
+        string Text(string name) => state.GetProperty(name).GetString()!;
+        object Code_(string requestId) => new { requestId, objectId = "plate", revision = Text("revision"), parameterRevision = Text("parameterRevision"), sourceRevision = Text("sourceRevision"), application = "autocad", code = "ctx.BuildPlan();\nctx.CreateDrawing();\nctx.Verify();" };
+        // The same operation id with another plan is a conflict, not a second task.
+        Assert.Equal("IDEMPOTENCY_CONFLICT", Code(await adapter.ModelCallAsync(session, "engineering_propose_drawing_plan", Json(proposal with { plan = Plan(["侧视图缺失"]) }))));
+        // Nothing native runs before the customer confirmed every parameter.
+        Assert.Equal("PARAMETERS_NOT_CONFIRMED", Code(await adapter.ModelCallAsync(session, "engineering_native_code", Json(Code_("early")))));
+        Assert.Equal("PLAN_REQUIRES_NATIVE_CODE", Code(await adapter.ModelCallAsync(session, "engineering_native_action", Json(new { requestId = "a1", objectId = "plate", revision = Text("revision"), parameterRevision = Text("parameterRevision"), sourceRevision = Text("sourceRevision"), action = "create_model" }))));
+
+        EngineeringCommand Command(string operationId, string action, object payload) => new("plate", operationId, Text("revision"), action, Json(payload));
+        // The customer's commands: a stale revision, an unknown action and a value out of range are refused.
+        var answered = await adapter.CommandAsync(session, Command("answer", "answer_question", new { questionId = "q-hole", answerId = "a-hole", value = 10, unit = "mm", sourceIds = Array.Empty<string>() }));
+        Assert.Equal("REVISION_CONFLICT", await Refused(() => adapter.CommandAsync(session, Command("late", "update_parameter", new { key = "width", value = 130, unit = "mm", reason = "改宽", sourceIds = Array.Empty<string>() }))));
+        state = answered.State;
+        Assert.Equal("PARAMETER_OUT_OF_RANGE", await Refused(() => adapter.CommandAsync(session, Command("huge", "update_parameter", new { key = "width", value = 2_000_000, unit = "mm", reason = "改宽", sourceIds = Array.Empty<string>() }))));
+        Assert.Equal("ENGINEERING_PARAMETER_INVALID", await Refused(() => Task.Run(() => EngineeringProtocol.Parse(Json(new { sessionId = "s1", objectId = "plate", operationId = "op.1", expectedRevision = Text("revision"), action = "confirm_parameters", payload = new { parameterRevision = "r", sourceRevision = "s", parameterKeys = new[] { "width" } } })))));
+
+        // Confirmed, a stopped turn still runs nothing, and an unresolved plan never reaches the code gate.
+        state = (await adapter.CommandAsync(session, Command("confirm", "confirm_parameters", new { parameterRevision = Text("parameterRevision"), sourceRevision = Text("sourceRevision"), parameterKeys = new[] { "width", "hole" } }))).State;
+        adapter.DisableTurn("s1");
+        Assert.Equal("CANCELLED", Code(await adapter.ModelCallAsync(session, "engineering_native_code", Json(Code_("stopped")))));
+        adapter.EnableTurn(session);
+        Assert.Equal("ACTION_CODE_NOT_SUPPORTED", Code(await adapter.ModelCallAsync(session, "engineering_native_code", Json(new { requestId = "c1", objectId = "plate", revision = Text("revision"), parameterRevision = Text("parameterRevision"), sourceRevision = Text("sourceRevision"), application = "autocad", code = "System.IO.File.Delete(\"x\");" }))));
+        state = (await adapter.ModelCallAsync(session, "engineering_revise_drawing_plan", Json(new { operationId = "p2", objectId = "plate", expectedRevision = Text("revision"), messageIndex = 0, attachmentPaths = Array.Empty<string>(), plan = Plan(["侧视图缺失"]) }))).GetProperty("state");
+        Assert.Equal(10, state.GetProperty("parameters")[1].GetProperty("value").GetDouble());
+        state = (await adapter.CommandAsync(session, Command("confirm2", "confirm_parameters", new { parameterRevision = Text("parameterRevision"), sourceRevision = Text("sourceRevision"), parameterKeys = new[] { "width", "hole" } }))).State;
+        Assert.Equal("PLAN_UNRESOLVED", Code(await adapter.ModelCallAsync(session, "engineering_native_code", Json(Code_("unresolved")))));
+    }
+}

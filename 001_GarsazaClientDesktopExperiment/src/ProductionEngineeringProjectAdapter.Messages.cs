@@ -31,6 +31,12 @@ internal sealed partial class ProductionEngineeringProjectAdapter
         "PLAN_UNRESOLVED" => "方案仍有未解决的结构，暂不能执行。",
         "PLAN_REQUIRES_NATIVE_CODE" => "按图方案须通过原生动作代码执行。",
         _ when code.StartsWith("PLAN_", StringComparison.Ordinal) => "建模方案不符合契约。",
+        "CURRENT_SESSION_REQUIRED" => "请先打开这个会话。",
+        "CLIPBOARD_IMAGE_INVALID" => "剪贴板图片无效，请使用 PNG 图片。",
+        "ATTACHMENT_NOT_IN_SESSION" or "ATTACHMENT_MISSING" or "ATTACHMENT_CHANGED" or "ATTACHMENT_PATH_NOT_SAFE" => "附件已变化或不可用，请重新添加。",
+        "MESSAGE_EMPTY" => "请输入消息内容。",
+        "MESSAGE_FILES_TOO_MANY" or "MESSAGE_IMAGES_TOO_MANY" => "一条消息最多附带 8 张图片。",
+        "MESSAGE_STOPPED" => "已停止，消息未发送。",
         _ => "操作未能完成，请稍后重试。"
     };
 }

@@ -55,6 +55,8 @@ internal sealed class AgentBridge : IAsyncDisposable
             "computer/takeover" => await host.TakeoverAsync(Text(parameters, "sessionId")),
             "chat/send" => await Send(parameters),
             "chat/stop" => await Stop(parameters),
+            "engineering/command" => await host.EngineeringCommandAsync(parameters, cancellationToken),
+            "engineering/read" => new { state = host.EngineeringState(Text(parameters, "sessionId")) },
             // The line server stops reading once this reply is written.
             "shutdown" => new { },
             _ => throw new IOException("PROTOCOL_REQUEST_INVALID")

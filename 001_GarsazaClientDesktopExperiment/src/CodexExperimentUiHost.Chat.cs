@@ -118,19 +118,19 @@ internal sealed partial class CodexExperimentUiHost
     {
         var options = new CodexExperimentOptions(current.CodexExecutable, Path.Combine(stateRoot, "runtime-home"), session.Workspace, sessions)
         {
-            DeveloperInstructions = EngineeringInstructions.Build("")
+            DeveloperInstructions = EngineeringInstructions.Build(""), DynamicTools = ProductionEngineeringProjectAdapter.Tools
         };
         return current.CredentialKind == "provider_key" ? options with { Model = current.Model, BaseUrl = current.BaseUrl, DirectProvider = true } : options;
     }
 
     /// <summary>Join point: a new turn runs (a steer joins the running one). Called under turns, never after that turn's end.</summary>
-    private void TurnStarted(string sessionId, string turnId) { }
+    private void TurnStarted(string sessionId, string turnId) => Engineering.EnableTurn(Read(sessionId));
 
     /// <summary>
     /// Join point: what a turn of the session was granted ends here: on its terminal event, before
     /// the UI hears of it; on a stop, before the interrupt; and when a send fails.
     /// </summary>
-    private void TurnEnded(string sessionId) { }
+    private void TurnEnded(string sessionId) => Engineering.DisableTurn(sessionId);
 
     /// <summary>The engine's events, on its read loop, for the session it runs.</summary>
     private void EngineEvent(CodexExperimentEvent value)
@@ -156,6 +156,9 @@ internal sealed partial class CodexExperimentUiHost
         var item = Member(Member(value.Payload, "item"), "type") is { ValueKind: JsonValueKind.String } type ? type.GetString() : null;
         switch (value.Method)
         {
+            case "item/tool/call" when value.RequestId is { } request:
+                _ = EngineeringToolAsync(sessionId, request, value.Payload);
+                break;
             case "item/agentMessage/delta":
                 Emit(sessionId, "progress", value.Text);
                 break;

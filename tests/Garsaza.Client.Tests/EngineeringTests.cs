@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Text.Json;
 using Garsaza.Client.Desktop.Experiment;
 
@@ -32,6 +34,77 @@ public class EngineeringTests
         sourceCoverage = new[] { new { sourceLocation = "主视图", featureIds = new[] { "outline", "hole1" }, description = "轮廓与孔" } },
         unresolved = unresolved ?? []
     };
+
+    sealed class Host : IAsyncDisposable
+    {
+        internal readonly CodexExperimentUiHost Ui;
+        internal readonly AgentBridge Bridge;
+        internal readonly ConcurrentQueue<ExperimentUiEvent> Events = new();
+        internal Host(string root)
+        {
+            Ui = new(root, Path.Combine(root, "projects"), "codex");
+            Bridge = new(new(root, "codex", "", false), Ui);
+            Bridge.Updated += Events.Enqueue;
+        }
+        internal async Task<JsonElement> Call(string method, object parameters) => JsonSerializer.SerializeToElement(await Bridge.DispatchAsync(method, Json(parameters)), JsonLineServer.Json);
+        internal async Task<string> Session() => (await Call("sessions/create", new { })).GetProperty("id").GetString()!;
+        public ValueTask DisposeAsync() => Bridge.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task AChatTurnCallsAnEngineeringToolAndTheUiHearsTheNewRevision()
+    {
+        using var temp = new TempWorkspace();
+        var repo = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repo, "Garsaza.Client.slnx"))) repo = Path.GetDirectoryName(repo)!;
+        using var model = Process.Start(new ProcessStartInfo("python3", [Path.Combine(repo, "stubs", "model-server", "server.py"), "0"]) { RedirectStandardOutput = true })!;
+        try
+        {
+            await using var host = new Host(temp.Root);
+            await host.Call("settings/save", new { credentialKind = "provider_key", baseUrl = $"https://127.0.0.1:{model.StandardOutput.ReadLine()}/v1", model = "stub-model", apiKey = "test-key" });
+            var id = await host.Session();
+            await host.Call("chat/send", new { sessionId = id, text = "请创建固定支架：长120 mm，孔距60 mm。stub:tool engineering_initialize_requirement {\"operationId\":\"init\",\"objectId\":\"bracket\",\"messageIndex\":0}" });
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            while (!host.Events.Any(e => e.Kind == "completed")) await Task.Delay(20, timeout.Token);
+
+            var state = (await host.Call("engineering/read", new { sessionId = id })).GetProperty("state");
+            Assert.Equal(state.GetProperty("revision").GetString(), host.Events.Single(e => e.Kind == "engineering").EngineeringRevision);
+            Assert.Equal(["q-width", "q-thickness", "q-holeDiameter", "q-holeCount"], state.GetProperty("questions").EnumerateArray().Select(q => q.GetProperty("questionId").GetString()));
+            // The reply is the tool's output: the state as the tool projected it.
+            var reply = JsonDocument.Parse(host.Ui.LoadSession(id).Messages[^1].Text).RootElement.GetProperty("state");
+            Assert.Equal(120, reply.GetProperty("parameters")[0].GetProperty("value").GetDouble());
+            Assert.Equal(state.GetProperty("revision").GetString(), reply.GetProperty("revision").GetString());
+        }
+        finally { model.Kill(); }
+    }
+
+    [Fact]
+    public async Task TheCustomersAnswersAndConfirmationMakeNewRevisions()
+    {
+        using var temp = new TempWorkspace();
+        await using var host = new Host(temp.Root);
+        var id = await host.Session();
+        host.Ui.RecordAcceptedMessage(id, "固定支架，长120 mm，宽80 mm，厚8 mm，孔距60 mm", host.Ui.PrepareMessage(id, "固定支架"));
+        var state = (await host.Ui.Engineering.ModelCallAsync(host.Ui.LoadSession(id), "engineering_initialize_requirement", Json(new { operationId = "init", objectId = "bracket", messageIndex = 0 }))).GetProperty("state");
+        string Text(string name) => state.GetProperty(name).GetString()!;
+        var revisions = new List<string> { Text("revision") };
+        foreach (var (question, value, unit) in new[] { ("q-holeDiameter", 10, "mm"), ("q-holeCount", 2, "count") })
+        {
+            state = (await host.Call("engineering/command", new { sessionId = id, objectId = "bracket", operationId = "answer-" + question, expectedRevision = Text("revision"), action = "answer_question",
+                payload = new { questionId = question, answerId = "a-" + question, value, unit, sourceIds = Array.Empty<string>() } })).GetProperty("state");
+            revisions.Add(Text("revision"));
+        }
+        Assert.Equal("awaiting_confirmation", Text("status"));
+        var confirmed = await host.Call("engineering/command", new { sessionId = id, objectId = "bracket", operationId = "confirm", expectedRevision = Text("revision"), action = "confirm_parameters",
+            payload = new { parameterRevision = Text("parameterRevision"), sourceRevision = Text("sourceRevision"), parameterKeys = ProductionEngineeringProjectAdapter.ParameterKeys } });
+        state = confirmed.GetProperty("state");
+        revisions.Add(Text("revision"));
+        Assert.Equal(("ready", "confirm"), (Text("status"), confirmed.GetProperty("operation").GetProperty("operationId").GetString()));
+        Assert.All(state.GetProperty("parameters").EnumerateArray(), p => Assert.Equal("confirmed", p.GetProperty("status").GetString()));
+        Assert.Equal(4, revisions.Distinct().Count());
+        Assert.Equal(revisions, host.Events.Where(e => e.Kind == "engineering").Select(e => e.EngineeringRevision));
+        Assert.Equal(Text("revision"), (await host.Call("engineering/read", new { sessionId = id })).GetProperty("state").GetProperty("revision").GetString());
+    }
 
     [Fact]
     public async Task ModelToolsAndCustomerCommandsAreRefusedWithTheirCodes()

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Garsaza.Client.Desktop.Experiment;
@@ -22,6 +23,46 @@ public class ProductSkillTests
             Path.GetRelativePath(source, path).Replace('\\', '/'), new FileInfo(path).Length, Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path))))).ToArray();
         File.WriteAllText(Path.Combine(source, "skill-pack-manifest.json"), JsonSerializer.Serialize(new ProductSkills.Pack("garsaza-engineering-skills", version,
             [new("demo-skill", "demo-skill", "skills/demo-skill/SKILL.md")], ["demo-skill"], [.. files.Select(change ?? (entry => entry))])));
+    }
+
+    /// <summary>Through the bridge with the real codex CLI and stubs/model-server: each host start makes a new engine at the first send.</summary>
+    [Fact]
+    public async Task TheEngineStartsWithThePackInItsHomeAndAConflictIsShown()
+    {
+        using var temp = new TempWorkspace();
+        var source = Pack(temp, "1", "first\n");
+        var repo = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repo, "Garsaza.Client.slnx"))) repo = Path.GetDirectoryName(repo)!;
+        using var model = Process.Start(new ProcessStartInfo("python3", [Path.Combine(repo, "stubs", "model-server", "server.py"), "0"]) { RedirectStandardOutput = true })!;
+        var baseUrl = $"https://127.0.0.1:{model.StandardOutput.ReadLine()}/v1";
+        var deployed = Path.Combine(temp.Root, "runtime-home", "skills", "garsaza-product", "demo-skill", "SKILL.md");
+        var id = "";
+        async Task<List<ExperimentUiEvent>> Turn()
+        {
+            await using var bridge = new AgentBridge(new(temp.Root, "codex", "", false), new(temp.Root, Path.Combine(temp.Root, "projects"), "codex", skillSource: source));
+            List<ExperimentUiEvent> events = [];
+            var ended = new TaskCompletionSource();
+            bridge.Updated += value => { lock (events) events.Add(value); if (value.Kind is "completed" or "error") ended.TrySetResult(); };
+            Task<object?> Call(string method, object parameters) => bridge.DispatchAsync(method, JsonSerializer.SerializeToElement(parameters));
+            await Call("settings/save", new { codexExecutable = "codex", credentialKind = "provider_key", baseUrl, model = "stub-model", apiKey = "test-key" });
+            if (id == "") id = ((ExperimentUiSession)(await Call("sessions/create", new { }))!).Id;
+            await Call("chat/send", new { sessionId = id, text = "你好" });
+            await ended.Task.WaitAsync(TimeSpan.FromSeconds(60));
+            return events;
+        }
+        try
+        {
+            Assert.Equal("completed", (await Turn())[^1].Kind);
+            Assert.Equal("first\n", File.ReadAllText(deployed));
+
+            File.AppendAllText(deployed, "edited\n");
+            Pack(temp, "2", "second\n");
+            var events = await Turn();
+            Assert.Equal("completed", events[^1].Kind);
+            Assert.Contains(events, e => e.Kind == "progress" && e.Text.StartsWith("产品技能未更新") && e.Text.Contains("demo-skill"));
+            Assert.Equal("first\nedited\n", File.ReadAllText(deployed));
+        }
+        finally { model.Kill(); }
     }
 
     [Fact]

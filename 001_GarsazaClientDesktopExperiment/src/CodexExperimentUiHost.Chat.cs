@@ -97,7 +97,15 @@ internal sealed partial class CodexExperimentUiHost
             await old.DisposeAsync();
         }
         var session = Read(id);
-        var client = new CodexExperimentClient(EngineOptions(current, session), () => Settings.ApiKey);
+        var options = EngineOptions(current, session);
+        // The product's skill pack goes into the engine's home first; a skill the user changed keeps the user's version.
+        if (Directory.Exists(skillSource) && ProductSkills.Install(skillSource, options.CodexHome) is { Ready: false } skills)
+        {
+            var notice = $"产品技能未更新：以下技能含有您的修改，已保留您的版本：{string.Join("、", skills.Conflicts)}。";
+            AddMessage(id, new("system", notice, DateTimeOffset.UtcNow));
+            Emit(id, "progress", notice);
+        }
+        var client = new CodexExperimentClient(options, () => Settings.ApiKey);
         client.EventReceived += EngineEvent;
         try { await client.StartOrResumeAsync(store.Read(id), session.Title); }
         catch

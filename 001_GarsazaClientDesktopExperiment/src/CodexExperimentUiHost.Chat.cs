@@ -118,19 +118,30 @@ internal sealed partial class CodexExperimentUiHost
     {
         var options = new CodexExperimentOptions(current.CodexExecutable, Path.Combine(stateRoot, "runtime-home"), session.Workspace, sessions)
         {
-            DeveloperInstructions = EngineeringInstructions.Build("")
+            DeveloperInstructions = EngineeringInstructions.Build(""),
+            AdditionalConfig = session.Id == activeSession ? computer?.AdditionalConfig : null
         };
         return current.CredentialKind == "provider_key" ? options with { Model = current.Model, BaseUrl = current.BaseUrl, DirectProvider = true } : options;
     }
 
-    /// <summary>Join point: a new turn runs (a steer joins the running one). Called under turns, never after that turn's end.</summary>
-    private void TurnStarted(string sessionId, string turnId) { }
+    /// <summary>
+    /// Join point: a new turn runs (a steer joins the running one). Called under turns, never after that turn's end.
+    /// The current session's lease gets a new generation.
+    /// </summary>
+    private void TurnStarted(string sessionId, string turnId)
+    {
+        if (sessionId == activeSession) computer?.Enable();
+    }
 
     /// <summary>
     /// Join point: what a turn of the session was granted ends here: on its terminal event, before
-    /// the UI hears of it; on a stop, before the interrupt; and when a send fails.
+    /// the UI hears of it; on a stop, before the interrupt; and when a send fails. An enabled lease is
+    /// revoked (a control-write failure ends the engine and is thrown).
     /// </summary>
-    private void TurnEnded(string sessionId) { }
+    private void TurnEnded(string sessionId)
+    {
+        if (computer?.Current.Enabled == true) RevokeComputerAsync("已停止电脑操作").GetAwaiter().GetResult();
+    }
 
     /// <summary>The engine's events, on its read loop, for the session it runs.</summary>
     private void EngineEvent(CodexExperimentEvent value)

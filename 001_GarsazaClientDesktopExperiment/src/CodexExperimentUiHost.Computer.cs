@@ -32,13 +32,17 @@ internal sealed partial class CodexExperimentUiHost
             helperDll: ComputerUseSession.PackagedHelper, fatalDiagnostic: AbortEngine);
     }
 
-    /// <summary>The user takes the mouse and keyboard back: the lease is revoked and the running turn interrupted.</summary>
+    /// <summary>
+    /// The user takes the mouse and keyboard back: as a stop, sends not yet dispatched are dropped,
+    /// the lease is revoked and the running turn interrupted.
+    /// </summary>
     internal async Task<ExperimentComputerState?> TakeoverAsync(string sessionId)
     {
         Existing(sessionId);
         if (sessionId != activeSession) throw new IOException("CURRENT_SESSION_REQUIRED");
+        Interlocked.Increment(ref stops);
         await RevokeComputerAsync("用户已接管电脑操作");
-        if (engine is { IsBusy: true } running) await running.InterruptAsync();
+        if (engine is { } client && client.Session?.Id == sessionId) await client.InterruptAsync();
         return computer?.Current;
     }
 

@@ -49,8 +49,9 @@ public sealed class CodexExperimentClient(CodexExperimentOptions options, Func<s
     public async Task StartOrResumeAsync(CodexExperimentSession? resumed, string title)
     {
         var start = options.CreateProcessStartInfo(apiKeyProvider());
-        // codex refuses a CODEX_HOME that does not exist yet.
+        // codex refuses a CODEX_HOME that does not exist yet, and cannot start in a missing working folder.
         Directory.CreateDirectory(options.CodexHome);
+        Directory.CreateDirectory(options.WorkspaceRoot);
         process = Process.Start(start) ?? throw new IOException("EXPERIMENT_ENGINE_START_FAILED");
         _ = process.StandardError.ReadToEndAsync();
         reader = Task.Run(ReadLoopAsync);

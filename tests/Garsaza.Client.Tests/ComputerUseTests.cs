@@ -1,4 +1,7 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.Text;
 using System.Text.Json;
 using Garsaza.Client.Desktop.Experiment;
@@ -184,5 +187,65 @@ public class ComputerUseTests
         Assert.True(late.GetProperty("reused").GetBoolean());
         Assert.Equal(editor, Process(late));
         Assert.Equal((2, 2), (platform.Starts, platform.Prepares));
+    }
+
+    [Fact]
+    public async Task TheLeaseFollowsTheTurnsAndATakeoverRevokesItAndInterrupts()
+    {
+        // The component installed as the package lays it out, beside the program's folder.
+        foreach (var file in new[] { ComputerUseSession.PackagedExecutable, ComputerUseSession.PackagedHelper })
+            File.WriteAllText(Directory.CreateDirectory(Path.GetDirectoryName(file)!).FullName + "/" + Path.GetFileName(file), "");
+        var repo = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repo, "Garsaza.Client.slnx"))) repo = Path.GetDirectoryName(repo)!;
+        using var model = System.Diagnostics.Process.Start(new ProcessStartInfo("python3", [Path.Combine(repo, "stubs", "model-server", "server.py"), "0"]) { RedirectStandardOutput = true })!;
+        using var temp = new TempWorkspace();
+        try
+        {
+            await using var bridge = new AgentBridge(new(temp.Root, "codex", "", true),
+                new(temp.Root, Path.Combine(temp.Root, "projects"), "codex", "", true));
+            ConcurrentQueue<ExperimentUiEvent> events = new();
+            bridge.Updated += events.Enqueue;
+            Task<object?> Call(string method, object parameters) => bridge.DispatchAsync(method, JsonSerializer.SerializeToElement(parameters));
+            await Call("settings/save", new { codexExecutable = "codex", credentialKind = "provider_key", model = "stub-model", apiKey = "test-key",
+                baseUrl = $"https://127.0.0.1:{model.StandardOutput.ReadLine()}/v1" });
+            var id = ((ExperimentUiSession)(await Call("sessions/create", new { }))!).Id;
+            var folder = Path.Combine(temp.Root, "computer-use", id);
+            (bool, string) Lease()
+            {
+                var control = Read(folder, "control.json");
+                return (control.GetProperty("enabled").GetBoolean(), control.GetProperty("generation").GetString()!);
+            }
+            async Task<ExperimentUiEvent> Until(Func<ExperimentUiEvent, bool> wanted)
+            {
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+                while (true)
+                {
+                    while (events.TryDequeue(out var value)) if (wanted(value)) return value;
+                    await Task.Delay(20, timeout.Token);
+                }
+            }
+
+            await Call("chat/send", new { sessionId = id, text = "你好" });
+            var (_, first) = Lease();
+            await Until(e => e.Kind == "completed");
+            Assert.Equal((false, first), Lease());
+
+            await Call("chat/send", new { sessionId = id, text = "stub:slow 30" });
+            var (enabled, generation) = Lease();
+            Assert.True(enabled && generation != first);
+            // The helper's state for this lease, with its screenshot, reaches the UI.
+            using (var bitmap = new Bitmap(8, 4)) bitmap.Save(Path.Combine(folder, "latest.png"), ImageFormat.Png);
+            File.WriteAllText(Path.Combine(folder, "state.tmp"), JsonSerializer.Serialize(new { generation, status = "observing", action = "观察窗口",
+                windowTitle = "记事本", windowId = "1", screenshotPath = Path.Combine(folder, "latest.png") }));
+            File.Move(Path.Combine(folder, "state.tmp"), Path.Combine(folder, "state.json"));
+            var seen = (await Until(e => e.Computer?.Status == "observing")).Computer!;
+            Assert.StartsWith("data:image/png;base64,", seen.ScreenshotDataUrl);
+
+            var state = (ExperimentComputerState)(await Call("computer/takeover", new { sessionId = id }))!;
+            Assert.Equal((false, "用户已接管电脑操作"), (state.Enabled, state.Action));
+            Assert.Equal((false, generation), Lease());
+            Assert.Equal("interrupted", (await Until(e => e.Kind == "completed")).Text);
+        }
+        finally { model.Kill(); }
     }
 }

@@ -97,7 +97,15 @@ internal sealed partial class CodexExperimentUiHost
             await old.DisposeAsync();
         }
         var session = Read(id);
-        var client = new CodexExperimentClient(EngineOptions(current, session), () => Settings.ApiKey);
+        var options = EngineOptions(current, session);
+        // The product's skill pack goes into the engine's home first; a skill the user changed keeps the user's version.
+        if (Directory.Exists(skillSource) && ProductSkills.Install(skillSource, options.CodexHome) is { Ready: false } skills)
+        {
+            var notice = $"产品技能未更新：以下技能含有您的修改，已保留您的版本：{string.Join("、", skills.Conflicts)}。";
+            AddMessage(id, new("system", notice, DateTimeOffset.UtcNow));
+            Emit(id, "progress", notice);
+        }
+        var client = new CodexExperimentClient(options, () => Settings.ApiKey);
         client.EventReceived += EngineEvent;
         try { await client.StartOrResumeAsync(store.Read(id), session.Title); }
         catch
@@ -118,19 +126,32 @@ internal sealed partial class CodexExperimentUiHost
     {
         var options = new CodexExperimentOptions(current.CodexExecutable, Path.Combine(stateRoot, "runtime-home"), session.Workspace, sessions)
         {
-            DeveloperInstructions = EngineeringInstructions.Build("")
+            DeveloperInstructions = EngineeringInstructions.Build(""), DynamicTools = ProductionEngineeringProjectAdapter.Tools,
+            AdditionalConfig = session.Id == activeSession ? computer?.AdditionalConfig : null
         };
         return current.CredentialKind == "provider_key" ? options with { Model = current.Model, BaseUrl = current.BaseUrl, DirectProvider = true } : options;
     }
 
-    /// <summary>Join point: a new turn runs (a steer joins the running one). Called under turns, never after that turn's end.</summary>
-    private void TurnStarted(string sessionId, string turnId) { }
+    /// <summary>
+    /// Join point: a new turn runs (a steer joins the running one). Called under turns, never after that turn's end.
+    /// The session's engineering tools are allowed, and the current session's lease gets a new generation.
+    /// </summary>
+    private void TurnStarted(string sessionId, string turnId)
+    {
+        Engineering.EnableTurn(Read(sessionId));
+        if (sessionId == activeSession) computer?.Enable();
+    }
 
     /// <summary>
     /// Join point: what a turn of the session was granted ends here: on its terminal event, before
-    /// the UI hears of it; on a stop, before the interrupt; and when a send fails.
+    /// the UI hears of it; on a stop, before the interrupt; and when a send fails. An enabled lease is
+    /// revoked (a control-write failure ends the engine and is thrown).
     /// </summary>
-    private void TurnEnded(string sessionId) { }
+    private void TurnEnded(string sessionId)
+    {
+        Engineering.DisableTurn(sessionId);
+        if (computer?.Current.Enabled == true) RevokeComputerAsync("已停止电脑操作").GetAwaiter().GetResult();
+    }
 
     /// <summary>The engine's events, on its read loop, for the session it runs.</summary>
     private void EngineEvent(CodexExperimentEvent value)
@@ -156,6 +177,9 @@ internal sealed partial class CodexExperimentUiHost
         var item = Member(Member(value.Payload, "item"), "type") is { ValueKind: JsonValueKind.String } type ? type.GetString() : null;
         switch (value.Method)
         {
+            case "item/tool/call" when value.RequestId is { } request:
+                _ = EngineeringToolAsync(sessionId, request, value.Payload);
+                break;
             case "item/agentMessage/delta":
                 Emit(sessionId, "progress", value.Text);
                 break;

@@ -18,7 +18,7 @@ internal sealed record ExperimentUiSession(string Id, string Title, string Works
 internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
 {
     private static readonly JsonSerializerOptions ReadOptions = new() { PropertyNameCaseInsensitive = true };
-    private readonly string root, projectsRoot, sessions, stateRoot;
+    private readonly string root, projectsRoot, sessions, stateRoot, skillSource;
     private readonly CodexExperimentSessionStore store;
     /// <summary>Held by a send from start to dispatch; archive and restore refuse rather than wait.</summary>
     private readonly SemaphoreSlim lifecycle = new(1, 1);
@@ -34,13 +34,15 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
     /// tools, computerUse, network and skillSource are the engine's tool file, the computer-use
     /// switch, the account service's HTTP handler and the product skill pack's folder; the sessions
     /// and settings kept here use none of them, the computer-use leases the switch. stateRoot
-    /// (default: root) holds per-session state and the engine's home.
+    /// (default: root) holds per-session state and the engine's home; skillSource defaults to the
+    /// engineering-tools folder beside the host's own folder.
     /// </summary>
     internal CodexExperimentUiHost(string root, string projectsRoot, string codexExecutable, string tools = "", bool computerUse = false,
         HttpMessageHandler? network = null, string? stateRoot = null, string? skillSource = null)
     {
         this.root = Path.GetFullPath(root); this.projectsRoot = Path.GetFullPath(projectsRoot);
         this.stateRoot = Path.GetFullPath(stateRoot ?? root);
+        this.skillSource = skillSource ?? Path.Combine(AppContext.BaseDirectory, "..", "engineering-tools");
         sendEvents = new(ProcessEngineEvent);
         sessions = Path.Combine(this.root, "sessions");
         Directory.CreateDirectory(sessions);

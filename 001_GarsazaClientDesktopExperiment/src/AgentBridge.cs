@@ -55,6 +55,7 @@ internal sealed class AgentBridge : IAsyncDisposable
             "computer/takeover" => await host.TakeoverAsync(Text(parameters, "sessionId")),
             "chat/send" => await Send(parameters),
             "chat/stop" => await Stop(parameters),
+            "requests/answer" => await Answer(parameters, cancellationToken),
             "engineering/command" => await host.EngineeringCommandAsync(parameters, cancellationToken),
             "engineering/read" => new { state = host.EngineeringState(Text(parameters, "sessionId")) },
             // The line server stops reading once this reply is written.
@@ -73,6 +74,15 @@ internal sealed class AgentBridge : IAsyncDisposable
     private async Task<object> Stop(JsonElement parameters)
     {
         await host.StopAsync(Text(parameters, "sessionId"));
+        return new { };
+    }
+
+    /// <summary>{sessionId, requestId, approve} answers an approval, {sessionId, requestId, answers: {questionId: [answer…]}} questions.</summary>
+    private async Task<object> Answer(JsonElement parameters, CancellationToken cancellationToken)
+    {
+        await host.AnswerRequestAsync(Text(parameters, "sessionId"), Text(parameters, "requestId"),
+            parameters.TryGetProperty("approve", out var approve) ? approve.GetBoolean() : null,
+            parameters.TryGetProperty("answers", out var answers) ? answers.Deserialize<Dictionary<string, string[]>>() : null, cancellationToken);
         return new { };
     }
 

@@ -180,6 +180,9 @@ internal sealed partial class CodexExperimentUiHost
             case "item/tool/call" when value.RequestId is { } request:
                 _ = EngineeringToolAsync(sessionId, request, value.Payload);
                 break;
+            case "item/commandExecution/requestApproval" or "item/fileChange/requestApproval" or "item/tool/requestUserInput" when value.RequestId is { } asked:
+                Ask(sessionId, asked, value);
+                break;
             case "item/agentMessage/delta":
                 Emit(sessionId, "progress", value.Text);
                 break;
@@ -190,6 +193,7 @@ internal sealed partial class CodexExperimentUiHost
                 AddMessage(sessionId, new("assistant", value.Text, DateTimeOffset.UtcNow));
                 break;
             case "turn/completed" or "garsaza/engine/disconnected" when value.TurnId is { } turnId:
+                ForgetEngineRequests(sessionId);
                 var diagnostic = sessionId + "/" + turnId;
                 lock (terminals)
                     if (!terminals.Add(diagnostic)) return;

@@ -16,6 +16,7 @@ internal sealed partial class CodexExperimentUiHost
     {
         var adapter = new ProductionEngineeringProjectAdapter(stateRoot, () => Path.Combine(stateRoot, "native-configuration.json"));
         adapter.Changed += (id, revision) => Updated?.Invoke(new(id, "engineering", "工程状态已更新", EngineeringRevision: revision));
+        adapter.Changed += (id, _) => AskEngineering(id);
         return adapter;
     });
 

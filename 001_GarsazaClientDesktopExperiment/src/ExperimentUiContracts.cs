@@ -29,5 +29,10 @@ internal sealed record ExperimentUiEvent(
     IReadOnlyList<ExperimentUiAttachment>? Attachments = null,
     ExperimentComputerState? Computer = null,
     string? EngineeringRevision = null);
-/// <summary>An engine request shown to the UI: its id, kind (an approval or a question), title and detail.</summary>
-internal sealed record ExperimentUiRequest(string Id, string Kind, string Title, string Detail);
+/// <summary>
+/// A request shown to the UI: its id, kind ("approval", "question" from the engine, or "engineering" for an
+/// open question of the engineering task), title and detail, and the questions to answer.
+/// </summary>
+internal sealed record ExperimentUiRequest(string Id, string Kind, string Title, string Detail, IReadOnlyList<ExperimentUiQuestion>? Questions = null);
+/// <summary>One question to answer: the id its answer is bound to, its header and its options (none: free text).</summary>
+internal sealed record ExperimentUiQuestion(string Id, string Header, IReadOnlyList<string> Options);

@@ -11,7 +11,7 @@ internal static class HostChecks
     /// <summary>Checks whose runners wait for their parts of the host, with the part each waits for.</summary>
     private static readonly (string Check, string WaitsFor)[] Waiting =
     [
-        ("ChatCardChecks", "requests"), ("TaskLogChecks", "task log")
+        ("TaskLogChecks", "task log")
     ];
 
     internal static async Task<int> RunAsync()
@@ -59,6 +59,7 @@ internal static class HostChecks
         })) return 1;
         if (!await Run("ComputerSnapshotChecks", async root => await ComputerSnapshotChecks.RunAsync(root, executable, check))) return 1;
         if (!await Run("ComputerUseChecks", async root => { await ComputerUseChecks.RunAsync(root, executable, check, rejected); return null; })) return 1;
+        if (!await Run("ChatCardChecks", root => Task.FromResult<object?>(ChatCardChecks.Run(root)))) return 1;
         if (!await Run("ComputerLeaseChecks", async root => await ComputerLeaseChecks.RunAsync(root, executable, check))) return 1;
         foreach (var (name, waitsFor) in Waiting) Report(new { check = name, waitsFor });
         // Last: it needs Windows (user32 windows, the Windows Forms window fixture) and elsewhere fails with their own errors.

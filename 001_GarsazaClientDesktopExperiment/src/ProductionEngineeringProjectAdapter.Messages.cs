@@ -38,6 +38,8 @@ internal sealed partial class ProductionEngineeringProjectAdapter
         "MESSAGE_FILES_TOO_MANY" or "MESSAGE_IMAGES_TOO_MANY" => "一条消息最多附带 8 张图片。",
         "MESSAGE_STOPPED" => "已停止，消息未发送。",
         "SKILL_PACK_LINK_NOT_ALLOWED" or "SKILL_PACK_MANIFEST_INVALID" or "SKILL_PACK_PATH_INVALID" or "SKILL_PACK_FILE_UNDECLARED" or "SKILL_PACK_FILE_MISMATCH" => "产品技能包已损坏或被改动，请重新安装客户端。",
+        "EXPERIMENT_REQUEST_UNKNOWN" => "该请求不存在或已处理。",
+        "QUESTION_UNANSWERED" => "请回答全部问题。",
         _ => "操作未能完成，请稍后重试。"
     };
 }

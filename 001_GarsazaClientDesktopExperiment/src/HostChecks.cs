@@ -14,7 +14,7 @@ internal static class HostChecks
         ("ModelFailureChecks", "chat"), ("EngineeringInstructionChecks", "chat"), ("ComputerLeaseChecks", "chat, computer use"),
         ("SessionArchiveChecks", "chat, attachments"), ("ImageMessageChecks", "attachments"), ("ChatCardChecks", "requests"),
         ("RepairRequirementChecks", "engineering"), ("ComputerUseChecks", "computer use"), ("ComputerSnapshotChecks", "computer use"),
-        ("ApplicationLaunchChecks", "computer use"), ("TaskLogChecks", "task log"), ("ProductSkillChecks", "product skills")
+        ("ApplicationLaunchChecks", "computer use"), ("ProductSkillChecks", "product skills")
     ];
 
     internal static async Task<int> RunAsync()
@@ -48,6 +48,7 @@ internal static class HostChecks
         }
 
         if (!await Run("SendEventChecks", _ => { SendEventChecks.Run(check); return Task.FromResult<object?>(null); })) return 1;
+        if (!await Run("TaskLogChecks", TaskLogChecks.RunAsync)) return 1;
         foreach (var (name, waitsFor) in Waiting) Report(new { check = name, waitsFor });
         return 0;
     }

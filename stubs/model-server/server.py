@@ -30,11 +30,16 @@ def echo(match, text, images):
 def slow(match, text, images):
     return echo(match, text, images)[0], float(match.group(1))
 
-# (pattern on the last user text, handler). A handler returns (reply text, seconds to stream it) or
-# (HTTP status, error body) to refuse the request.
+def run(match, text, images):
+    """Asks codex to run the command through its exec_command tool; its result ends the turn (Handler.do_POST)."""
+    return {"type": "function_call", "name": "exec_command", "arguments": json.dumps({"cmd": match.group(1)})}, 0
+
+# (pattern on the last user text, handler). A handler returns (reply text or tool call, seconds to
+# stream it) or (HTTP status, error body) to refuse the request.
 RULES = [
     (re.compile(r"stub:fail(?: (\d{3}))?"), fail),
     (re.compile(r"stub:slow (\d+(?:\.\d+)?)"), slow),
+    (re.compile(r"stub:run (.+)"), run),
     (re.compile(r"(?s).*"), echo),
 ]
 
@@ -44,6 +49,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
     def do_POST(self):
         body = json.loads(self.rfile.read(int(self.headers.get("Content-Length") or 0)) or b"{}")
         if not self.path.rstrip("/").endswith("/responses"): return self.json(404, {"error": {"message": "not found"}})
+        # A tool's result, the request after a stub:run call, is answered in plain words.
+        if (body.get("input") or [{}])[-1].get("type") == "function_call_output": return self.stream("命令已运行。", 0)
         text, images = user_message(body)
         pattern, handler = next((p, h) for p, h in RULES if p.search(text))
         first, second = handler(pattern.search(text), text, images)
@@ -68,13 +75,16 @@ class Handler(http.server.BaseHTTPRequestHandler):
             self.wfile.write(f"event: {kind}\ndata: {json.dumps({'type': kind, **fields})}\n\n".encode())
             self.wfile.flush()
         event("response.created", response={"id": response})
-        event("response.output_item.added", output_index=0, item={"type": "message", "id": item, "role": "assistant", "content": []})
-        parts = [reply[i:i + 8] for i in range(0, len(reply), 8)]
-        for part in parts:
-            time.sleep(seconds / len(parts))
-            event("response.output_text.delta", item_id=item, output_index=0, content_index=0, delta=part)
-        event("response.output_item.done", output_index=0, item={"type": "message", "id": item, "role": "assistant",
-            "content": [{"type": "output_text", "text": reply, "annotations": []}]})
+        if isinstance(reply, dict):
+            event("response.output_item.done", output_index=0, item={**reply, "id": "fc_" + uuid.uuid4().hex, "call_id": "call_" + uuid.uuid4().hex})
+        else:
+            event("response.output_item.added", output_index=0, item={"type": "message", "id": item, "role": "assistant", "content": []})
+            parts = [reply[i:i + 8] for i in range(0, len(reply), 8)]
+            for part in parts:
+                time.sleep(seconds / len(parts))
+                event("response.output_text.delta", item_id=item, output_index=0, content_index=0, delta=part)
+            event("response.output_item.done", output_index=0, item={"type": "message", "id": item, "role": "assistant",
+                "content": [{"type": "output_text", "text": reply, "annotations": []}]})
         event("response.completed", response={"id": response, "usage": {"input_tokens": 0, "input_tokens_details": {"cached_tokens": 0},
             "output_tokens": 0, "output_tokens_details": {"reasoning_tokens": 0}, "total_tokens": 0}})
         self.close_connection = True

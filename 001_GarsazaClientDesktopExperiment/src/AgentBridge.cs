@@ -17,16 +17,18 @@ internal sealed record AgentHostOptions(string Root, string Executable, string T
 internal sealed class AgentBridge : IAsyncDisposable
 {
     private readonly CodexExperimentUiHost host;
+    private readonly TaskLogSync taskLog;
     private int disposed;
 
     /// <summary>
-    /// The fixtures and checks also pass a switch (false) and a reference (null) that nothing here
-    /// reads yet; their shape follows TaskLogSync's (start switch, transport), whose issue gives them use.
+    /// The task log lives under root/task-log; startTaskLog starts its periodic upload, through
+    /// taskLogTransport or else the host's account service.
     /// </summary>
     internal AgentBridge(AgentHostOptions options, CodexExperimentUiHost host, bool startTaskLog = true,
         Func<string, object, CancellationToken, Task<JsonElement>>? taskLogTransport = null)
     {
         this.host = host;
+        host.TaskLog = taskLog = new(Path.Combine(options.Root, "task-log"), () => host.Settings, taskLogTransport ?? host.UploadTaskLogAsync, startTaskLog);
         Secrets.Remember(host.Settings.ApiKey);
         host.Updated += Forward;
     }
@@ -46,6 +48,8 @@ internal sealed class AgentBridge : IAsyncDisposable
             "sessions/load" => host.LoadSession(Text(parameters, "id")),
             "sessions/archive" => host.ArchiveSession(Text(parameters, "id")),
             "sessions/restore" => host.RestoreSession(Text(parameters, "id")),
+            "taskLog/status" => taskLog.Status(),
+            "taskLog/setEnabled" => SetTaskLog(parameters),
             // The line server stops reading once this reply is written.
             "shutdown" => new { },
             _ => throw new IOException("PROTOCOL_REQUEST_INVALID")
@@ -62,6 +66,13 @@ internal sealed class AgentBridge : IAsyncDisposable
         return settings;
     }
 
+    private object SetTaskLog(JsonElement parameters)
+    {
+        taskLog.SetEnabled(parameters.TryGetProperty("enabled", out var enabled) && enabled.ValueKind is JsonValueKind.True or JsonValueKind.False
+            ? enabled.GetBoolean() : throw new IOException("PROTOCOL_PARAMS_INVALID"));
+        return taskLog.Status();
+    }
+
     internal static string Text(JsonElement parameters, string name) =>
         parameters.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()! : throw new IOException("PROTOCOL_PARAMS_INVALID");
 
@@ -71,6 +82,7 @@ internal sealed class AgentBridge : IAsyncDisposable
     {
         if (Interlocked.Exchange(ref disposed, 1) == 1) return;
         host.Updated -= Forward;
+        await taskLog.DisposeAsync();
         await host.DisposeAsync();
     }
 

@@ -39,6 +39,7 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
         HttpMessageHandler? network = null, string? stateRoot = null)
     {
         this.root = Path.GetFullPath(root); this.projectsRoot = Path.GetFullPath(projectsRoot);
+        accountService = network is null ? new() : new(network, false);
         sessions = Path.Combine(this.root, "sessions");
         Directory.CreateDirectory(sessions);
         store = new(sessions);

@@ -40,9 +40,8 @@ internal sealed class TaskLogSync : IAsyncDisposable
         loop = start ? Task.Run(RunAsync) : Task.CompletedTask;
     }
 
-    /// <summary>32 lowercase hex naming the account at its service; entries of one owner are never sent for another.</summary>
-    internal static string Owner(ExperimentUiSettings settings) =>
-        Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(settings.BaseUrl + "\n" + settings.Account)))[..32];
+    /// <summary>32 lowercase hex naming the account; entries of one owner are never sent for another.</summary>
+    internal static string Owner(ExperimentUiSettings settings) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(settings.Account)))[..32];
 
     /// <summary>The entry for a completed tool item or turn; null for everything else, chat included.</summary>
     internal static TaskLogEntry? Project(string owner, string taskId, CodexExperimentEvent value)

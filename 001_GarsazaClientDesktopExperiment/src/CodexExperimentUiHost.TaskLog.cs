@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 using Garsaza.Client.Core.Experiment;
 
@@ -21,7 +22,7 @@ internal sealed partial class CodexExperimentUiHost
     /// <summary>POST {BaseUrl}/task-logs with the credential as Bearer; a refusal is an HttpRequestException, so the entries stay queued.</summary>
     internal async Task<JsonElement> UploadTaskLogAsync(string token, object body, CancellationToken cancellationToken)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, Settings.BaseUrl.TrimEnd('/') + "/task-logs") { Content = JsonContent.Create(body) };
+        using var request = new HttpRequestMessage(HttpMethod.Post, Settings.BaseUrl.TrimEnd('/') + "/task-logs") { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
         request.Headers.Authorization = new("Bearer", token);
         using var response = await accountService.SendAsync(request, cancellationToken);
         response.EnsureSuccessStatusCode();

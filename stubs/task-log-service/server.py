@@ -16,9 +16,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
         if not self.path.rstrip("/").endswith("/task-logs"): return self.json(404, {"error": "not found"})
         if not self.headers.get("Authorization", "").startswith("Bearer ") or len(self.headers["Authorization"]) <= 7:
             return self.json(401, {"error": "credential required"})
-        accepted = [e["eventId"] for e in body.get("events", []) if isinstance(e, dict) and isinstance(e.get("eventId"), str)]
-        with lock: events.update((e["eventId"], e) for e in body["events"] if e.get("eventId") in accepted)
-        self.json(200, {"acceptedEventIds": accepted})
+        received = [e for e in body.get("events", []) if isinstance(e, dict) and isinstance(e.get("eventId"), str)]
+        with lock: events.update((e["eventId"], e) for e in received)
+        self.json(200, {"acceptedEventIds": [e["eventId"] for e in received]})
 
     def do_GET(self):
         if not self.path.rstrip("/").endswith("/task-logs"): return self.json(404, {"error": "not found"})

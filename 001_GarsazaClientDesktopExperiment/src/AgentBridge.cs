@@ -17,16 +17,18 @@ internal sealed record AgentHostOptions(string Root, string Executable, string T
 internal sealed class AgentBridge : IAsyncDisposable
 {
     private readonly CodexExperimentUiHost host;
+    private readonly TaskLogSync taskLog;
     private int disposed;
 
     /// <summary>
-    /// The fixtures and checks also pass a switch (false) and a reference (null) that nothing here
-    /// reads yet; their shape follows TaskLogSync's (start switch, transport), whose issue gives them use.
+    /// The task log lives under root/task-log; startTaskLog starts its periodic upload, through
+    /// taskLogTransport or else the host's account service.
     /// </summary>
     internal AgentBridge(AgentHostOptions options, CodexExperimentUiHost host, bool startTaskLog = true,
         Func<string, object, CancellationToken, Task<JsonElement>>? taskLogTransport = null)
     {
         this.host = host;
+        host.TaskLog = taskLog = new(Path.Combine(options.Root, "task-log"), () => host.Settings, taskLogTransport ?? host.UploadTaskLogAsync, startTaskLog);
         Secrets.Remember(host.Settings.ApiKey);
         host.Updated += Forward;
     }
@@ -57,6 +59,8 @@ internal sealed class AgentBridge : IAsyncDisposable
             "chat/stop" => await Stop(parameters),
             "engineering/command" => await host.EngineeringCommandAsync(parameters, cancellationToken),
             "engineering/read" => new { state = host.EngineeringState(Text(parameters, "sessionId")) },
+            "taskLog/status" => taskLog.Status(),
+            "taskLog/setEnabled" => SetTaskLog(parameters),
             // The line server stops reading once this reply is written.
             "shutdown" => new { },
             _ => throw new IOException("PROTOCOL_REQUEST_INVALID")
@@ -87,6 +91,13 @@ internal sealed class AgentBridge : IAsyncDisposable
         return settings;
     }
 
+    private object SetTaskLog(JsonElement parameters)
+    {
+        taskLog.SetEnabled(parameters.TryGetProperty("enabled", out var enabled) && enabled.ValueKind is JsonValueKind.True or JsonValueKind.False
+            ? enabled.GetBoolean() : throw new IOException("PROTOCOL_PARAMS_INVALID"));
+        return taskLog.Status();
+    }
+
     internal static string Text(JsonElement parameters, string name) =>
         parameters.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()! : throw new IOException("PROTOCOL_PARAMS_INVALID");
 
@@ -96,6 +107,7 @@ internal sealed class AgentBridge : IAsyncDisposable
     {
         if (Interlocked.Exchange(ref disposed, 1) == 1) return;
         host.Updated -= Forward;
+        await taskLog.DisposeAsync();
         await host.DisposeAsync();
     }
 

@@ -11,7 +11,7 @@ internal static class HostChecks
     /// <summary>Checks whose runners wait for their parts of the host, with the part each waits for.</summary>
     private static readonly (string Check, string WaitsFor)[] Waiting =
     [
-        ("ChatCardChecks", "requests"), ("TaskLogChecks", "task log")
+        ("ChatCardChecks", "requests")
     ];
 
     internal static async Task<int> RunAsync()
@@ -47,6 +47,7 @@ internal static class HostChecks
         if (!await Run("SendEventChecks", _ => { SendEventChecks.Run(check); return Task.FromResult<object?>(null); })) return 1;
         if (!await Run("ProductSkillChecks", async root => { await ProductSkillChecks.RunAsync(root, check, rejected); return null; })) return 1;
         if (!await Run("RepairRequirementChecks", RepairRequirementChecks.RunAsync)) return 1;
+        if (!await Run("TaskLogChecks", TaskLogChecks.RunAsync)) return 1;
         if (!await Run("ModelFailureChecks", async root => await ModelFailureChecks.RunAsync(root))) return 1;
         if (!await Run("EngineeringInstructionChecks", async root => await EngineeringInstructionChecks.RunAsync(root, executable, check))) return 1;
         if (!await Run("SessionArchiveChecks", async root => await SessionArchiveChecks.RunAsync(root, executable, check))) return 1;

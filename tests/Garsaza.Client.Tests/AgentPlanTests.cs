@@ -19,8 +19,7 @@ public sealed class CadWorkspace : IDisposable
 
     public CadWorkspace()
     {
-        var repo = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(repo, "Garsaza.Client.slnx"))) repo = Path.GetDirectoryName(repo)!;
+        var repo = StandIns.Repo;
         Temp.File("solidworks/interop/SolidWorks.Interop.sldworks.dll", "sldworks");
         Temp.File("solidworks/interop/SolidWorks.Interop.swconst.dll", "swconst");
         var configuration = Temp.File("solidworks/solidworks.json", JsonSerializer.Serialize(new

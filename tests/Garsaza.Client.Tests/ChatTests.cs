@@ -7,7 +7,7 @@ using Garsaza.Client.Desktop.Experiment;
 namespace Garsaza.Client.Tests;
 
 /// <summary>Chat through the agent bridge against the real codex CLI and stubs/model-server.</summary>
-public sealed class ChatTests : IAsyncDisposable
+public sealed class ChatTests : IAsyncLifetime
 {
     private readonly TempWorkspace temp = new();
     private readonly Process model;
@@ -18,16 +18,15 @@ public sealed class ChatTests : IAsyncDisposable
 
     public ChatTests()
     {
-        var repo = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(repo, "Garsaza.Client.slnx"))) repo = Path.GetDirectoryName(repo)!;
-        model = Process.Start(new ProcessStartInfo("python3", [Path.Combine(repo, "stubs", "model-server", "server.py"), "0"]) { RedirectStandardOutput = true })!;
-        baseUrl = $"https://127.0.0.1:{model.StandardOutput.ReadLine()}/v1";
+        (model, baseUrl) = StandIns.Start("model-server");
         host = new(temp.Root, Path.Combine(temp.Root, "projects"), "codex");
         bridge = new(new(temp.Root, "codex", "", false), host);
         bridge.Updated += events.Enqueue;
     }
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         await bridge.DisposeAsync();
         model.Kill();

@@ -14,10 +14,7 @@ public sealed class CodexClientTests : IDisposable
 
     public CodexClientTests()
     {
-        var repo = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(repo, "Garsaza.Client.slnx"))) repo = Path.GetDirectoryName(repo)!;
-        model = Process.Start(new ProcessStartInfo("python3", [Path.Combine(repo, "stubs", "model-server", "server.py"), "0"]) { RedirectStandardOutput = true })!;
-        baseUrl = $"https://127.0.0.1:{model.StandardOutput.ReadLine()}/v1";
+        (model, baseUrl) = StandIns.Start("model-server");
         Directory.CreateDirectory(Path.Combine(temp.Root, "workspace"));
     }
 

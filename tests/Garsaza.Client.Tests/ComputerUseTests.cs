@@ -195,9 +195,7 @@ public class ComputerUseTests
         // The component installed as the package lays it out, beside the program's folder.
         foreach (var file in new[] { ComputerUseSession.PackagedExecutable, ComputerUseSession.PackagedHelper })
             File.WriteAllText(Directory.CreateDirectory(Path.GetDirectoryName(file)!).FullName + "/" + Path.GetFileName(file), "");
-        var repo = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(repo, "Garsaza.Client.slnx"))) repo = Path.GetDirectoryName(repo)!;
-        using var model = System.Diagnostics.Process.Start(new ProcessStartInfo("python3", [Path.Combine(repo, "stubs", "model-server", "server.py"), "0"]) { RedirectStandardOutput = true })!;
+        var (model, baseUrl) = StandIns.Start("model-server");
         using var temp = new TempWorkspace();
         try
         {
@@ -207,7 +205,7 @@ public class ComputerUseTests
             bridge.Updated += events.Enqueue;
             Task<object?> Call(string method, object parameters) => bridge.DispatchAsync(method, JsonSerializer.SerializeToElement(parameters));
             await Call("settings/save", new { codexExecutable = "codex", credentialKind = "provider_key", model = "stub-model", apiKey = "test-key",
-                baseUrl = $"https://127.0.0.1:{model.StandardOutput.ReadLine()}/v1" });
+                baseUrl });
             var id = ((ExperimentUiSession)(await Call("sessions/create", new { }))!).Id;
             var folder = Path.Combine(temp.Root, "computer-use", id);
             (bool, string) Lease()

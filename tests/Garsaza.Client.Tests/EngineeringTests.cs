@@ -55,13 +55,11 @@ public class EngineeringTests
     public async Task AChatTurnCallsAnEngineeringToolAndTheUiHearsTheNewRevision()
     {
         using var temp = new TempWorkspace();
-        var repo = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(repo, "Garsaza.Client.slnx"))) repo = Path.GetDirectoryName(repo)!;
-        using var model = Process.Start(new ProcessStartInfo("python3", [Path.Combine(repo, "stubs", "model-server", "server.py"), "0"]) { RedirectStandardOutput = true })!;
+        var (model, baseUrl) = StandIns.Start("model-server");
         try
         {
             await using var host = new Host(temp.Root);
-            await host.Call("settings/save", new { credentialKind = "provider_key", baseUrl = $"https://127.0.0.1:{model.StandardOutput.ReadLine()}/v1", model = "stub-model", apiKey = "test-key" });
+            await host.Call("settings/save", new { credentialKind = "provider_key", baseUrl, model = "stub-model", apiKey = "test-key" });
             var id = await host.Session();
             await host.Call("chat/send", new { sessionId = id, text = "请创建固定支架：长120 mm，孔距60 mm。stub:tool engineering_initialize_requirement {\"operationId\":\"init\",\"objectId\":\"bracket\",\"messageIndex\":0}" });
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));

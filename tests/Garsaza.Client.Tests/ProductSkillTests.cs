@@ -31,10 +31,7 @@ public class ProductSkillTests
     {
         using var temp = new TempWorkspace();
         var source = Pack(temp, "1", "first\n");
-        var repo = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(repo, "Garsaza.Client.slnx"))) repo = Path.GetDirectoryName(repo)!;
-        using var model = Process.Start(new ProcessStartInfo("python3", [Path.Combine(repo, "stubs", "model-server", "server.py"), "0"]) { RedirectStandardOutput = true })!;
-        var baseUrl = $"https://127.0.0.1:{model.StandardOutput.ReadLine()}/v1";
+        var (model, baseUrl) = StandIns.Start("model-server");
         var deployed = Path.Combine(temp.Root, "runtime-home", "skills", "garsaza-product", "demo-skill", "SKILL.md");
         var id = "";
         async Task<List<ExperimentUiEvent>> Turn()

@@ -11,14 +11,6 @@ public class TaskLogTests
 {
     static readonly HttpClient Http = new();
 
-    static (Process Process, string BaseUrl) Stub(string name)
-    {
-        var repo = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(repo, "Garsaza.Client.slnx"))) repo = Path.GetDirectoryName(repo)!;
-        var process = Process.Start(new ProcessStartInfo("python3", [Path.Combine(repo, "stubs", name, "server.py"), "0"]) { RedirectStandardOutput = true })!;
-        return (process, $"https://127.0.0.1:{process.StandardOutput.ReadLine()}/v1");
-    }
-
     /// <summary>
     /// A chat turn in which codex runs a command: its entries wait while the service is down and
     /// after a restart, none go while the switch is off, and then they reach the service at the
@@ -28,7 +20,7 @@ public class TaskLogTests
     public async Task AChatTurnsCommandIsQueuedKeptAndUploadedWithoutItsTextOrOutput()
     {
         using var temp = new TempWorkspace();
-        var (model, modelUrl) = Stub("model-server");
+        var (model, modelUrl) = StandIns.Start("model-server");
         Process? service = null;
         CodexExperimentUiHost host = null!;
         AgentBridge bridge = null!;
@@ -61,7 +53,7 @@ public class TaskLogTests
             Open();
             Assert.Equal(2, await Pending());
 
-            (service, var serviceUrl) = Stub("task-log-service");
+            (service, var serviceUrl) = StandIns.Start("task-log-service");
             await Call("settings/save", new { baseUrl = serviceUrl });
             Assert.False((await Call("taskLog/setEnabled", new { enabled = false })).GetProperty("enabled").GetBoolean());
             await host.TaskLog!.FlushAsync(CancellationToken.None);

@@ -13,3 +13,22 @@ public sealed class TempWorkspace : IDisposable
     }
     public void Dispose() { try { Directory.Delete(Root, true); } catch (IOException) { } }
 }
+
+/// <summary>The checkout's stand-ins (stubs/), started on a free port of this machine.</summary>
+public static class StandIns
+{
+    public static readonly string Repo = Find();
+    static string Find()
+    {
+        var repo = AppContext.BaseDirectory;
+        while (!System.IO.File.Exists(Path.Combine(repo, "Garsaza.Client.slnx"))) repo = Path.GetDirectoryName(repo)!;
+        return repo;
+    }
+
+    /// <summary>Starts stubs/NAME/server.py, which prints its port first; the caller ends the process.</summary>
+    public static (System.Diagnostics.Process Process, string BaseUrl) Start(string name)
+    {
+        var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", [Path.Combine(Repo, "stubs", name, "server.py"), "0"]) { RedirectStandardOutput = true })!;
+        return (process, $"https://127.0.0.1:{process.StandardOutput.ReadLine()}/v1");
+    }
+}

@@ -45,6 +45,8 @@ internal static class NativeCodeAcceptance
             // Sending the identical action again must return a verified result with the same input
             // hash as the first run.
             if (repeatedOutput.GetProperty("status").GetString() != "verified" || repeatedOutput.GetProperty("inputHash").GetString() != output.GetProperty("inputHash").GetString()) throw new IOException("IDEMPOTENT_RECEIPT_CHECK_FAILED");
+            // The run moved the task on: the customer's change names the revision it left.
+            state = repeatedOutput.GetProperty("state");
             // Changing the hole pitch from 60 to 70 mm creates a new revision, which should make
             // the first native result stale.
             var changed = await adapter.CommandAsync(session, new EngineeringCommand("bracket", "pitch-70", state.GetProperty("revision").GetString()!, "update_parameter", Element(new { key="holePitch", value=70, unit="mm", reason="Synthetic customer acceptance: change pitch to 70 mm", sourceIds=Array.Empty<string>() })), default);

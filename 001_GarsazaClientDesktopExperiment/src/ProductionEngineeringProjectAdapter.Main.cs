@@ -41,15 +41,14 @@ internal sealed partial class ProductionEngineeringProjectAdapter(string hostRoo
     internal static readonly string[] ParameterKeys = ["length", "width", "thickness", "holeDiameter", "holeCount", "holePitch"];
     private static readonly Dictionary<string, string> Labels = new() { ["length"] = "长度", ["width"] = "宽度", ["thickness"] = "厚度", ["holeDiameter"] = "孔径", ["holeCount"] = "孔数", ["holePitch"] = "孔中心距" };
     private readonly Dictionary<string, EngineeringContext> contexts = [];
-    /// <summary>Null until a native helper is set up: the recovery tool and command are then refused with NATIVE_NOT_AVAILABLE.</summary>
-    private readonly IEngineeringNativeTransport? transport = transport;
+    /// <summary>The native CAD helper; by default the one the saved settings name (EngineeringNativeTransport).</summary>
+    private readonly IEngineeringNativeTransport transport = transport ?? new EngineeringNativeTransport(hostRoot, nativeConfigPath);
 
     public event Action<string, string>? Changed;
-#pragma warning disable CS0067 // Raised by the native runs.
+    /// <summary>Session id and the step a native run has reached.</summary>
     internal event Action<string, string>? NativeProgress;
-#pragma warning restore CS0067
 
-    /// <summary>The template path the native runs use.</summary>
+    /// <summary>The native host configuration the runs use (JSON: workspaceRoot, templates, interop folder).</summary>
     internal Func<string> NativeConfigPath { get; } = nativeConfigPath;
 
     /// <summary>The tools as the engine's dynamic tools: name, description and the argument names each requires.</summary>
@@ -61,6 +60,7 @@ internal sealed partial class ProductionEngineeringProjectAdapter(string hostRoo
         Tool("engineering_propose_drawing_plan", "登记按图建模方案、动态参数与原图依据。", "operationId", "objectId", "messageIndex", "attachmentPaths", "plan"),
         Tool("engineering_revise_drawing_plan", "修订已有方案，保留已知尺寸和答案。", "operationId", "objectId", "expectedRevision", "messageIndex", "attachmentPaths", "plan"),
         Tool("engineering_native_code", "客户确认参数后，以受支持的动作代码在原生软件中建模并读回。", "requestId", "objectId", "revision", "parameterRevision", "sourceRevision", "application", "code"),
+        Tool("engineering_native_code_status", "读取一次原生执行的当前状态；参数或文件变化后为 stale。", "requestId"),
         Tool("engineering_native_action", "旧固定支架任务的原生动作。", "requestId", "objectId", "revision", "parameterRevision", "sourceRevision", "action"),
         Tool("engineering_inspect_recovery", "停止或中断后只读检查实际文档，等待客户确认恢复。", "operationId", "objectId", "expectedRevision", "priorOperationId")
     ];
@@ -85,7 +85,7 @@ internal sealed partial class ProductionEngineeringProjectAdapter(string hostRoo
     public async Task<EngineeringCommandOutcome> CommandAsync(ExperimentUiSession session, EngineeringCommand command, CancellationToken cancellationToken = default)
     {
         var context = Context(session); context.RegisterAttachments(session);
-        if (command.Action == "confirm_recovery") return await Task.Run(() => transport is null ? throw new IOException("NATIVE_NOT_AVAILABLE") : ConfirmRecovery(context, command), cancellationToken);
+        if (command.Action == "confirm_recovery") return await Task.Run(() => ConfirmRecovery(context, command), cancellationToken);
         var result = await Task.Run(() => context.Store().ApplyCustomerCommand(new(session.Id, command.ObjectId, command.OperationId, command.ExpectedRevision, command.Action, command.Payload)), cancellationToken);
         var outcome = new EngineeringCommandOutcome(Project(context, result.State), JsonSerializer.SerializeToElement(result.Operation, EngineeringStateStore.Json));
         Notify(context, result.State);
@@ -105,7 +105,8 @@ internal sealed partial class ProductionEngineeringProjectAdapter(string hostRoo
                 "engineering_initialize_requirement" => await Task.Run(() => Initialize(context, session, args), cancellationToken),
                 "engineering_propose_drawing_plan" or "engineering_revise_drawing_plan" => await Task.Run(() => Plan(context, session, args, tool == "engineering_revise_drawing_plan"), cancellationToken),
                 "engineering_native_code" or "engineering_native_action" => await NativeAsync(context, tool, args, cancellationToken),
-                "engineering_inspect_recovery" => transport is null ? throw new IOException("NATIVE_NOT_AVAILABLE") : await InspectRecoveryAsync(context, args, cancellationToken),
+                "engineering_native_code_status" => await Task.Run(() => NativeStatus(context, args), cancellationToken),
+                "engineering_inspect_recovery" => await InspectRecoveryAsync(context, args, cancellationToken),
                 _ => throw new IOException("TOOL_NOT_SUPPORTED")
             };
         }
@@ -215,6 +216,7 @@ internal sealed partial class ProductionEngineeringProjectAdapter(string hostRoo
         EngineeringProtocol.Exact(args, ["requestId", "objectId", "revision", "parameterRevision", "sourceRevision", .. code ? ["application", "code"] : new[] { "action" }]);
         RequiredId(args, "requestId");
         var state = await Task.Run(() => context.Store().Read() ?? throw new IOException("STATE_NOT_INITIALIZED"), cancellationToken);
+        if (NativeReplay(context, state, args) is { } replay) return replay;
         if (!code && state.Profile == "drawing-plan") throw new IOException("PLAN_REQUIRES_NATIVE_CODE");
         if (state.ObjectId != RequiredId(args, "objectId") || state.Revision != RequiredText(args, "revision") || state.ParameterRevision != RequiredText(args, "parameterRevision") || state.SourceRevision != RequiredText(args, "sourceRevision")) throw new IOException("REVISION_CONFLICT");
         if (EngineeringStateStore.Readiness(state, code ? "create_model" : RequiredText(args, "action")).UnconfirmedParameters.Length > 0) throw new IOException("PARAMETERS_NOT_CONFIRMED");
@@ -263,7 +265,8 @@ internal sealed partial class ProductionEngineeringProjectAdapter(string hostRoo
             var current = files.All(f => f.Sha is not null && File.Exists(context.Scope.Resolve(f.Path)) && HashSavedNativeFile(context.Scope.Resolve(f.Path)) == f.Sha);
             if (node["status"]?.GetValue<string>() == "recovery_required") continue;
             node["status"] = current ? "completed" : "stale";
-            if (current) foreach (var file in files) node["artifacts"]!.AsArray().Add(new JsonObject { ["artifactId"] = id + "-" + file.Kind, ["objectId"] = state.ObjectId, ["kind"] = file.Kind, ["path"] = file.Path, ["sha256"] = file.Sha, ["status"] = "current" });
+            // A file the store already lists as an artifact (a run reconciled there) is not listed twice.
+            if (current) foreach (var file in files.Where(f => node["artifacts"]!.AsArray().All(a => a!["path"]!.GetValue<string>() != f.Path))) node["artifacts"]!.AsArray().Add(new JsonObject { ["artifactId"] = id + "-" + file.Kind, ["objectId"] = state.ObjectId, ["kind"] = file.Kind, ["path"] = file.Path, ["sha256"] = file.Sha, ["status"] = "current" });
         }
         if (RecoveryProjection(context, state) is { } recovery) node["recovery"] = recovery;
         var session = new ExperimentUiSession(context.SessionId, "", context.Scope.Root, [], [], []);

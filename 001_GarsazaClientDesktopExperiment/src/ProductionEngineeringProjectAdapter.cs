@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Garsaza.Client.Core.Tasks;
 
 namespace Garsaza.Client.Desktop.Experiment;
@@ -57,6 +58,100 @@ sealed partial class ProductionEngineeringProjectAdapter : IEngineeringProjectAd
         var saved = result.GetProperty("evidence").EnumerateArray().Count(e => e.GetProperty("kind").GetString() == "native_open" &&
             e.GetProperty("actual").GetProperty("errors").GetInt32() == 0 && e.GetProperty("actual").GetProperty("readOnly").GetBoolean()) >= 2;
         return new EngineeringReadback(operation, saved, modelHash, modelHash, parameters, holes, solids, featureTypes, linked);
+    }
+
+    partial void RunNative(EngineeringContext context, EngineeringState state, string tool, JsonElement args, long generation, CancellationToken cancellationToken, ref Task<JsonElement>? run) =>
+        run = RunNativeAsync(context, state, tool, args, generation, cancellationToken);
+
+    /// <summary>
+    /// One native run: its intent in the store, the helper's run and an independent readback under the native
+    /// control authorization, then artifacts and readback reconciled while the turn is still current, and the
+    /// receipt under code-requestId. A helper that left no answer may have written, so the run awaits recovery;
+    /// any other failure ends it with its code.
+    /// </summary>
+    private async Task<JsonElement> RunNativeAsync(EngineeringContext context, EngineeringState state, string tool, JsonElement args, long generation, CancellationToken cancellationToken)
+    {
+        var id = RequiredId(args, "requestId"); var code = tool == "engineering_native_code"; var inputHash = HashText(args.GetRawText());
+        var action = code ? "create_model" : RequiredText(args, "action"); var application = code ? RequiredText(args, "application") : "solidworks";
+        context.RequireNoHostRecovery();
+        var begun = await Task.Run(() => context.Store().BeginNative(id, state.Revision, action, state.ParameterRevision, state.SourceRevision), cancellationToken);
+        if (!begun.ShouldExecute) return NativeOutput(context, id, begun.Operation.Status, inputHash, begun.State);
+        var directory = Directory.CreateDirectory(Path.Combine(context.Directory, "code-" + id)).FullName;
+        var plan = Path.Combine(context.Directory, "native-" + id + ".json"); Atomic(plan, new { generation, calls = new[] { id } });
+        var output = "outputs/native-actions/" + id;
+        void Receipt(string status, object[] results) => Atomic(Path.Combine(directory, "receipt.json"),
+            new { status, target = application, parameterRevision = state.ParameterRevision, sourceRevision = state.SourceRevision, inputHash, results });
+        try
+        {
+            NativeProgress?.Invoke(context.SessionId, "正在原生软件中建模");
+            var helperTool = application + (code ? "_native_code" : "_native_action"); var request = Common(state, id);
+            request[code ? "code" : "action"] = code ? ValidateActionCode(application, RequiredText(args, "code"), state.Profile) : action;
+            request["parameters"] = new JsonObject(state.Parameters.Select(p => KeyValuePair.Create(p.Key, (JsonNode?)p.Value)));
+            request["outputDirectory"] = context.Scope.Resolve(output);
+            context.Authorize(id, state.ObjectId, generation);
+            var result = await transport.CallAsync(context, helperTool, request, generation, cancellationToken);
+            Successful(result, helperTool, request); VerifyNativeExecutionBinding(context, id, state.ObjectId, generation, result);
+            var documents = result.GetProperty("documents");
+            string model = context.Relative(documents.GetProperty("model").GetString()!), drawing = context.Relative(documents.GetProperty("drawing").GetString()!);
+            string modelHash = HashSavedNativeFile(context.Scope.Resolve(model)), drawingHash = HashSavedNativeFile(context.Scope.Resolve(drawing));
+            // The readback is its own helper call that reopens the saved documents, recorded under the run for recovery.
+            NativeProgress?.Invoke(context.SessionId, "正在独立读回模型与图纸");
+            var readbackId = "readback-" + HashText(id)[..32]; var readTool = application + "_readback";
+            AppendRecoveryCall(context, id, readbackId); context.Authorize(readbackId, state.ObjectId, generation);
+            var query = Common(state, readbackId); query["documents"] = new JsonObject { ["model"] = context.Scope.Resolve(model), ["drawing"] = context.Scope.Resolve(drawing) };
+            var read = await transport.CallAsync(context, readTool, query, generation, cancellationToken);
+            Successful(read, readTool, query); VerifyNativeExecutionBinding(context, readbackId, state.ObjectId, generation, read);
+            var readback = NativeReadback(context, state, read, readbackId, modelHash, drawingHash);
+            var evidence = output + "/readback.json"; WriteNewEvidence(context, evidence, read);
+            File.Copy(context.Scope.Resolve(evidence), Path.Combine(directory, "readback.json"), true);
+            context.Register(model, modelHash); context.Register(drawing, drawingHash);
+            EngineeringArtifact Artifact(string kind, string path, string sha) => new(id + "-" + kind, state.ObjectId, kind, path, sha, state.ParameterRevision, state.SourceRevision,
+                readback.DocumentRevision, "current", EngineeringStateStore.Dependencies(action));
+            EngineeringArtifact[] artifacts = [Artifact("native_part", model, modelHash), Artifact("linked_drawing", drawing, drawingHash), Artifact("evidence", evidence, HashFile(context.Scope.Resolve(evidence)))];
+            var reconciled = await Task.Run(() => context.ReconcileCurrent(generation, () => context.Store().ReconcileNative(id, artifacts, readback)), cancellationToken);
+            Receipt("verified", [new { path = model, sha256 = modelHash }, new { path = drawing, sha256 = drawingHash }]);
+            Notify(context, reconciled.State);
+            return NativeOutput(context, id, "verified", inputHash, reconciled.State);
+        }
+        catch (Exception exception) when (exception is IOException or JsonException or KeyNotFoundException or InvalidOperationException or OperationCanceledException)
+        {
+            var failure = exception is OperationCanceledException ? "CANCELLED"
+                : exception is IOException && Regex.IsMatch(exception.Message, "^[A-Z][A-Z0-9_]{2,80}$") ? exception.Message : "NATIVE_RESULT_INVALID";
+            // A run that started and left no receipt may have written its documents: its outcome is unknown.
+            var run = AuditRun(context, id); var written = File.Exists(Path.Combine(run, "started.json")) && !File.Exists(Path.Combine(run, "receipt.json"));
+            var failed = context.Store().RecordNativeFailure(id, failure, written);
+            if (written) Atomic(Path.Combine(context.Directory, "pending-recovery.json"), new { priorOperationId = id, objectId = state.ObjectId, generation, calls = new[] { id }, planPath = plan });
+            else Receipt(failure == "CANCELLED" ? "cancelled" : "failed", []);
+            Notify(context, failed.State);
+            throw new IOException(failure);
+        }
+        finally { context.Quiesce(generation); }
+    }
+
+    private JsonElement NativeOutput(EngineeringContext context, string id, string status, string inputHash, EngineeringState state) =>
+        JsonSerializer.SerializeToElement(new { requestId = id, status, inputHash, state = Project(context, state) }, EngineeringStateStore.Json);
+
+    /// <summary>A request id that already has a receipt is answered from it again; the same id with other arguments is refused.</summary>
+    private JsonElement? NativeReplay(EngineeringContext context, EngineeringState state, JsonElement args)
+    {
+        var id = RequiredId(args, "requestId"); var path = Path.Combine(context.Directory, "code-" + id, "receipt.json");
+        if (!File.Exists(path)) return null;
+        var receipt = JsonNode.Parse(File.ReadAllText(path))!;
+        return receipt["inputHash"]?.GetValue<string>() == HashText(args.GetRawText()) ? NativeOutput(context, id, receipt["status"]!.GetValue<string>(), HashText(args.GetRawText()), state)
+            : throw new IOException("IDEMPOTENCY_CONFLICT");
+    }
+
+    /// <summary>A run's receipt as it stands now: verified only while its revisions are current and its files unchanged.</summary>
+    private static JsonElement NativeStatus(EngineeringContext context, JsonElement args)
+    {
+        EngineeringProtocol.Exact(args, "requestId"); var id = RequiredId(args, "requestId");
+        var state = context.Store().Read() ?? throw new IOException("STATE_NOT_INITIALIZED");
+        var path = Path.Combine(context.Directory, "code-" + id, "receipt.json");
+        var receipt = File.Exists(path) ? JsonNode.Parse(File.ReadAllText(path))! : throw new IOException("NATIVE_INTENT_NOT_FOUND");
+        var status = receipt["status"]!.GetValue<string>();
+        var current = receipt["parameterRevision"]?.GetValue<string>() == state.ParameterRevision && receipt["sourceRevision"]?.GetValue<string>() == state.SourceRevision &&
+            receipt["results"]!.AsArray().Select(r => (Path: context.Scope.Resolve(r!["path"]!.GetValue<string>()), Sha: r["sha256"]!.GetValue<string>())).All(r => File.Exists(r.Path) && HashSavedNativeFile(r.Path) == r.Sha);
+        return JsonSerializer.SerializeToElement(new { requestId = id, status = status == "verified" && !current ? "stale" : status }, EngineeringStateStore.Json);
     }
 
     /// <summary>
@@ -159,11 +254,11 @@ sealed partial class ProductionEngineeringProjectAdapter : IEngineeringProjectAd
             Atomic(path, new { priorOperationId = root, objectId = state.ObjectId, generation = plan["generation"]!.GetValue<long>(), calls, planPath });
             // This file is what RecoveryProjection reads back. It ties the observation to the
             // state, source and parameter revisions and to the evidence file's SHA-256.
-            Atomic(Path.Combine(context.Directory, "recovery-observation.json"), new { priorOperationId = root, observedOperationId = selected, readbackOperationId = operation,
-                stateRevision = state.Revision, sourceRevision = state.SourceRevision, parameterRevision = state.ParameterRevision, generation,
+            Atomic(Path.Combine(context.Directory, "recovery-observation.json"), new { priorOperationId = root, mcpOperationId = selected, readbackOperationId = operation,
+                stateRevision = state.Revision, sourceRevision = state.SourceRevision, parameterRevision = state.ParameterRevision, stopGeneration = generation,
                 evidenceId = "recovery-" + operation, evidencePath = context.Relative(evidencePath), evidenceSha256 = evidenceSha, bindings = actual.GetProperty("bindings"),
-                observedReadback = readback, mcpResolutionRequired = actual.GetProperty("mcpResolutionRequired").GetBoolean(),
-                priorAuditReceiptSha256 = HashFile(Path.Combine(AuditRun(context, operation), "receipt.json")) });
+                observation = readback, mcpResolutionRequired = actual.GetProperty("mcpResolutionRequired").GetBoolean(),
+                readbackReceiptSha256 = HashFile(Path.Combine(AuditRun(context, operation), "receipt.json")) });
             Notify(context, state);
             return JsonSerializer.SerializeToElement(new { projection = Project(context, state), pendingRecoveryCreated = true, lockAcquired = true }, EngineeringStateStore.Json);
         }

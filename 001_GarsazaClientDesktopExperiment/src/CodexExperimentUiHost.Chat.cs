@@ -170,10 +170,11 @@ internal sealed partial class CodexExperimentUiHost
     /// <summary>
     /// One engine event for the UI: text deltas and tool items as progress, the reply kept as a
     /// message, and a turn's end as completed, or as failed plus error with the customer's message
-    /// and a diagnostic id (kept as a system message). Each turn ends once.
+    /// and a diagnostic id (kept as a system message). Each turn ends once. Every event goes to the task log first.
     /// </summary>
     private void ProcessEngineEvent(string sessionId, CodexExperimentEvent value)
     {
+        RecordTaskLog(sessionId, value);
         var item = Member(Member(value.Payload, "item"), "type") is { ValueKind: JsonValueKind.String } type ? type.GetString() : null;
         switch (value.Method)
         {

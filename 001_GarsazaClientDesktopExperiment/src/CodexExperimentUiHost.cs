@@ -41,6 +41,7 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
         HttpMessageHandler? network = null, string? stateRoot = null, string? skillSource = null)
     {
         this.root = Path.GetFullPath(root); this.projectsRoot = Path.GetFullPath(projectsRoot);
+        accountService = network is null ? new() : new(network, false);
         this.stateRoot = Path.GetFullPath(stateRoot ?? root);
         this.skillSource = skillSource ?? Path.Combine(AppContext.BaseDirectory, "..", "engineering-tools");
         sendEvents = new(ProcessEngineEvent);

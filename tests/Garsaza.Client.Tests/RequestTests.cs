@@ -6,7 +6,7 @@ using Garsaza.Client.Desktop.Experiment;
 namespace Garsaza.Client.Tests;
 
 /// <summary>The engine's requests answered through the agent bridge, against the real codex CLI and stubs/model-server.</summary>
-public sealed class RequestTests : IAsyncDisposable
+public sealed class RequestTests : IAsyncLifetime
 {
     private readonly TempWorkspace temp = new();
     private readonly Process model;
@@ -16,18 +16,16 @@ public sealed class RequestTests : IAsyncDisposable
 
     public RequestTests()
     {
-        var repo = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(repo, "Garsaza.Client.slnx"))) repo = Path.GetDirectoryName(repo)!;
-        model = Process.Start(new ProcessStartInfo("python3", [Path.Combine(repo, "stubs", "model-server", "server.py"), "0"]) { RedirectStandardOutput = true })!;
-        baseUrl = $"https://127.0.0.1:{model.StandardOutput.ReadLine()}/v1";
+        (model, baseUrl) = StandIns.Start("model-server");
         // codex 0.169.0 offers request_user_input outside plan mode only with this feature of its own.
-        Directory.CreateDirectory(Path.Combine(temp.Root, "runtime-home"));
-        File.WriteAllText(Path.Combine(temp.Root, "runtime-home", "config.toml"), "[features]\ndefault_mode_request_user_input = true\n");
+        temp.File("runtime-home/config.toml", "[features]\ndefault_mode_request_user_input = true\n");
         bridge = new(new(temp.Root, "codex", "", false), new(temp.Root, Path.Combine(temp.Root, "projects"), "codex"));
         bridge.Updated += events.Enqueue;
     }
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         await bridge.DisposeAsync();
         model.Kill();

@@ -6,17 +6,17 @@ using Garsaza.Client.Desktop.Experiment;
 
 namespace Garsaza.Client.Tests;
 
-/// <summary>Chat through the agent bridge against the real codex CLI and stubs/model-server.</summary>
-public sealed class ChatTests : IAsyncLifetime
+/// <summary>The agent bridge over a fresh data folder, with the real codex CLI and stubs/model-server; its events queued.</summary>
+public abstract class BridgeTests : IAsyncLifetime
 {
-    private readonly TempWorkspace temp = new();
+    protected readonly TempWorkspace temp = new();
     private readonly Process model;
-    private readonly string baseUrl;
-    private readonly CodexExperimentUiHost host;
-    private readonly AgentBridge bridge;
-    private readonly ConcurrentQueue<ExperimentUiEvent> events = new();
+    protected readonly string baseUrl;
+    private protected readonly CodexExperimentUiHost host;
+    private protected readonly AgentBridge bridge;
+    private protected readonly ConcurrentQueue<ExperimentUiEvent> events = new();
 
-    public ChatTests()
+    protected BridgeTests()
     {
         (model, baseUrl) = StandIns.Start("model-server");
         host = new(temp.Root, Path.Combine(temp.Root, "projects"), "codex");
@@ -34,13 +34,18 @@ public sealed class ChatTests : IAsyncLifetime
         temp.Dispose();
     }
 
-    private Task<object?> Call(string method, object parameters) => bridge.DispatchAsync(method, JsonSerializer.SerializeToElement(parameters));
+    protected Task<object?> Call(string method, object parameters) => bridge.DispatchAsync(method, JsonSerializer.SerializeToElement(parameters));
 
-    private async Task<string> Connected()
+    protected async Task<string> Connected()
     {
         await Call("settings/save", new { codexExecutable = "codex", credentialKind = "provider_key", baseUrl, model = "stub-model", apiKey = "test-key" });
         return ((ExperimentUiSession)(await Call("sessions/create", new { }))!).Id;
     }
+}
+
+/// <summary>Chat through the agent bridge against the real codex CLI and stubs/model-server.</summary>
+public sealed class ChatTests : BridgeTests
+{
 
     /// <summary>Waits for the next event of that kind and returns the kinds and texts up to it, taking them off the queue.</summary>
     private async Task<List<(string Kind, string Text)>> Until(string kind)

@@ -6,42 +6,12 @@ using Garsaza.Client.Desktop.Experiment;
 namespace Garsaza.Client.Tests;
 
 /// <summary>The engine's requests answered through the agent bridge, against the real codex CLI and stubs/model-server.</summary>
-public sealed class RequestTests : IAsyncLifetime
+public sealed class RequestTests : BridgeTests
 {
-    private readonly TempWorkspace temp = new();
-    private readonly Process model;
-    private readonly string baseUrl;
-    private readonly AgentBridge bridge;
-    private readonly ConcurrentQueue<ExperimentUiEvent> events = new();
-
-    public RequestTests()
-    {
-        (model, baseUrl) = StandIns.Start("model-server");
-        // codex 0.169.0 offers request_user_input outside plan mode only with this feature of its own.
-        temp.File("runtime-home/config.toml", "[features]\ndefault_mode_request_user_input = true\n");
-        bridge = new(new(temp.Root, "codex", "", false), new(temp.Root, Path.Combine(temp.Root, "projects"), "codex"));
-        bridge.Updated += events.Enqueue;
-    }
-
-    public Task InitializeAsync() => Task.CompletedTask;
-
-    public async Task DisposeAsync()
-    {
-        await bridge.DisposeAsync();
-        model.Kill();
-        model.Dispose();
-        temp.Dispose();
-    }
-
-    private Task<object?> Call(string method, object parameters) => bridge.DispatchAsync(method, JsonSerializer.SerializeToElement(parameters));
+    // codex 0.169.0 offers request_user_input outside plan mode only with this feature of its own.
+    public RequestTests() => temp.File("runtime-home/config.toml", "[features]\ndefault_mode_request_user_input = true\n");
 
     private async Task<string> Session() => ((ExperimentUiSession)(await Call("sessions/create", new { }))!).Id;
-
-    private async Task<string> Connected()
-    {
-        await Call("settings/save", new { codexExecutable = "codex", credentialKind = "provider_key", baseUrl, model = "stub-model", apiKey = "test-key" });
-        return await Session();
-    }
 
     /// <summary>Takes events off the queue up to the next of that kind.</summary>
     private async Task<ExperimentUiEvent> Next(string kind)

@@ -3,7 +3,9 @@
 streamed as server-sent events) over HTTPS with the local test CA. Each reply is computed from the
 request's last user message by the first matching rule in RULES.
 Usage: server.py [PORT]  (0 or none: a free port; the port is the first line on stdout)."""
-import http.server, json, os, re, ssl, sys, time, uuid
+import http.server, json, os, re, sys, time, uuid
+sys.path.insert(0, os.path.dirname(os.path.dirname(os.path.abspath(__file__))))
+import https_stub
 
 def user_message(body):
     """The last user message's own text and the images in it, each named by the file that codex
@@ -105,10 +107,4 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
     def log_message(self, *args): pass
 
-server = http.server.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1]) if len(sys.argv) > 1 else 0), Handler)
-tls = os.environ.get("GARSAZA_TEST_TLS") or os.path.expanduser("~/.garsaza-test-tls")
-context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-context.load_cert_chain(os.path.join(tls, "server.crt"), os.path.join(tls, "server.key"))
-server.socket = context.wrap_socket(server.socket, server_side=True)
-print(server.server_address[1], flush=True)
-server.serve_forever()
+https_stub.serve(Handler, int(sys.argv[1]) if len(sys.argv) > 1 else 0)

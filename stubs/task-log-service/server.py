@@ -4,7 +4,9 @@ POST …/task-logs with a Bearer credential and {"events": [{"eventId": …, …
 under its eventId (a repeat replaces it) and answers {"acceptedEventIds": […]}; GET …/task-logs
 answers {"events": [every stored event]}, so a caller can see what arrived.
 Usage: server.py [PORT]  (0 or none: a free port; the port is the first line on stdout)."""
-import http.server, json, os, ssl, sys, threading
+import http.server, json, os, sys, threading
+sys.path.insert(0, os.path.dirname(os.path.dirname(os.path.abspath(__file__))))
+import https_stub
 
 events, lock = {}, threading.Lock()
 
@@ -34,10 +36,4 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
     def log_message(self, *args): pass
 
-server = http.server.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1]) if len(sys.argv) > 1 else 0), Handler)
-tls = os.environ.get("GARSAZA_TEST_TLS") or os.path.expanduser("~/.garsaza-test-tls")
-context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-context.load_cert_chain(os.path.join(tls, "server.crt"), os.path.join(tls, "server.key"))
-server.socket = context.wrap_socket(server.socket, server_side=True)
-print(server.server_address[1], flush=True)
-server.serve_forever()
+https_stub.serve(Handler, int(sys.argv[1]) if len(sys.argv) > 1 else 0)

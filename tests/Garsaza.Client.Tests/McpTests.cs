@@ -10,8 +10,7 @@ public class McpTests
     static string Server()
     {
         var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        var repo = bin; while (!File.Exists(Path.Combine(repo.FullName, "Garsaza.Client.slnx"))) repo = repo.Parent!;
-        return Path.Combine(repo.FullName, "stubs", "mcp-server", "bin", bin.Parent!.Name, "net10.0", "mcp-server");
+        return Path.Combine(StandIns.Repo, "stubs", "mcp-server", "bin", bin.Parent!.Name, "net10.0", "mcp-server");
     }
 
     static readonly AgentArguments Prepare = new(CadWorkspace.Hex(), "prepare-1", 1, CadWorkspace.Hex(), new(100, 60, 10, 8, 10), "");

@@ -18,10 +18,8 @@ public sealed class PlatformServer : IDisposable
     public string Endpoint { get; }
     public PlatformServer()
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Garsaza.Client.slnx"))) root = Path.GetDirectoryName(root)!;
         var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
-        start.ArgumentList.Add(Path.Combine(root, "stubs", "platform-server"));
+        start.ArgumentList.Add(Path.Combine(StandIns.Repo, "stubs", "platform-server"));
         for (var i = 1; i <= 9; i++) start.ArgumentList.Add("pair-" + i);
         process = Process.Start(start)!;
         Endpoint = "https://127.0.0.1:" + process.StandardOutput.ReadLine();

@@ -13,9 +13,8 @@ public class UpdaterTests
     static (int Exit, string Output) Install(params string[] args)
     {
         var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        var repo = bin; while (!File.Exists(Path.Combine(repo.FullName, "Garsaza.Client.slnx"))) repo = repo.Parent!;
         var start = new ProcessStartInfo("mono") { RedirectStandardOutput = true };
-        start.ArgumentList.Add(Path.Combine(repo.FullName, "003_part", "bin", bin.Parent!.Name, "net48", "install.exe"));
+        start.ArgumentList.Add(Path.Combine(StandIns.Repo, "003_part", "bin", bin.Parent!.Name, "net48", "install.exe"));
         foreach (var arg in args) start.ArgumentList.Add(arg);
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEnd().Trim();

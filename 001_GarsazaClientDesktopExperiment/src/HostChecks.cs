@@ -13,8 +13,10 @@ internal static class HostChecks
 
     internal static async Task<int> RunAsync()
     {
-        // Runners that start this program as a fixture or as codex get it as their executable.
-        var executable = Environment.ProcessPath!;
+        // Runners that start this program as a fixture or as codex get it as their executable: under
+        // `dotnet Garsaza.Client.AgentHost.dll` that is the program beside the dll, not the launcher.
+        var executable = Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet"
+            ? Path.ChangeExtension(typeof(HostChecks).Assembly.Location, OperatingSystem.IsWindows() ? ".exe" : null) : Environment.ProcessPath!;
         var count = 0;
         Action<bool> check = value => { if (!value) throw new IOException("OFFLINE_CHECK_FAILED"); count++; };
         // Passes only when the operation is refused with an IOException.

@@ -1,7 +1,8 @@
 // Stand-in for the device's MCP tool server, the program McpProcessClient.CallAsync starts as
 // `mcp-server --config FILE`. FILE is the McpSettings as camelCase JSON. It speaks newline-delimited
 // JSON-RPC 2.0 on stdin/stdout (initialize, tools/list, tools/call; notifications get no answer) and
-// does each tool call through AgentPlanService.Call; a refused call answers isError with the code.
+// does each tool call through AgentPlanService.Call; a refused call answers isError with the code
+// (AGENT_ARGUMENT_INVALID for arguments that are not JSON where JSON is due).
 // It exits 0 when stdin closes.
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -30,7 +31,11 @@ while (Console.ReadLine() is { } line)
                 var answer = service.Call((string)parameters!["name"]!, parameters["arguments"].Deserialize<AgentArguments>(AgentJson.Options)!);
                 result = new { content = new[] { new { type = "text", text = JsonSerializer.Serialize(answer, AgentJson.Options) } }, structuredContent = answer, isError = false };
             }
-            catch (IOException refused) { result = new { content = new[] { new { type = "text", text = refused.Message } }, isError = true }; }
+            // Arguments that are not JSON where JSON is due (a CAD task's input) are refused as invalid arguments.
+            catch (Exception refused) when (refused is IOException or JsonException)
+            {
+                result = new { content = new[] { new { type = "text", text = refused is IOException ? refused.Message : "AGENT_ARGUMENT_INVALID" } }, isError = true };
+            }
             break;
         case "tools/call": error = new { code = -32602, message = "unknown tool" }; break;
         default: error = new { code = -32601, message = "method not found" }; break;

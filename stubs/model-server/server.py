@@ -33,7 +33,7 @@ def slow(match, text, images):
     return echo(match, text, images)[0], float(match.group(1))
 
 def run(match, text, images):
-    """Asks codex to run the command through its exec_command tool; its result ends the turn (Handler.do_POST)."""
+    """Asks codex to run the command through its exec_command tool; its output is the answer (Handler.do_POST)."""
     return {"type": "function_call", "name": "exec_command", "arguments": json.dumps({"cmd": match.group(1)})}, 0
 
 def tool(match, text, images):
@@ -53,7 +53,7 @@ RULES = [
     (re.compile(r"stub:fail(?: (\d{3}))?"), fail),
     (re.compile(r"stub:slow (\d+(?:\.\d+)?)"), slow),
     (re.compile(r"stub:run (.+)"), run),
-    (TOOL := re.compile(r"stub:tool ([A-Za-z0-9_-]+) (\{.*\})", re.S), tool),
+    (re.compile(r"stub:tool ([A-Za-z0-9_-]+) (\{.*\})", re.S), tool),
     (re.compile(r"(?s).*"), echo),
 ]
 
@@ -63,10 +63,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
     def do_POST(self):
         body = json.loads(self.rfile.read(int(self.headers.get("Content-Length") or 0)) or b"{}")
         if not self.path.rstrip("/").endswith("/responses"): return self.json(404, {"error": {"message": "not found"}})
-        # After a stub:tool call, the tool's output is the answer.
-        if (output := tool_output(body)) is not None and TOOL.search(user_message(body)[0]): return self.stream(output, 0)
-        # A tool's result, the request after a stub:run call, is answered in plain words.
-        if (body.get("input") or [{}])[-1].get("type") == "function_call_output": return self.stream("命令已运行。", 0)
+        # After a stub:run or stub:tool call, the tool's output that codex sends back is the answer.
+        if (output := tool_output(body)) is not None: return self.stream(output, 0)
         text, images = user_message(body)
         pattern, handler = next((p, h) for p, h in RULES if p.search(text))
         first, second = handler(pattern.search(text), text, images)

@@ -243,6 +243,22 @@ public class ComputerUseTests
             Assert.Equal((false, "用户已接管电脑操作"), (state.Enabled, state.Action));
             Assert.Equal((false, generation), Lease());
             Assert.Equal("interrupted", (await Until(e => e.Kind == "completed")).Text);
+
+            // A request for an application that is not trusted stops the lease once, and the next
+            // turn's lease is not revoked by the same request.
+            const string refusal = "应用启动状态无法校验，已停止电脑操作";
+            var refusals = 0;
+            bridge.Updated += e => { if (e.Computer?.Action == refusal) Interlocked.Increment(ref refusals); };
+            await Call("chat/send", new { sessionId = id, text = "stub:slow 2" });
+            File.WriteAllText(Path.Combine(folder, "application-request.json"), JsonSerializer.Serialize(Request(folder, "powershell"), Json));
+            await Until(e => e.Computer?.Action == refusal);
+            Assert.False(Lease().Item1);
+            await Until(e => e.Kind == "completed");
+            await Call("chat/send", new { sessionId = id, text = "stub:slow 1" });
+            await Task.Delay(500);
+            Assert.True(Lease().Item1);
+            await Until(e => e.Kind == "completed");
+            Assert.Equal(1, refusals);
         }
         finally { model.Kill(); }
     }

@@ -134,21 +134,23 @@ internal sealed partial class CodexExperimentUiHost
 
     /// <summary>
     /// Join point: a new turn runs (a steer joins the running one). Called under turns, never after that turn's end.
-    /// The session's engineering tools are allowed, and the current session's lease gets a new generation.
+    /// The turn gets its cancellation, the session's engineering tools are allowed, and the current session's lease gets a new generation.
     /// </summary>
     private void TurnStarted(string sessionId, string turnId)
     {
+        turnCancellations[sessionId] = new();
         Engineering.EnableTurn(Read(sessionId));
         if (sessionId == activeSession) computer?.Enable();
     }
 
     /// <summary>
     /// Join point: what a turn of the session was granted ends here: on its terminal event, before
-    /// the UI hears of it; on a stop, before the interrupt; and when a send fails. An enabled lease is
-    /// revoked (a control-write failure ends the engine and is thrown).
+    /// the UI hears of it; on a stop or a takeover, before the interrupt; and when a send fails. The turn's
+    /// cancellation is cancelled, and an enabled lease is revoked (a control-write failure ends the engine and is thrown).
     /// </summary>
     private void TurnEnded(string sessionId)
     {
+        if (turnCancellations.TryRemove(sessionId, out var turn)) turn.Cancel();
         Engineering.DisableTurn(sessionId);
         if (computer?.Current.Enabled == true) RevokeComputerAsync("已停止电脑操作").GetAwaiter().GetResult();
     }

@@ -42,6 +42,7 @@ internal sealed partial class CodexExperimentUiHost
         if (sessionId != activeSession) throw new IOException("CURRENT_SESSION_REQUIRED");
         Interlocked.Increment(ref stops);
         await RevokeComputerAsync("用户已接管电脑操作");
+        TurnEnded(sessionId);
         if (engine is { } client && client.Session?.Id == sessionId) await client.InterruptAsync();
         return computer?.Current;
     }

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text.Json;
 
 namespace Garsaza.Client.Desktop.Experiment;
@@ -10,6 +11,8 @@ namespace Garsaza.Client.Desktop.Experiment;
 internal sealed partial class CodexExperimentUiHost
 {
     private IEngineeringProjectAdapter? engineering;
+    /// <summary>Each session's running turn: its end, a stop or a takeover cancels the turn's engineering tool calls (a native run's helper is ended).</summary>
+    private readonly ConcurrentDictionary<string, CancellationTokenSource> turnCancellations = new();
 
     /// <summary>Made on first use; its trusted per-session state lives under stateRoot, outside the workspaces.</summary>
     internal IEngineeringProjectAdapter Engineering => LazyInitializer.EnsureInitialized(ref engineering, () =>
@@ -41,10 +44,11 @@ internal sealed partial class CodexExperimentUiHost
         var client = engine;
         try
         {
-            var result = await Engineering.ModelCallAsync(Read(sessionId), call.GetProperty("tool").GetString()!, call.GetProperty("arguments"));
+            var result = await Engineering.ModelCallAsync(Read(sessionId), call.GetProperty("tool").GetString()!, call.GetProperty("arguments"),
+                turnCancellations.TryGetValue(sessionId, out var turn) ? turn.Token : CancellationToken.None);
             await client!.ReplyAsync(requestId, new { contentItems = new[] { new { type = "inputText", text = result.GetRawText() } }, success = !result.TryGetProperty("error", out _) });
         }
-        catch (Exception exception) when (exception is IOException or InvalidOperationException or KeyNotFoundException)
+        catch (Exception exception) when (exception is IOException or InvalidOperationException or KeyNotFoundException or OperationCanceledException)
         {
             try { await client!.ReplyAsync(requestId, null, "ENGINEERING_TOOL_FAILED"); }
             catch (IOException) { }

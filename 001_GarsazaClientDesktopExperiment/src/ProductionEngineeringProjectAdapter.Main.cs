@@ -81,14 +81,23 @@ internal sealed partial class ProductionEngineeringProjectAdapter(string hostRoo
     internal Task PersistRuntimeAnswerAsync(ExperimentUiSession session, string requestId, string questionId, string answer, CancellationToken cancellationToken = default) =>
         AnswerAsync(session, requestId, questionId, answer, cancellationToken);
 
-    /// <summary>confirm_recovery closes a stopped native run; the other actions go to the store's customer command.</summary>
+    /// <summary>
+    /// confirm_recovery closes a stopped native run (and announces it); the other actions go to the
+    /// store's customer command, announced by the caller (AnswerAsync, or the UI's command below).
+    /// </summary>
     public async Task<EngineeringCommandOutcome> CommandAsync(ExperimentUiSession session, EngineeringCommand command, CancellationToken cancellationToken = default)
     {
         var context = Context(session); context.RegisterAttachments(session);
         if (command.Action == "confirm_recovery") return await Task.Run(() => ConfirmRecovery(context, command), cancellationToken);
         var result = await Task.Run(() => context.Store().ApplyCustomerCommand(new(session.Id, command.ObjectId, command.OperationId, command.ExpectedRevision, command.Action, command.Payload)), cancellationToken);
-        var outcome = new EngineeringCommandOutcome(Project(context, result.State), JsonSerializer.SerializeToElement(result.Operation, EngineeringStateStore.Json));
-        Notify(context, result.State);
+        return new(Project(context, result.State), JsonSerializer.SerializeToElement(result.Operation, EngineeringStateStore.Json));
+    }
+
+    /// <summary>The customer's command from the UI: its change is announced once.</summary>
+    async Task<EngineeringCommandOutcome> IEngineeringProjectAdapter.CommandAsync(ExperimentUiSession session, EngineeringCommand command, CancellationToken cancellationToken)
+    {
+        var outcome = await CommandAsync(session, command, cancellationToken);
+        if (command.Action != "confirm_recovery") Changed?.Invoke(session.Id, outcome.State.GetProperty("revision").GetString()!);
         return outcome;
     }
 

@@ -77,6 +77,49 @@ public class EngineeringTests
     }
 
     [Fact]
+    public async Task AStopDuringANativeRunEndsItsHelperAndLeavesTheRunToRecovery()
+    {
+        using var temp = new TempWorkspace();
+        var (model, baseUrl) = StandIns.Start("model-server");
+        try
+        {
+            await using var host = new Host(temp.Root);
+            // The CAD helper: the stand-in after two seconds.
+            var helper = temp.File("slow-cad-host", $"#!/bin/sh\nsleep 2\nexec python3 {Path.Combine(StandIns.Repo, "stubs", "cad-host")} \"$@\"\n");
+            File.SetUnixFileMode(helper, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            temp.File("native-configuration.json", JsonSerializer.Serialize(new { workspaceRoot = Path.Combine(temp.Root, "projects") }));
+            await host.Call("settings/save", new { credentialKind = "provider_key", baseUrl, model = "stub-model", apiKey = "test-key", cadBridgeExecutable = helper });
+            var id = await host.Session();
+            host.Ui.RecordAcceptedMessage(id, "固定支架：长120 mm、宽80 mm、厚8 mm、孔径10 mm、孔数2个、孔距60 mm", host.Ui.PrepareMessage(id, "固定支架"));
+            var session = host.Ui.LoadSession(id);
+            var state = (await host.Ui.Engineering.ModelCallAsync(session, "engineering_initialize_requirement", Json(new { operationId = "init", objectId = "bracket", messageIndex = 0 }))).GetProperty("state");
+            string Text(string name) => state.GetProperty(name).GetString()!;
+            state = (await host.Call("engineering/command", new { sessionId = id, objectId = "bracket", operationId = "confirm", expectedRevision = Text("revision"), action = "confirm_parameters",
+                payload = new { parameterRevision = Text("parameterRevision"), sourceRevision = Text("sourceRevision"), parameterKeys = ProductionEngineeringProjectAdapter.ParameterKeys } })).GetProperty("state");
+            var run = JsonSerializer.Serialize(new { requestId = "run-1", objectId = "bracket", revision = Text("revision"), parameterRevision = Text("parameterRevision"), sourceRevision = Text("sourceRevision"), application = "solidworks", code = "ctx.CreatePart();\nctx.CreateDrawing();\nctx.Verify();" });
+            await host.Call("chat/send", new { sessionId = id, text = "stub:tool engineering_native_code " + run });
+            var lifecycle = Path.Combine(temp.Root, "engineering-sessions", id, "mcp-audit", "op-" + ProductionEngineeringProjectAdapter.HashText("run-1"), "helper-process.json");
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            while (!File.Exists(lifecycle)) await Task.Delay(20, timeout.Token);
+            await host.Call("chat/stop", new { sessionId = id });
+            while (!host.Events.Any(e => e.Kind == "completed")) await Task.Delay(20, timeout.Token);
+            Assert.Equal("interrupted", host.Events.Single(e => e.Kind == "completed").Text);
+
+            // The helper was ended at the stop: it saved nothing, even after its time, and the run awaits recovery.
+            var helperProcess = JsonDocument.Parse(File.ReadAllText(lifecycle)).RootElement;
+            Assert.True(helperProcess.GetProperty("exited").GetBoolean() && helperProcess.GetProperty("exitCode").GetInt32() != 0);
+            await Task.Delay(3000);
+            Assert.False(Directory.Exists(Path.Combine(session.Workspace, "outputs", "native-actions", "run-1")));
+            state = (await host.Call("engineering/read", new { sessionId = id })).GetProperty("state");
+            Assert.Equal("recovery_required", Text("status"));
+            host.Ui.Engineering.EnableTurn(session);
+            var inspected = await host.Ui.Engineering.ModelCallAsync(session, "engineering_inspect_recovery", Json(new { operationId = "inspect-1", objectId = "bracket", expectedRevision = Text("revision"), priorOperationId = "run-1" }));
+            Assert.Equal("awaiting_confirmation", inspected.GetProperty("projection").GetProperty("recovery").GetProperty("status").GetString());
+        }
+        finally { model.Kill(); }
+    }
+
+    [Fact]
     public async Task TheCustomersAnswersAndConfirmationMakeNewRevisions()
     {
         using var temp = new TempWorkspace();

@@ -74,8 +74,11 @@ public sealed class RequestTests : BridgeTests
         await Next("completed");
         // A refused answer leaves the question open.
         Assert.Equal("ENGINEERING_PARAMETER_INVALID", await Refused(new { sessionId = id, requestId = request.Id, answers = new Dictionary<string, string[]> { ["q-width"] = ["八十"] } }));
+        events.Clear();
         await Call("requests/answer", new { sessionId = id, requestId = request.Id, answers = new Dictionary<string, string[]> { ["q-width"] = ["80 mm"] } });
         var state = JsonSerializer.SerializeToElement(await Call("engineering/read", new { sessionId = id }), JsonLineServer.Json).GetProperty("state");
+        // One event for the change.
+        Assert.Equal(state.GetProperty("revision").GetString(), Assert.Single(events, e => e.Kind == "engineering").EngineeringRevision);
         Assert.Equal("answered", state.GetProperty("questions").EnumerateArray().Single(q => q.GetProperty("questionId").GetString() == "q-width").GetProperty("status").GetString());
         Assert.Equal("EXPERIMENT_REQUEST_UNKNOWN", await Refused(new { sessionId = id, requestId = request.Id, answers = new Dictionary<string, string[]> { ["q-width"] = ["80 mm"] } }));
     }

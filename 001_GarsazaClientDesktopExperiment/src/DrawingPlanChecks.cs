@@ -93,11 +93,13 @@ internal static class DrawingPlanChecks
             native=await adapter.ModelCallAsync(session,"engineering_native_code",S(CodeArgs("native-original",state)));
             ProductionEngineeringProjectAdapter.Atomic(Path.Combine(root,"native-result.json"),native.Value);
             Check("REAL_NATIVE_SAVE_REOPEN",native.Value.GetProperty("status").GetString()=="verified");
+            // The run moved the task on: the customer's change below names the revision it left.
+            state=native.Value.GetProperty("state");
             var preview=await adapter.ModelCallAsync(session,"engineering_preview_native_result",S(new{requestId="native-preview",codeRunId="native-original"}));
             ProductionEngineeringProjectAdapter.Atomic(Path.Combine(root,"native-preview-result.json"),preview);
             Check("CURRENT_NATIVE_RESULT_PREVIEW",preview.TryGetProperty("previews",out _)||preview.TryGetProperty("pages",out _));
             // Adds 10 to the first parameter's value, so the geometry has to differ from the
-            // original run; the command uses the revision of the just-confirmed state.
+            // original run.
             var param=state.GetProperty("parameters")[0];var changed=await adapter.CommandAsync(session,new EngineeringCommand(obj,"parameter-change",state.GetProperty("revision").GetString()!,"update_parameter",S(new{key=param.GetProperty("key").GetString(),value=param.GetProperty("value").GetDouble()+10,unit=param.GetProperty("unit").GetString(),reason="Synthetic native acceptance: geometry must change with the parameter",sourceIds=Array.Empty<string>()})));
             state=changed.State;
             var stale=await adapter.ModelCallAsync(session,"engineering_native_code_status",S(new{requestId="native-original"}));
@@ -111,6 +113,7 @@ internal static class DrawingPlanChecks
             var changedResult=await adapter.ModelCallAsync(session,"engineering_native_code",S(CodeArgs("native-changed",state)));
             ProductionEngineeringProjectAdapter.Atomic(Path.Combine(root,"native-changed-result.json"),changedResult);
             Check("CHANGED_PARAMETER_NATIVE_SAVE_REOPEN",changedResult.GetProperty("status").GetString()=="verified");
+            state=changedResult.GetProperty("state");
         }
         // A plan revision becomes a new proposal/confirmation boundary. Known answer values
         // are retained, but still need explicit confirmation.

@@ -20,6 +20,9 @@ namespace Garsaza.Client.Desktop.Experiment;
 /// </summary>
 internal sealed class EngineeringNativeTransport(string hostRoot, Func<string> configuration) : IEngineeringNativeTransport
 {
+    /// <summary>Set by the acceptance runs' start: the host's data folder, whose saved settings name the helper in place of hostRoot's.</summary>
+    internal static string? HostDataFolder { get; set; }
+
     public async Task<JsonElement> CallAsync(EngineeringContext context, string tool, JsonObject request, long generation, CancellationToken cancellationToken)
     {
         var operation = request["operationId"]!.GetValue<string>(); var objectId = request["objectId"]!.GetValue<string>();
@@ -30,7 +33,7 @@ internal sealed class EngineeringNativeTransport(string hostRoot, Func<string> c
             if (!c.GetProperty("enabled").GetBoolean() || c.GetProperty("generation").GetInt64() != generation || c.GetProperty("operationId").GetString() != operation || c.GetProperty("objectId").GetString() != objectId)
                 throw new IOException("CANCELLED");
         }
-        var settings = Path.Combine(hostRoot, "settings.json"); var config = configuration();
+        var settings = Path.Combine(HostDataFolder ?? hostRoot, "settings.json"); var config = configuration();
         var helper = File.Exists(settings) ? JsonSerializer.Deserialize<ExperimentUiSettings>(File.ReadAllText(settings), JsonLineServer.Json)!.CadBridgeExecutable : "";
         if (string.IsNullOrEmpty(helper) || !File.Exists(config)) throw new IOException("NATIVE_NOT_AVAILABLE");
         request["controlGeneration"] = generation; request["workspace"] = context.Scope.Root; request["auditRoot"] = context.Audit; request["recoveryDecisions"] = context.RecoveryDecisions;

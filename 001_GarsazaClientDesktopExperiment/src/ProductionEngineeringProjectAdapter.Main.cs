@@ -62,7 +62,9 @@ internal sealed partial class ProductionEngineeringProjectAdapter(string hostRoo
         Tool("engineering_native_code", "客户确认参数后，以受支持的动作代码在原生软件中建模并读回。", "requestId", "objectId", "revision", "parameterRevision", "sourceRevision", "application", "code"),
         Tool("engineering_native_code_status", "读取一次原生执行的当前状态；参数或文件变化后为 stale。", "requestId"),
         Tool("engineering_native_action", "旧固定支架任务的原生动作。", "requestId", "objectId", "revision", "parameterRevision", "sourceRevision", "action"),
-        Tool("engineering_inspect_recovery", "停止或中断后只读检查实际文档，等待客户确认恢复。", "operationId", "objectId", "expectedRevision", "priorOperationId")
+        Tool("engineering_inspect_recovery", "停止或中断后只读检查实际文档，等待客户确认恢复。", "operationId", "objectId", "expectedRevision", "priorOperationId"),
+        Tool("engineering_read_drawing", "读取已登记的图纸附件（DWG/DXF/PNG/JPEG），返回各图页的预览图片；读取不等于理解图纸。", "operation", "path", "pageIndex", "maxPages"),
+        Tool("engineering_preview_native_result", "原生执行核验后，获取该次保存文件的正视、俯视、右视和等轴视图。", "requestId", "codeRunId")
     ];
     private static JsonElement Tool(string name, string description, params string[] required) => JsonSerializer.SerializeToElement(new
     {
@@ -116,6 +118,8 @@ internal sealed partial class ProductionEngineeringProjectAdapter(string hostRoo
                 "engineering_native_code" or "engineering_native_action" => await NativeAsync(context, tool, args, cancellationToken),
                 "engineering_native_code_status" => await Task.Run(() => NativeStatus(context, args), cancellationToken),
                 "engineering_inspect_recovery" => await InspectRecoveryAsync(context, args, cancellationToken),
+                "engineering_read_drawing" => await ReadDrawingAsync(context, session, args, cancellationToken),
+                "engineering_preview_native_result" => await PreviewNativeAsync(context, args, cancellationToken),
                 _ => throw new IOException("TOOL_NOT_SUPPORTED")
             };
         }
@@ -209,6 +213,33 @@ internal sealed partial class ProductionEngineeringProjectAdapter(string hostRoo
         if (!context.Registered(relative)) throw new IOException("UNREGISTERED_PATH");
         var sha = HashFile(context.Scope.Resolve(relative));
         return new("file-" + HashText(relative)[..32], "file", sha, HashText(sha)[..32], locator, "known", null, relative);
+    }
+
+    /// <summary>
+    /// A registered attachment drawn as the host draws attachments (AttachmentPreview), one page a file; the page's
+    /// image goes into the workspace under a name made of the source's hash and the page, so the same call gives the
+    /// same answer. It reads only: the drawing is not understood and no state is made.
+    /// </summary>
+    private static async Task<JsonElement> ReadDrawingAsync(EngineeringContext context, ExperimentUiSession session, JsonElement args, CancellationToken cancellationToken)
+    {
+        EngineeringProtocol.Exact(args, "operation", "path", "pageIndex", "maxPages");
+        var relative = context.Relative(RequiredText(args, "path"));
+        var attachment = session.Attachments.FirstOrDefault(a => context.Relative(a.FullPath) == relative);
+        if (attachment is null || !context.Registered(relative)) throw new IOException("UNREGISTERED_PATH");
+        RequireRegistered(context, relative, attachment.Sha256);
+        if (RequiredText(args, "operation") != "read" || args.GetProperty("pageIndex").GetInt32() != 0 || args.GetProperty("maxPages").GetInt32() < 1) throw new IOException("ENGINEERING_PARAMETER_INVALID");
+        var preview = await AttachmentPreview.CreateAsync(ValidatedAttachment.Of(session, attachment.FullPath), session.Workspace, cancellationToken);
+        string? image = null, sha256 = null;
+        if (preview.DataUrl.Length > 0)
+        {
+            image = $".garsaza/drawing-pages/{attachment.Sha256[..32]}-0{(preview.MediaType == "image/jpeg" ? ".jpg" : ".png")}";
+            var path = context.Scope.Resolve(image); var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllBytes(temp, Convert.FromBase64String(preview.DataUrl[(preview.DataUrl.IndexOf(',') + 1)..])); File.Move(temp, path, true);
+            sha256 = HashFile(path);
+        }
+        return JsonSerializer.SerializeToElement(new { path = relative, pages = new[] { new { pageIndex = 0, preview.Kind, preview.MediaType, image, sha256, preview.Note } },
+            nextPageStart = (int?)null, drawingUnderstood = false }, EngineeringStateStore.Json);
     }
 
     private static string PlanFile(EngineeringContext context) => Path.Combine(context.Directory, "drawing-plan.json");

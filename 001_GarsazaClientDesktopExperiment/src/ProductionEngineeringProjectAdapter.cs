@@ -146,12 +146,48 @@ sealed partial class ProductionEngineeringProjectAdapter : IEngineeringProjectAd
     {
         EngineeringProtocol.Exact(args, "requestId"); var id = RequiredId(args, "requestId");
         var state = context.Store().Read() ?? throw new IOException("STATE_NOT_INITIALIZED");
+        var (status, _) = RunStatus(context, state, id);
+        return JsonSerializer.SerializeToElement(new { requestId = id, status = status ?? throw new IOException("NATIVE_INTENT_NOT_FOUND") }, EngineeringStateStore.Json);
+    }
+
+    /// <summary>A run's receipt status (null without a receipt), stale for a verified run whose revisions or files changed since, and the receipt.</summary>
+    private static (string? Status, JsonNode? Receipt) RunStatus(EngineeringContext context, EngineeringState state, string id)
+    {
         var path = Path.Combine(context.Directory, "code-" + id, "receipt.json");
-        var receipt = File.Exists(path) ? JsonNode.Parse(File.ReadAllText(path))! : throw new IOException("NATIVE_INTENT_NOT_FOUND");
+        if (!File.Exists(path)) return (null, null);
+        var receipt = JsonNode.Parse(File.ReadAllText(path))!;
         var status = receipt["status"]!.GetValue<string>();
         var current = receipt["parameterRevision"]?.GetValue<string>() == state.ParameterRevision && receipt["sourceRevision"]?.GetValue<string>() == state.SourceRevision &&
             receipt["results"]!.AsArray().Select(r => (Path: context.Scope.Resolve(r!["path"]!.GetValue<string>()), Sha: r["sha256"]!.GetValue<string>())).All(r => File.Exists(r.Path) && HashSavedNativeFile(r.Path) == r.Sha);
-        return JsonSerializer.SerializeToElement(new { requestId = id, status = status == "verified" && !current ? "stale" : status }, EngineeringStateStore.Json);
+        return (status == "verified" && !current ? "stale" : status, receipt);
+    }
+
+    /// <summary>
+    /// The views (front, top, right, isometric) of a verified code run's saved files while they are current, drawn by
+    /// the CAD helper's preview tool, beside its readback, into the run's folder; any other run is READBACK_FAILED.
+    /// </summary>
+    private async Task<JsonElement> PreviewNativeAsync(EngineeringContext context, JsonElement args, CancellationToken cancellationToken)
+    {
+        EngineeringProtocol.Exact(args, "requestId", "codeRunId");
+        var id = RequiredId(args, "requestId"); var run = RequiredId(args, "codeRunId");
+        var state = context.Store().Read() ?? throw new IOException("STATE_NOT_INITIALIZED");
+        var (status, receipt) = RunStatus(context, state, run);
+        if (status != "verified") throw new IOException("READBACK_FAILED");
+        var operation = "preview-" + HashText(id)[..32]; var tool = receipt!["target"]!.GetValue<string>() + "_preview"; var output = "outputs/native-actions/" + run;
+        var request = Common(state, operation); var results = receipt["results"]!.AsArray();
+        request["documents"] = new JsonObject { ["model"] = context.Scope.Resolve(results[0]!["path"]!.GetValue<string>()), ["drawing"] = context.Scope.Resolve(results[1]!["path"]!.GetValue<string>()) };
+        request["outputDirectory"] = context.Scope.Resolve(output);
+        var generation = context.CaptureGeneration(); context.Authorize(operation, state.ObjectId, generation);
+        try
+        {
+            var response = await transport.CallAsync(context, tool, request, generation, cancellationToken);
+            Successful(response, tool, request); VerifyNativeExecutionBinding(context, operation, state.ObjectId, generation, response);
+            var previews = response.GetProperty("previews").EnumerateArray().Select(p => new { view = p.GetProperty("view").GetString()!, path = context.Relative(p.GetProperty("path").GetString()!), sha256 = p.GetProperty("sha256").GetString()! }).ToArray();
+            if (previews.Any(p => p.view is not ("front" or "top" or "right" or "isometric") || !p.path.StartsWith(output + "/", StringComparison.Ordinal) || HashFile(context.Scope.Resolve(p.path)) != p.sha256))
+                throw new IOException("READBACK_FAILED");
+            return JsonSerializer.SerializeToElement(new { requestId = id, codeRunId = run, previews }, EngineeringStateStore.Json);
+        }
+        finally { context.Quiesce(generation); }
     }
 
     /// <summary>

@@ -19,13 +19,15 @@ internal static partial class Program
             await Console.Error.WriteLineAsync($"用法：Garsaza.Client.AgentHost [数据目录] | {SelfCheckFlag}");
             return 2;
         }
-        var root = args is [var folder] ? Path.GetFullPath(folder)
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Garsaza", "agent-host");
+        var root = args is [var folder] ? Path.GetFullPath(folder) : DefaultRoot;
         var options = new AgentHostOptions(root, "codex", "", true);
         var host = new CodexExperimentUiHost(options.Root, Path.Combine(options.Root, "projects"), options.Executable, options.Tools, options.ComputerUse);
         await new JsonLineServer(new AgentBridge(options, host), Console.In, Console.Out).RunAsync();
         return 0;
     }
+
+    /// <summary>The data folder when none is given.</summary>
+    internal static string DefaultRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Garsaza", "agent-host");
 
     /// <summary>Sets run when args start one of the fixture modes (Program.Fixtures.cs).</summary>
     static partial void RunFixture(string[] args, ref Task<int>? run);

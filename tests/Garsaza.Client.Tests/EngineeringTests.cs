@@ -77,6 +77,32 @@ public class EngineeringTests
     }
 
     [Fact]
+    public async Task ARegisteredDrawingIsReadIntoAPageImageWithoutState()
+    {
+        using var temp = new TempWorkspace();
+        await using var host = new Host(temp.Root);
+        var id = await host.Session();
+        var source = temp.File("plate.png", "");
+        using (var bitmap = new System.Drawing.Bitmap(4, 2)) bitmap.Save(source, System.Drawing.Imaging.ImageFormat.Png);
+        var bytes = File.ReadAllBytes(source);
+        var path = (await host.Call("attachments/import", new { sessionId = id, sourcePath = source })).GetProperty("fullPath").GetString()!;
+        var session = host.Ui.LoadSession(id);
+        Task<JsonElement> Read(string file) => host.Ui.Engineering.ModelCallAsync(session, "engineering_read_drawing", Json(new { operation = "read", path = file, pageIndex = 0, maxPages = 4 }));
+
+        var read = await Read(path);
+        var page = read.GetProperty("pages").EnumerateArray().Single();
+        Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(session.Workspace, page.GetProperty("image").GetString()!)));
+        Assert.Equal((JsonValueKind.Null, false), (read.GetProperty("nextPageStart").ValueKind, read.GetProperty("drawingUnderstood").GetBoolean()));
+        Assert.True(JsonElement.DeepEquals(read, await Read("input/plate.png")));
+        Assert.Null(host.Ui.Engineering.Read(session));
+
+        File.WriteAllBytes(temp.File("projects/" + id + "/loose.png", ""), bytes);
+        Assert.Equal("UNREGISTERED_PATH", Code(await Read("loose.png")));
+        File.AppendAllText(path, "changed");
+        Assert.Equal("SOURCE_CHANGED", Code(await Read(path)));
+    }
+
+    [Fact]
     public async Task AStopDuringANativeRunEndsItsHelperAndLeavesTheRunToRecovery()
     {
         using var temp = new TempWorkspace();
@@ -117,6 +143,16 @@ public class EngineeringTests
             Assert.Equal("awaiting_confirmation", inspected.GetProperty("projection").GetProperty("recovery").GetProperty("status").GetString());
         }
         finally { model.Kill(); }
+    }
+
+    [Fact]
+    public async Task TheDrawingPlanAcceptanceRunPassesOnAPlanWithAnOpenDimension()
+    {
+        using var temp = new TempWorkspace();
+        var plan = temp.File("plan.json", JsonSerializer.Serialize(Plan()));
+        var result = JsonSerializer.SerializeToElement(await DrawingPlanChecks.RunAsync(Path.Combine(temp.Root, "check"), plan));
+        Assert.True(result.GetProperty("ok").GetBoolean());
+        Assert.Contains("SIGNED_RUNTIME_ANSWER_hole", result.GetProperty("checks").EnumerateArray().Select(c => c.GetString()));
     }
 
     [Fact]

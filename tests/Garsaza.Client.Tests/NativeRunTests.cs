@@ -45,10 +45,21 @@ public class NativeRunTests
         Assert.Equal(120, readback.GetProperty("nativeObjects").EnumerateArray().Single(o => o.TryGetProperty("fullName", out var name) && name.GetString() == "Length@BaseSketch").GetProperty("value").GetDouble());
         Assert.Equal(60, readback.GetProperty("evidence").EnumerateArray().Single(e => Text(e, "kind") == "linked_drawing").GetProperty("actual").GetProperty("linkedDimensions").GetProperty("holePitch").GetDouble());
 
-        // The same request again is answered from its receipt; a changed dimension leaves the run stale.
+        // The helper draws the saved part's views into the run's folder: the top view shows its length and width.
+        var previews = (await adapter.ModelCallAsync(session, "engineering_preview_native_result", Json(new { requestId = "preview-1", codeRunId = "run-1" }))).GetProperty("previews").EnumerateArray().ToArray();
+        Assert.Equal(["front", "top", "right", "isometric"], previews.Select(p => Text(p, "view")));
+        Assert.All(previews, p => Assert.StartsWith("outputs/native-actions/run-1/", Text(p, "path")));
+        using (var top = new System.Drawing.Bitmap(Path.Combine(session.Workspace, Text(previews[1], "path"))))
+        {
+            var dark = Enumerable.Range(0, top.Width).SelectMany(x => Enumerable.Range(0, top.Height).Select(y => (x, y))).Where(p => top.GetPixel(p.x, p.y).R < 128).ToArray();
+            Assert.Equal(120.0 / 80, (dark.Max(p => p.x) - dark.Min(p => p.x)) / (double)(dark.Max(p => p.y) - dark.Min(p => p.y)), 1);
+        }
+
+        // The same request again is answered from its receipt; a changed dimension leaves the run stale, and its views are refused.
         Assert.Equal(Text(output, "inputHash"), Text(await adapter.ModelCallAsync(session, "engineering_native_code", run), "inputHash"));
         await adapter.CommandAsync(session, new("bracket", "pitch-70", Text(state, "revision"), "update_parameter", Json(new { key = "holePitch", value = 70, unit = "mm", reason = "改孔距", sourceIds = Array.Empty<string>() })));
         Assert.Equal("stale", Text(await adapter.ModelCallAsync(session, "engineering_native_code_status", Json(new { requestId = "run-1" })), "status"));
+        Assert.Equal("READBACK_FAILED", (await adapter.ModelCallAsync(session, "engineering_preview_native_result", Json(new { requestId = "preview-2", codeRunId = "run-1" }))).GetProperty("error").GetProperty("code").GetString());
     }
 
     [Fact]

@@ -223,11 +223,11 @@ internal sealed partial class ProductionEngineeringProjectAdapter(string hostRoo
     private static async Task<JsonElement> ReadDrawingAsync(EngineeringContext context, ExperimentUiSession session, JsonElement args, CancellationToken cancellationToken)
     {
         EngineeringProtocol.Exact(args, "operation", "path", "pageIndex", "maxPages");
+        if (RequiredText(args, "operation") != "read" || args.GetProperty("pageIndex").GetInt32() != 0 || args.GetProperty("maxPages").GetInt32() < 1) throw new IOException("ENGINEERING_PARAMETER_INVALID");
         var relative = context.Relative(RequiredText(args, "path"));
         var attachment = session.Attachments.FirstOrDefault(a => context.Relative(a.FullPath) == relative);
         if (attachment is null || !context.Registered(relative)) throw new IOException("UNREGISTERED_PATH");
         RequireRegistered(context, relative, attachment.Sha256);
-        if (RequiredText(args, "operation") != "read" || args.GetProperty("pageIndex").GetInt32() != 0 || args.GetProperty("maxPages").GetInt32() < 1) throw new IOException("ENGINEERING_PARAMETER_INVALID");
         var preview = await AttachmentPreview.CreateAsync(ValidatedAttachment.Of(session, attachment.FullPath), session.Workspace, cancellationToken);
         string? image = null, sha256 = null;
         if (preview.DataUrl.Length > 0)

@@ -316,6 +316,7 @@ internal static class ApplicationLaunchChecks
             null,
             platform))
         {
+            Task? waiting = null;
             try
             {
                 Assert(TrustedApplicationDiscovery.Definitions
@@ -444,7 +445,7 @@ internal static class ApplicationLaunchChecks
                 Write(Path.Combine(folder, "application-request.json"), request);
                 // The poll runs on a worker thread so this thread can stop the session while
                 // preparation is held at the barrier.
-                var waiting = Task.Run(computer.PollApplications);
+                waiting = Task.Run(computer.PollApplications);
                 Assert(preparing.Wait(3000), "PREPARATION_BARRIER_ENTERED");
                 // Disable happens after preparation has started but before the commit. The
                 // released poll must then fail and must not start anything: Starts stays at 1.
@@ -575,9 +576,10 @@ internal static class ApplicationLaunchChecks
             finally
             {
                 // If an assertion throws while a barrier is held, setting it here lets the blocked
-                // poll thread finish before the windows are closed.
+                // poll thread finish, and it is awaited before the windows are closed.
                 platform.ReleasePreparation?.Set();
                 platform.ReleaseStart?.Set();
+                if (waiting != null) await Task.WhenAny(waiting);
                 await platform.CloseAsync();
             }
         }

@@ -221,7 +221,9 @@ internal sealed class ComputerUseSession : IAsyncDisposable
                     throw new IOException("COMPUTER_SCREENSHOT_PATH_INVALID");
                 if (File.Exists(screenshotPath)) screenshot = ReadScreenshot(screenshotPath);
             }
-            if (!string.Equals(json, ReadStateSnapshot(statePath), StringComparison.Ordinal))
+            // A state rewritten meanwhile waits for the next poll, unless this one stopped the lease:
+            // no later poll reads it, so the stopped state is shown now.
+            if (enabled && !string.Equals(json, ReadStateSnapshot(statePath), StringComparison.Ordinal))
                 return;
             var updatedAt = state.TryGetProperty("updatedAt", out var value) &&
                 value.TryGetDateTimeOffset(out var parsed) ? parsed : DateTimeOffset.UtcNow;

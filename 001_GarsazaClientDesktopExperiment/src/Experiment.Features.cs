@@ -142,6 +142,8 @@ internal static class DxfPreview
         var process = new Process();
         var startedDirectly = false;
         var helperCompleted = false;
+        IDisposable job = null;
+        EventHandler exit = null;
         try
         {
             var helper = DesktopServices.Executables("drawing-preview-helper")
@@ -158,10 +160,11 @@ internal static class DxfPreview
             foreach (var (name, value) in EnvironmentAllowlist.Select(name =>
                 (Name: name, Value: Environment.GetEnvironmentVariable(name))).Where(pair => pair.Value != null))
                 process.StartInfo.Environment[name] = value;
-            var job = process.StartWithProcessJob();
+            job = process.StartWithProcessJob();
             startedDirectly = true;
-            // The job handle is disposed on exit so the helper tree is torn down with the host.
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => job.Dispose();
+            // The job handle is disposed when the render ends, or at the host's exit if that comes
+            // first, so the helper tree is torn down with it.
+            AppDomain.CurrentDomain.ProcessExit += exit = (_, _) => job.Dispose();
             await using (token.Register(() => process.Kill(entireProcessTree: true)))
             await using (var input = process.StandardInput.BaseStream)
             await using (identity.Read(CancellationToken.None)) await using (var source = attachment.File.Open())
@@ -211,6 +214,8 @@ internal static class DxfPreview
             // The helper tree is killed on any exit short of completion, including exceptions and
             // cancellation.
             if (startedDirectly && !helperCompleted) process.Kill(entireProcessTree: true);
+            AppDomain.CurrentDomain.ProcessExit -= exit;
+            job?.Dispose();
             process.Dispose();
             RenderGate.Release();
         }

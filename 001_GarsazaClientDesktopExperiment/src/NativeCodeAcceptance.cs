@@ -61,7 +61,7 @@ internal static class NativeCodeAcceptance
             state = confirmed70.State;
             // The new request id separates this rerun from the stale 60 mm receipt.
             var rerun = await adapter.ModelCallAsync(session, "engineering_native_code", Element(new { requestId="acceptance-70", objectId="bracket", revision=state.GetProperty("revision").GetString()!, parameterRevision=state.GetProperty("parameterRevision").GetString()!, sourceRevision=state.GetProperty("sourceRevision").GetString()!, application, code }), default);
-            ProductionEngineeringProjectAdapter.Atomic(Path.Combine(root, "revision-acceptance.json"), new { ok=true, oldRequestRejected=true, first=output, second=rerun, note="new revision rebuilt in owned new documents; original 60 mm files retained" });
+            ProductionEngineeringProjectAdapter.Atomic(Path.Combine(root, "revision-acceptance.json"), new { ok=rerun.TryGetProperty("status", out var rerunStatus) && rerunStatus.GetString() == "verified", oldRequestRejected=true, first=output, second=rerun, note="new revision rebuilt in owned new documents; original 60 mm files retained" });
             output = rerun;
         }
         ProductionEngineeringProjectAdapter.Atomic(Path.Combine(root, "acceptance.json"), new { application, modelCalled=false, adapterEvents=true, turnContextEnabled=true, output });

@@ -60,7 +60,7 @@ internal static class UpdateInstaller {
     public static int Main(string[] args) {
         AppContext.SetSwitch("Switch.System.IO.UseLegacyPathHandling", false);
         AppContext.SetSwitch("Switch.System.IO.BlockLongPaths", false);
-        string root = "", release = "", result = "", backup = ""; bool started = false; List<string> changed = new List<string>(); Mutex gate = null; bool locked = false;
+        string root = "", release = "", result = "", backup = ""; bool started = false, complete = false; List<string> changed = new List<string>(); Mutex gate = null; bool locked = false;
         HashSet<string> existingTargets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         try {
             if (args.Length < 3 || args.Length > 4) throw new IOException("Updater arguments invalid");
@@ -136,6 +136,9 @@ internal static class UpdateInstaller {
                 Save(Within(backup, "journal.json"), new { phase = "applying", sequence, files = changed });
             }
             Save(Within(backup, "journal.json"), new { phase = "complete", sequence });
+            // The install is complete: a later failure (the result file, the restart) rolls nothing
+            // back and does not overwrite the result.
+            complete = true;
             Save(result, new { ok = true, sequence, backup, message = "更新已安装完成" });
             if (!noRestart) Process.Start(new ProcessStartInfo(Path.Combine(root, "desktop\\GarsazaAI.exe")) { WorkingDirectory = root, UseShellExecute = false });
             Console.WriteLine("INSTALLED"); return 0;
@@ -143,9 +146,9 @@ internal static class UpdateInstaller {
             bool rollbackVerified = started;
             // Restores in reverse order, so the state file is undone first. One failed file clears
             // rollbackVerified but the rest are still restored.
-            if (started) foreach (string rel in changed.AsEnumerable().Reverse()) try { string dst = Within(root, rel); if (existingTargets.Contains(rel)) Atomic(Within(backup, rel), dst); else if (File.Exists(dst)) File.Delete(dst); } catch (Exception) { rollbackVerified = false; }
+            if (started && !complete) foreach (string rel in changed.AsEnumerable().Reverse()) try { string dst = Within(root, rel); if (existingTargets.Contains(rel)) Atomic(Within(backup, rel), dst); else if (File.Exists(dst)) File.Delete(dst); } catch (Exception) { rollbackVerified = false; }
             // A failure writing the result is ignored so the exit code stays 1.
-            if (!string.IsNullOrEmpty(result)) try { Save(result, new { ok = false, rollbackVerified, backup, error = ex.GetType().Name, message = started ? (rollbackVerified ? "更新未完成，已恢复原版本。" : "恢复未完成，请保留备份并联系管理员。") : "更新校验或等待退出未完成，安装文件未更改。" }); } catch {}
+            if (!string.IsNullOrEmpty(result) && !complete) try { Save(result, new { ok = false, rollbackVerified, backup, error = ex.GetType().Name, message = started ? (rollbackVerified ? "更新未完成，已恢复原版本。" : "恢复未完成，请保留备份并联系管理员。") : "更新校验或等待退出未完成，安装文件未更改。" }); } catch {}
             Console.WriteLine("UPDATE_FAILED " + ex.GetType().Name); return 1;
         } finally { if (locked) gate.ReleaseMutex(); if (gate != null) gate.Dispose(); }
     }

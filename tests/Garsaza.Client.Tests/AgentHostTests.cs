@@ -171,4 +171,12 @@ public class AgentHostTests
         await server.Result("shutdown");
         await server.Run.WaitAsync(TimeSpan.FromSeconds(5));
     }
+
+    [Fact]
+    public async Task TheSelfCheckOfTheEngineeringRulesRunsThroughItsLastAssertion()
+    {
+        using var temp = new TempWorkspace();
+        var passed = await EngineeringInstructionChecks.RunAsync(temp.Root, Environment.ProcessPath!, Assert.True);
+        Assert.Equal("ANSWERS_PERSIST_OLD_RESULTS_EXPIRE_NO_UNCERTAIN_REPLAY", passed[^1]);
+    }
 }

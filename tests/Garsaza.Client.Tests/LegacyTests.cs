@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Garsaza.Client.Core.Agent;
 using Garsaza.Client.Core.Engineering;
 using Garsaza.Client.Core.Engineering.History;
@@ -48,6 +49,13 @@ public class LegacyTests
         Assert.Equal(7, snapshot.MissingLedgers.Length);
         var saved = new PlatePlanStore(scope).Read<LegacySnapshot>(new LegacyCatalog(scope).SaveInventory(scope));
         Assert.Equal(snapshot.Versions, saved.Versions);
+        // A stored path relative to the workspace root is checked there, not in the process's working folder.
+        var ledgerPath = Path.Combine(cad.Temp.Root, "data", "workspace", "state.json");
+        var ledgerNode = JsonNode.Parse(File.ReadAllText(ledgerPath))!;
+        var stored = ledgerNode["documents"]!["plate-b"]!["versions"]!["r1"]!;
+        stored["filePath"] = Path.GetRelativePath(cad.Temp.Root, stored["filePath"]!.GetValue<string>());
+        File.WriteAllText(ledgerPath, ledgerNode.ToJsonString());
+        Assert.All(new LegacyCatalog(scope).Inspect().Versions, v => Assert.Equal("hash_verified_pending_native_review", v.Status));
     }
 
     [Fact]

@@ -13,7 +13,7 @@ public static class AgentJson { public static readonly JsonSerializerOptions Opt
 /// Only lowercase hex is accepted, so uppercase digests fail.
 /// </summary>
 public static void Hex(string? value, int size = 64) { if (value == null || value.Length != size || value.Any(c => !"0123456789abcdef".Contains(c))) throw new IOException("AGENT_ID_INVALID"); }
-public static void Key(string? value) { if (value == null || !Regex.IsMatch(value, "^[a-zA-Z0-9_-]{1,128}$")) throw new IOException("AGENT_CALL_ID_INVALID"); }
+public static void Key(string? value) { if (value == null || !Regex.IsMatch(value, "^[a-zA-Z0-9_-]{1,128}\\z")) throw new IOException("AGENT_CALL_ID_INVALID"); }
 /// <summary>
 /// Nesting beyond 24 levels is rejected, and duplicate names are caught before deserialization
 /// could let a later value replace an earlier one.

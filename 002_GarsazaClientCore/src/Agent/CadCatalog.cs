@@ -71,16 +71,16 @@ public static class CadCatalog
             {
                 string[] fields = kind == "definitions" ? ["id", "receiptFile"] : ["id", "definitionId", "xMm", "yMm", "zMm"];
                 if (item.ValueKind != JsonValueKind.Object || item.EnumerateObject().Count() != fields.Length || fields.Any(k => !item.TryGetProperty(k, out _))) throw new IOException("CAD_FIELDS_INVALID");
-                var identifier = item.GetProperty("id").GetString()!;
+                var identifier = item.GetProperty("id") is { ValueKind: JsonValueKind.String } id ? id.GetString()! : "";
                 if (!Regex.IsMatch(identifier, "^[a-z][a-z0-9-]{0,40}$") || !ids.Add(identifier)) throw new IOException("CAD_ASSEMBLY_ID");
                 if (kind == "definitions") ValidateValue("receipt", item.GetProperty("receiptFile"));
                 else
                 {
                     // Only the shape of definitionId is checked here, not that it names an id in
                     // definitions.
-                    if (!Regex.IsMatch(item.GetProperty("definitionId").GetString()!, "^[a-z][a-z0-9-]{0,40}$")) throw new IOException("CAD_ASSEMBLY_ID");
+                    if (item.GetProperty("definitionId") is not { ValueKind: JsonValueKind.String } definition || !Regex.IsMatch(definition.GetString()!, "^[a-z][a-z0-9-]{0,40}$")) throw new IOException("CAD_ASSEMBLY_ID");
                     foreach (var key in new[] { "xMm", "yMm", "zMm" })
-                        if (!item.GetProperty(key).TryGetDouble(out var location) || !double.IsFinite(location) || Math.Abs(location) > 50000) throw new IOException("CAD_ASSEMBLY_LOCATION");
+                        if (item.GetProperty(key).ValueKind != JsonValueKind.Number || !item.GetProperty(key).TryGetDouble(out var location) || !double.IsFinite(location) || Math.Abs(location) > 50000) throw new IOException("CAD_ASSEMBLY_LOCATION");
                 }
             }
             return;

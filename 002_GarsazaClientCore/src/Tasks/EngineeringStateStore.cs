@@ -449,10 +449,11 @@ public sealed class EngineeringStateStore
     public static EngineeringReadiness Readiness(EngineeringState state, string operation)
     {
         // Custom confirmed controllers are separate from the six bracket
-        // parameters and may become the complete input set.
+        // parameters and may become the complete input set; the operation must still be exposed.
+        var dependencies = Dependencies(operation);
         var keys = state.Profile == "drawing-plan"
             ? state.Parameters.Select(p => p.Key).ToArray()
-            : Dependencies(operation);
+            : dependencies;
         var active = state.Parameters.Where(p => keys.Contains(p.Key)).ToArray();
         // A key counts as missing when no parameter has it, or when the parameter has no value or
         // a missing or conflicting status.

@@ -58,9 +58,9 @@ public sealed class LegacyCatalog
                     string status = "missing_evidence";
                     if (file != null && hash != null)
                     {
-                        // Stored paths may be absolute, so they are made root-relative and
-                        // resolved through the scope again.
-                        var candidate = scope.Resolve(Path.GetRelativePath(scope.Root, file));
+                        // Stored paths may be absolute or relative to the root, so they are made
+                        // root-relative and resolved through the scope again.
+                        var candidate = scope.Resolve(Path.GetRelativePath(scope.Root, Path.Combine(scope.Root, file)));
                         var owner = project.Value.Length == 0 ? scope.Root : scope.Resolve(project.Value);
                         // The trailing separator stops a sibling with a shared prefix, like
                         // project-ab against project-a, from passing. The empty legacy path owns

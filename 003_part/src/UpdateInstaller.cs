@@ -69,7 +69,7 @@ internal static class UpdateInstaller {
             int parent = int.Parse(args[2]);
             // Hashing the lowercased root gives one name per install directory whatever its
             // casing, with no path separators in the name.
-            using (SHA256 routeHash = SHA256.Create()) gate = new Mutex(false, "Local\\GarsazaUpdate-" + BitConverter.ToString(routeHash.ComputeHash(Encoding.UTF8.GetBytes(root.ToLowerInvariant()))).Replace("-", ""));
+            using (SHA256 rootHash = SHA256.Create()) gate = new Mutex(false, "Local\\GarsazaUpdate-" + BitConverter.ToString(rootHash.ComputeHash(Encoding.UTF8.GetBytes(root.ToLowerInvariant()))).Replace("-", ""));
             // A zero timeout fails a second updater at once instead of queueing it.
             locked = gate.WaitOne(0);
             if (!locked) throw new IOException("Another updater is active");
@@ -97,11 +97,11 @@ internal static class UpdateInstaller {
             Dictionary<string, object>[] files = ((object[])releaseData["files"]).Select(Obj).ToArray(); HashSet<string> paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase); long total = 0;
             if (files.Length < 1 || files.Length > 120) throw new IOException("Invalid file count");
             foreach (Dictionary<string,object> f in files) {
-                Dictionary<string,object> f2 = f; string rel = Str(f2, "path"); long bytes = Num(f2, "bytes"); string hash = Str(f2, "sha256");
+                string rel = Str(f, "path"); long bytes = Num(f, "bytes"); string hash = Str(f, "sha256");
                 if (!Regex.IsMatch(rel, @"\A(agent-host/Garsaza\.Client\.(AgentHost|Core)\.dll|desktop/resources/app/(main\.cjs|preload\.cjs|update-state\.json|updater/install\.exe|renderer/(index\.html|assets/[A-Za-z0-9_-]+\.(js|css|png))))\z") || !paths.Add(rel) || bytes < 1 || bytes > 16777216 || !Regex.IsMatch(hash, @"\A[a-f0-9]{64}\z")) throw new IOException("Invalid release file");
                 total += bytes; string src = Within(release, "payload/" + rel), dst = Within(root, rel);
                 if (new FileInfo(src).Length != bytes || Hash(src) != hash) throw new IOException("Payload hash mismatch");
-                string[] bases = ((object[])f2["baselines"]).Select(x => (string)x).ToArray();
+                string[] bases = ((object[])f["baselines"]).Select(x => (string)x).ToArray();
                 // An existing file must already be the new version or a listed baseline; anything
                 // else is treated as locally modified.
                 if (File.Exists(dst)) { existingTargets.Add(rel); string current = Hash(dst); if (current != hash && !bases.Contains(current)) throw new IOException("Installation baseline mismatch"); }
@@ -121,7 +121,7 @@ internal static class UpdateInstaller {
             backup = Within(root, "patch-backups/auto-" + sequence + "-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(backup);
             // Only files that already existed are backed up; new files are deleted on rollback
             // instead.
-            foreach (Dictionary<string,object> f in files) { Dictionary<string,object> f2 = f; string rel = Str(f2, "path"); if (!existingTargets.Contains(rel)) continue; string dst = Within(backup, rel); Directory.CreateDirectory(Path.GetDirectoryName(dst)); File.Copy(Within(root, rel), dst); }
+            foreach (Dictionary<string,object> f in files) { string rel = Str(f, "path"); if (!existingTargets.Contains(rel)) continue; string dst = Within(backup, rel); Directory.CreateDirectory(Path.GetDirectoryName(dst)); File.Copy(Within(root, rel), dst); }
             Save(Within(backup, "release.json"), outer);
             Save(Within(backup, "journal.json"), new { phase = "prepared", sequence });
             // From here on a failure triggers rollback.
@@ -129,8 +129,8 @@ internal static class UpdateInstaller {
             // update-state.json goes last, so its sequence advances only after every other file is
             // in place.
             foreach (Dictionary<string,object> f in files.OrderBy(f => Str(f, "path").EndsWith("update-state.json") ? 1 : 0)) {
-                Dictionary<string,object> f2 = f; string rel = Str(f2, "path"); Atomic(Within(release, "payload/" + rel), Within(root, rel)); changed.Add(rel);
-                if (Hash(Within(root, rel)) != Str(f2, "sha256")) throw new IOException("Installed file hash mismatch");
+                string rel = Str(f, "path"); Atomic(Within(release, "payload/" + rel), Within(root, rel)); changed.Add(rel);
+                if (Hash(Within(root, rel)) != Str(f, "sha256")) throw new IOException("Installed file hash mismatch");
                 // The journal records each replaced file, so an interrupted run shows which ones
                 // changed.
                 Save(Within(backup, "journal.json"), new { phase = "applying", sequence, files = changed });

@@ -14,7 +14,7 @@ public class UpdaterTests
     {
         var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var start = new ProcessStartInfo("mono") { RedirectStandardOutput = true };
-        start.ArgumentList.Add(Path.Combine(StandIns.Repo, "003_part", "bin", bin.Parent!.Name, "net48", "install.exe"));
+        start.ArgumentList.Add(Path.Combine(StandIns.Repo, "install", "bin", bin.Parent!.Name, "net48", "install.exe"));
         foreach (var arg in args) start.ArgumentList.Add(arg);
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEnd().Trim();

@@ -10,11 +10,11 @@ public static class McpProcessClient
         // The linked source lets the 45-second timeout and the caller's token cancel the same
         // work.
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
-        var process = new McpRuntime { tool = tool };
+        var runtime = new McpRuntime { tool = tool };
         try
         {
             linked.CancelAfter(TimeSpan.FromSeconds(45));
-            process.token = linked.Token;
+            runtime.token = linked.Token;
             var startInfo = new ProcessStartInfo(executable)
             {
                 UseShellExecute = false,
@@ -30,26 +30,26 @@ public static class McpProcessClient
             var allowed = new[] { "SystemRoot", "WINDIR", "TEMP", "TMP", "PATH", "DOTNET_ROOT" };
             foreach (var key in startInfo.Environment.Keys.ToArray())
                 if (!allowed.Contains(key, StringComparer.OrdinalIgnoreCase)) startInfo.Environment.Remove(key);
-            process.process = Process.Start(startInfo) ?? throw new IOException("MCP_START_FAILED");
+            runtime.process = Process.Start(startInfo) ?? throw new IOException("MCP_START_FAILED");
             // Cancellation or timeout kills the process tree, which unblocks any pending pipe
             // read.
-            using var registration = process.token.Register(process.Kill);
+            using var registration = runtime.token.Register(runtime.Kill);
             // Stderr is drained continuously so a full error pipe cannot stall the server while
             // stdout is being read.
-            var stderr = Task.Run(process.DrainStandardErrorAsync, process.token);
+            var stderr = Task.Run(runtime.DrainStandardErrorAsync, runtime.token);
             try
             {
-                var initialize = await process.Request(1, "initialize", new { protocolVersion = "2025-11-25", capabilities = new { }, clientInfo = new { name = "garsaza-device-agent", version = "0.1.0" } });
+                var initialize = await runtime.Request(1, "initialize", new { protocolVersion = "2025-11-25", capabilities = new { }, clientInfo = new { name = "garsaza-device-agent", version = "0.1.0" } });
                 // The server must echo the exact protocol version and advertise tools, otherwise
                 // the call stops before any tool is listed.
                 if (initialize.GetProperty("protocolVersion").GetString() != "2025-11-25" || !initialize.GetProperty("capabilities").TryGetProperty("tools", out _))
                     throw new IOException("MCP_VERSION_MISMATCH");
                 // This notification has no id, so no response is read for it.
-                await process.process.StandardInput.WriteLineAsync("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}".AsMemory(), process.token);
-                var listed = await process.Request(2, "tools/list", new { });
+                await runtime.process.StandardInput.WriteLineAsync("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}".AsMemory(), runtime.token);
+                var listed = await runtime.Request(2, "tools/list", new { });
                 var tools = listed.GetProperty("tools");
-                if (!tools.EnumerateArray().Any(process.Match)) throw new IOException("MCP_TOOL_UNAVAILABLE");
-                var response = await process.Request(3, "tools/call", new { name = process.tool, arguments = args });
+                if (!tools.EnumerateArray().Any(runtime.Match)) throw new IOException("MCP_TOOL_UNAVAILABLE");
+                var response = await runtime.Request(3, "tools/call", new { name = runtime.tool, arguments = args });
                 if (response.TryGetProperty("isError", out var isError) && isError.GetBoolean()) throw new IOException("MCP_TOOL_FAILED");
                 var structured = response.GetProperty("structuredContent");
                 var result = JsonSerializer.Deserialize<AgentResult>(structured, AgentJson.Options) ?? throw new IOException("MCP_RESULT_INVALID");
@@ -57,17 +57,17 @@ public static class McpProcessClient
                 if (result.ExecutionAuthorized) throw new IOException("MCP_RESULT_INVALID");
                 // Closing stdin signals end of session so the server can exit and report its exit
                 // code.
-                process.process.StandardInput.Close();
-                await process.process.WaitForExitAsync(process.token);
+                runtime.process.StandardInput.Close();
+                await runtime.process.WaitForExitAsync(runtime.token);
                 await stderr;
-                if (process.process.ExitCode != 0) throw new IOException("MCP_EXIT_FAILED");
+                if (runtime.process.ExitCode != 0) throw new IOException("MCP_EXIT_FAILED");
                 return result;
             }
-            finally { process.Kill(); }
+            finally { runtime.Kill(); }
         }
         finally
         {
-            process.process?.Dispose();
+            runtime.process?.Dispose();
         }
     }
 

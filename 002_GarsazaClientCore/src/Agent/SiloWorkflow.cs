@@ -13,11 +13,11 @@ namespace Garsaza.Client.Core.Agent;
 /// </summary>
 internal sealed class SiloWorkflow
 {
-    private McpSettings S;
+    private McpSettings settings;
     private readonly WorkspaceScope scope;
-    public SiloWorkflow(McpSettings settings) { S = settings; scope = new(S.WorkspaceRoot); }
+    public SiloWorkflow(McpSettings settings) { this.settings = settings; scope = new(settings.WorkspaceRoot); }
     private PlatePlanStore Store => new(scope);
-    private CadAdapter Adapter => new(S);
+    private CadAdapter Adapter => new(settings);
     /// <summary>
     /// Hashes this assembly, so rebuilding the client invalidates plans made by the earlier build.
     /// </summary>
@@ -25,7 +25,7 @@ internal sealed class SiloWorkflow
     public SiloPlan Prepare(string proposalFile)
     {
         var proposal = SiloProposals.Read(scope, proposalFile); var size = proposal.Candidate.Size;
-        using var config = JsonDocument.Parse(File.ReadAllBytes(S.SolidWorksConfiguration));
+        using var config = JsonDocument.Parse(File.ReadAllBytes(settings.SolidWorksConfiguration));
         // The configuration must point at the same workspace root as these settings, or plans and
         // CAD output would land in different trees.
         if (new WorkspaceScope(config.RootElement.GetProperty("workspaceRoot").GetString()!).Root != scope.Root) throw new IOException("CONFIG_WORKSPACE_MISMATCH");
@@ -36,7 +36,7 @@ internal sealed class SiloWorkflow
         foreach (var task in Parts(size)) CadCatalog.Validate(task);
         var id = Guid.NewGuid().ToString("N"); var dir = Path.Combine(".garsaza", "silo-tasks", id);
         // The plan expires 20 minutes after creation; Execute refuses it after that.
-        var p = new SiloPlan(id, proposalFile, PlatePlanStore.HashFile(scope.Resolve(proposalFile)), size, ConfigurationFingerprint.Compute(S.SolidWorksConfiguration), PlatePlanStore.HashFile(S.SolidWorksHost), AdapterHash, dir, DateTimeOffset.UtcNow.AddMinutes(20));
+        var p = new SiloPlan(id, proposalFile, PlatePlanStore.HashFile(scope.Resolve(proposalFile)), size, ConfigurationFingerprint.Compute(settings.SolidWorksConfiguration), PlatePlanStore.HashFile(settings.SolidWorksHost), AdapterHash, dir, DateTimeOffset.UtcNow.AddMinutes(20));
         // Written under the store lock, and only when no earlier execution is left unresolved.
         using var _ = Store.Lock(); Store.AssertNoUnresolvedExecution(); Store.WriteNew(Store.FileFor(id, ".plan.json"), p); return p;
     }
@@ -51,7 +51,7 @@ internal sealed class SiloWorkflow
         var plan = Store.Read<SiloPlan>(Store.FileFor(id, ".plan.json"));
         // Any change to proposal file, size, configuration, host or adapter since planning rejects
         // the plan.
-        if (plan.Id != id || plan.Directory != Path.Combine(".garsaza", "silo-tasks", id) || plan.ProposalHash != PlatePlanStore.HashFile(scope.Resolve(plan.ProposalFile)) || plan.Size != SiloProposals.Read(scope, plan.ProposalFile).Candidate.Size || plan.ConfigurationHash != ConfigurationFingerprint.Compute(S.SolidWorksConfiguration) || plan.HostHash != PlatePlanStore.HashFile(S.SolidWorksHost) || plan.AdapterHash != AdapterHash) throw new IOException("SILO_PLAN_CHANGED");
+        if (plan.Id != id || plan.Directory != Path.Combine(".garsaza", "silo-tasks", id) || plan.ProposalHash != PlatePlanStore.HashFile(scope.Resolve(plan.ProposalFile)) || plan.Size != SiloProposals.Read(scope, plan.ProposalFile).Candidate.Size || plan.ConfigurationHash != ConfigurationFingerprint.Compute(settings.SolidWorksConfiguration) || plan.HostHash != PlatePlanStore.HashFile(settings.SolidWorksHost) || plan.AdapterHash != AdapterHash) throw new IOException("SILO_PLAN_CHANGED");
         if (completed)
         {
             var receipt = Store.Read<SiloReceipt>(Store.FileFor(id, ".receipt.json"));

@@ -19,15 +19,15 @@ public static class CloudProjectWorkspace
   WorkspaceScope baseScope=new(root["workspaceRoot"]!.GetValue<string>());
   foreach(string field in new[]{"solidWorksConfiguration","autoCadConfiguration"}){
    if(root[field] is JsonValue value){
-    string value1=value.GetValue<string>();if(string.IsNullOrEmpty(value1))continue;
-    if(!Path.IsPathFullyQualified(value1)||new FileInfo(value1).Length>64000)throw new IOException("CLOUD_NATIVE_CONFIGURATION_INVALID");
-    JsonObject nativeRoot=JsonNode.Parse(File.ReadAllBytes(value1))?.AsObject()??throw new IOException("CLOUD_NATIVE_CONFIGURATION_INVALID");
+    string nativePath=value.GetValue<string>();if(string.IsNullOrEmpty(nativePath))continue;
+    if(!Path.IsPathFullyQualified(nativePath)||new FileInfo(nativePath).Length>64000)throw new IOException("CLOUD_NATIVE_CONFIGURATION_INVALID");
+    JsonObject nativeRoot=JsonNode.Parse(File.ReadAllBytes(nativePath))?.AsObject()??throw new IOException("CLOUD_NATIVE_CONFIGURATION_INVALID");
     // A native configuration may not point to further native configurations and must share the
     // base workspace root, which bounds the recursion to one level.
     if(nativeRoot.ContainsKey("solidWorksConfiguration")||nativeRoot.ContainsKey("autoCadConfiguration")||new WorkspaceScope(nativeRoot["workspaceRoot"]!.GetValue<string>()).Root!=baseScope.Root)throw new IOException("CLOUD_NATIVE_CONFIGURATION_SCOPE_MISMATCH");
     // Each native file is rewritten into the same cloud workspace, and its stored path replaces
     // the original.
-    root[field]=Open(value1,endpoint,deviceId,projectId).Configuration;
+    root[field]=Open(nativePath,endpoint,deviceId,projectId).Configuration;
    }
   }
   var binding=new {Origin=service,DeviceId=deviceId,ProjectId=projectId};

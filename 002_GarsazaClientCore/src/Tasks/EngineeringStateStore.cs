@@ -27,7 +27,7 @@ public sealed class EngineeringStateStore
     /// Holds the six bracket keys. The bracket profile requires exactly this set, and native
     /// artifacts may only depend on these keys in either profile.
     /// </summary>
-    private static readonly string[] AllParameters = ["length", "width", "thickness", "holeDiameter", "holeCount", "holePitch"];
+    private static readonly string[] BracketParameters = ["length", "width", "thickness", "holeDiameter", "holeCount", "holePitch"];
     private readonly WorkspaceScope scope;
     private readonly PlatePlanStore files;
     private readonly string sessionId;
@@ -150,7 +150,6 @@ public sealed class EngineeringStateStore
     {
         Id(objectId);
         Id(operationId);
-        EngineeringState result;
         // The lock is taken before the profile check and before Load, so two concurrent
         // initializations cannot both see an empty head.
         using var _ = Lock();
@@ -169,8 +168,8 @@ public sealed class EngineeringStateStore
         }
         ValidateSources(sources);
         // Keys must be unique and there must be 1 to 128 of them. Under the bracket profile there
-        // must be exactly six, and line 116 then requires each key to belong to the bracket list.
-        if (parameters.Length is < 1 or > 128 || parameters.Select(p => p.Key).Distinct().Count() != parameters.Length || profile == "bracket" && parameters.Length != AllParameters.Length) throw Fail("PARAMETER_SET_INVALID");
+        // must be exactly six, and the check below then requires each key to belong to the bracket list.
+        if (parameters.Length is < 1 or > 128 || parameters.Select(p => p.Key).Distinct().Count() != parameters.Length || profile == "bracket" && parameters.Length != BracketParameters.Length) throw Fail("PARAMETER_SET_INVALID");
         var parameterRevision = NewId();
         var sourceRevision = NewId();
         // Every parameter gets the one shared parameter revision created for this commit. A
@@ -180,7 +179,7 @@ public sealed class EngineeringStateStore
         {
             Id(p.Key);
             if (p.Label is not null) SafeText(p.Label, 120);
-            if (profile == "bracket" && !AllParameters.Contains(p.Key) || p.Status is not "known" and not "missing" and not "conflict") throw Fail("PARAMETER_STATUS_INVALID");
+            if (profile == "bracket" && !BracketParameters.Contains(p.Key) || p.Status is not "known" and not "missing" and not "conflict") throw Fail("PARAMETER_STATUS_INVALID");
             // A parameter without a value may cite no sources, while a valued parameter must cite
             // at least one existing source.
             SourceIds(p.SourceIds, sources, allowEmpty: p.Value is null);
@@ -212,8 +211,7 @@ public sealed class EngineeringStateStore
         // The initial log holds just this operation, so a replay of it reproduces the same stored
         // state.
         Commit(new(state, [new(operation, inputHash, state)]));
-        result = state;
-        return result;
+        return state;
     }
 
     /// <summary>
@@ -484,7 +482,7 @@ public sealed class EngineeringStateStore
         "read_sources" => [],
         "create_base" or "create_blank_plate" or "plate_geometry" => ["length", "width", "thickness"],
         // holeCount remains fixed at two.
-        "create_holes" or "create_model" or "update_model" or "verify_model" or "create_drawing" or "verify_drawing" => [.. AllParameters],
+        "create_holes" or "create_model" or "update_model" or "verify_model" or "create_drawing" or "verify_drawing" => [.. BracketParameters],
         _ => throw Fail("OPERATION_NOT_EXPOSED")
     };
 
@@ -756,7 +754,7 @@ public sealed class EngineeringStateStore
             HashString(artifact.Sha256);
             if (!ArtifactMatches(artifact)) throw Fail("READBACK_FAILED");
             // The dependency keys must come from the bracket list, whatever the task profile.
-            if (artifact.DependsOn.Length == 0 || artifact.DependsOn.Any(k => !AllParameters.Contains(k))) throw Fail("ARTIFACT_DEPENDENCY_INVALID");
+            if (artifact.DependsOn.Length == 0 || artifact.DependsOn.Any(k => !BracketParameters.Contains(k))) throw Fail("ARTIFACT_DEPENDENCY_INVALID");
             // One artifact ID must have one exact meaning. A repeated
             // delivery is only permitted for an identical artifact; never
             // transform an ID collision into an unrelated new receipt.
@@ -803,7 +801,7 @@ public sealed class EngineeringStateStore
         HashString(observation.EvidenceSha256);
         // The cleanup attempt has a new operation ID. The evidence path must
         // be registered and match the stored checkpoint hash.
-        if (observation.OperationId == operationId || !observation.DocumentsObserved || !observation.ExecutionStoppedConfirmed || (observation.NativeDocumentPresent && (!observation.SavedAndReopened || string.IsNullOrWhiteSpace(observation.DocumentRevision))) || (!observation.NativeDocumentPresent && (observation.DocumentRevision is not null || observation.SolidCount != 0 || observation.Parameters.Count != 0)) || observation.SolidCount < 0 || observation.Parameters.Any(p => !AllParameters.Contains(p.Key) || !double.IsFinite(p.Value))) throw Fail("READBACK_FAILED");
+        if (observation.OperationId == operationId || !observation.DocumentsObserved || !observation.ExecutionStoppedConfirmed || (observation.NativeDocumentPresent && (!observation.SavedAndReopened || string.IsNullOrWhiteSpace(observation.DocumentRevision))) || (!observation.NativeDocumentPresent && (observation.DocumentRevision is not null || observation.SolidCount != 0 || observation.Parameters.Count != 0)) || observation.SolidCount < 0 || observation.Parameters.Any(p => !BracketParameters.Contains(p.Key) || !double.IsFinite(p.Value))) throw Fail("READBACK_FAILED");
         if (observation.DocumentRevision is not null) SafeText(observation.DocumentRevision, 256);
         foreach (var type in observation.NativeFeatureTypes) Id(type);
         // Validate the relative registered path to the already retained
@@ -855,11 +853,10 @@ public sealed class EngineeringStateStore
     {
         Id(revision);
         using var _ = Lock();
-        var result = files.Read<Snapshot>(FileFor(Path.Combine("revisions", revision + ".json"))).State;
-        return result;
+        return files.Read<Snapshot>(FileFor(Path.Combine("revisions", revision + ".json"))).State;
     }
 
-    private static EngineeringStateStore.Entry FindNative(EngineeringStateStore.Snapshot snapshot, string id)
+    private static Entry FindNative(Snapshot snapshot, string id)
     {
         Id(id);
         var entry = snapshot.Operations.SingleOrDefault(e => e.Operation.OperationId == id) ?? throw Fail("NATIVE_INTENT_NOT_FOUND");
@@ -974,7 +971,7 @@ public sealed class EngineeringStateStore
             if (unit == "count" && (value < 0 || value != Math.Truncate(value))) throw Fail("PARAMETER_OUT_OF_RANGE");
             return;
         }
-        if (!AllParameters.Contains(key) || !double.IsFinite(value)) throw Fail("PARAMETER_VALUE_INVALID");
+        if (!BracketParameters.Contains(key) || !double.IsFinite(value)) throw Fail("PARAMETER_VALUE_INVALID");
         if (key == "holeCount") { if (unit != "count" || value != 2) throw Fail("PARAMETER_OUT_OF_RANGE"); return; }
         if (unit != "mm") throw Fail("PARAMETER_UNIT_INVALID");
         if (value <= 0 || value > 10000 || key == "holePitch" && (value < 20 || value > 100)) throw Fail("PARAMETER_OUT_OF_RANGE");

@@ -50,8 +50,7 @@ public sealed class AutoCadRuntime
         // Copying with overwrite off makes a second run in the same directory fail rather than
         // replace the loaded assembly.
         File.Copy(readDrawing ? config.ReaderAssembly : config.RectangleAssembly, command, false);
-        var sep = '\n';
-        var script = string.Join(sep,
+        var script = string.Join('\n',
             "(setvar \"FILEDIA\" 0)", "(setvar \"SECURELOAD\" 2)", "(setvar \"APPAUTOLOAD\" 0)", "(setvar \"TRUSTEDPATHS\" " + Quote(directory) + ")", "_.NETLOAD", Quote(command),
             readDrawing ? "GOUWEIREADDWG" : "GOUWEIRECTANGLE", "_.QUIT", "_N", "");
         var scriptPath = Path.Combine(directory, "run.scr");

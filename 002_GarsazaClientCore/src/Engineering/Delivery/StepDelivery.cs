@@ -22,17 +22,17 @@ public sealed class StepDelivery
 
     public WorkflowPlan Prepare(string sourceReceipt)
     {
-        var stored = new PlatePlanStore(scope);
-        var receipt = stored.Read<PlateReceipt>(scope.Resolve(sourceReceipt));
+        var store = new PlatePlanStore(scope);
+        var receipt = store.Read<PlateReceipt>(scope.Resolve(sourceReceipt));
         PlateEvidence.Validate(receipt.Native, receipt.Parameters, scope);
         // A receipt whose revision is no longer the document head is refused, so only the current
         // approved revision is exported.
-        if (stored.Head(receipt.DocumentId) != receipt.Revision) throw new IOException("REVISION_CONFLICT");
-        var native = receipt.Native.GetProperty("version");
+        if (store.Head(receipt.DocumentId) != receipt.Revision) throw new IOException("REVISION_CONFLICT");
+        var version = receipt.Native.GetProperty("version");
         // The export request carries only the "version" object as "source"; StepEvidence later
         // reads its sha256 and plate dimensions from it.
-        return Workflow.Prepare(new JsonObject { ["source"] = JsonNode.Parse(native.GetRawText()) },
-            [scope.Resolve(sourceReceipt), native.GetProperty("filePath").GetString()!, stored.FileFor(receipt.DocumentId, ".head.json")]);
+        return Workflow.Prepare(new JsonObject { ["source"] = JsonNode.Parse(version.GetRawText()) },
+            [scope.Resolve(sourceReceipt), version.GetProperty("filePath").GetString()!, store.FileFor(receipt.DocumentId, ".head.json")]);
     }
 }
 

@@ -108,7 +108,7 @@ public sealed class DrawingAnalyzer
         if (new FileInfo(full).Length > 64 * 1024) throw new IOException("DRAWING_RECEIPT_LIMIT");
         var store = new PlatePlanStore(_scope);
         var receipt = store.Read<DrawingAnalysisReceipt>(full);
-        // Presumably rejects ids the store does not accept before the id is used to build paths.
+        // Called only so an id the store does not accept is refused before it is used to build paths.
         store.FileFor(receipt.Id, ".head.json");
         var directory = Path.Combine(".garsaza", "drawings", receipt.Id);
         // The receipt must sit at its own canonical location and point only at the sibling files

@@ -111,11 +111,11 @@ public sealed class DrawingHandoffService
         if (!File.Exists(planFile)) return new { requestId, drawingId, status = "preparation_uncertain", resultVerified = false };
         using var _ = store.Lock();
         var handoff = store.Read<DrawingHandoffPlan>(planFile);
-        var planFileForPlan = store.FileFor(handoff.PlanId, ".plan.json");
+        var partPlanFile = store.FileFor(handoff.PlanId, ".plan.json");
         // The plan file's hash must match the one recorded at preparation; any edit to the plan
         // invalidates the handoff.
-        if (PlatePlanStore.HashFile(planFileForPlan) != handoff.PlanHash) throw new IOException("HANDOFF_PLAN_CHANGED");
-        var plan = store.Read<PartPlan>(planFileForPlan);
+        if (PlatePlanStore.HashFile(partPlanFile) != handoff.PlanHash) throw new IOException("HANDOFF_PLAN_CHANGED");
+        var plan = store.Read<PartPlan>(partPlanFile);
         if (plan.Drawing?.Receipt.Id != drawingId || plan.Drawing.ReviewRevision != handoff.ReviewRevision) throw new IOException("HANDOFF_PLAN_CHANGED");
         string status; object? result = null;
         // Order matters: a receipt outranks a start marker, which outranks cancellation, then

@@ -29,8 +29,8 @@ public sealed class DrawingReviewStore(
         if (receipt.SourceHash != sourceHash || receipt.AnalysisHash != analysisHash) throw new IOException("REVIEW_SOURCE_CHANGED");
         var prior = Read(receipt);
         if (prior is null || prior.Revision != expectedRevision) throw new IOException("REVIEW_REVISION_CONFLICT");
-        var review = prior.Detail.GetProperty("source");
-        var preview = await process.ReviewAsync(new("reconstruction_preview", review, fresh, new
+        var source = prior.Detail.GetProperty("source");
+        var preview = await process.ReviewAsync(new("reconstruction_preview", source, fresh, new
         {
             partId,
             @scope = previewScope
@@ -86,7 +86,7 @@ public sealed class DrawingReviewStore(
         // sources.
         analyzer.ReadAnalysis(receipt);
         var revision = Guid.NewGuid().ToString("N");
-        var file = new DrawingReviewRecord(
+        var record = new DrawingReviewRecord(
             receipt.Id,
             revision,
             expectedRevision,
@@ -97,9 +97,9 @@ public sealed class DrawingReviewStore(
             receipt.AnalysisHash,
             review);
         // The record is written before the head moves, so the head never names a missing file.
-        store.WriteNew(PathFor(receipt.Id, revision), file);
+        store.WriteNew(PathFor(receipt.Id, revision), record);
         store.SetHead(receipt.Id, revision);
-        return file;
+        return record;
     }
 
     private string PathFor(string id, string revision)

@@ -11,7 +11,7 @@ public sealed class LegacyCatalog
 {
     private static readonly string[] Kinds = ["workspace", "blank-plate-workspace", "revolved-workspace", "reconstruction-assembly"];
     private WorkspaceScope scope;
-    public LegacyCatalog(WorkspaceScope original) => scope = original;
+    public LegacyCatalog(WorkspaceScope scope) => this.scope = scope;
 
     public LegacySnapshot Inspect()
     {

@@ -21,23 +21,23 @@ public sealed class LegacyModelImport
             throw new IOException("LEGACY_IMPORT_NOT_APPROVED");
         // The kind is the name of the ledger's parent directory. For example,
         // data/blank-plate-workspace/state.json gives "blank-plate-workspace".
-        var modeler=Path.GetFileName(Path.GetDirectoryName(plan.SourceLedger));
-        if(modeler==null)throw new IOException("LEGACY_KIND_UNSUPPORTED");
+        var kind=Path.GetFileName(Path.GetDirectoryName(plan.SourceLedger));
+        if(kind==null)throw new IOException("LEGACY_KIND_UNSUPPORTED");
         var store=new PlatePlanStore(Scope);
         using(store.Lock())
         {
             store.AssertNoUnresolvedExecution(approvedFingerprint);
-            var fresh=Prepare(modeler);
+            var fresh=Prepare(kind);
             // The plan is rebuilt under the lock, so source files edited since approval show up
             // here as a different fingerprint.
             if(Fingerprint(fresh)!=approvedFingerprint)throw new IOException("LEGACY_IMPORT_SOURCE_CHANGED");
-            var op=Scope.Resolve(Path.Combine(".garsaza","history","imports",approvedFingerprint));
-            Directory.CreateDirectory(op);
-            var manifest=Path.Combine(op,"verified-plan.json");
+            var importFolder=Scope.Resolve(Path.Combine(".garsaza","history","imports",approvedFingerprint));
+            Directory.CreateDirectory(importFolder);
+            var manifest=Path.Combine(importFolder,"verified-plan.json");
             // On a rerun, the existing manifest must hash to the approved fingerprint instead of
             // being overwritten.
             if(!File.Exists(manifest))store.WriteNew(manifest,fresh);else if(PlatePlanStore.HashFile(manifest)!=approvedFingerprint)throw new IOException("LEGACY_IMPORT_MANIFEST_CHANGED");
-            var pending=Path.Combine(op,"pending.json");
+            var pending=Path.Combine(importFolder,"pending.json");
             if(!File.Exists(pending))store.WriteNew(pending,new{approved=approvedFingerprint});
             foreach(var item in fresh.Items)
             {
@@ -58,7 +58,7 @@ public sealed class LegacyModelImport
             foreach(var item in fresh.Items.Where(i=>i.IsHead))store.SetHead(item.DocumentId,item.Revision);
             // The completion marker is written once. Later runs return the same path without
             // rewriting it.
-            var completion=Path.Combine(op,"completed.json");if(!File.Exists(completion))store.WriteNew(completion,new{approved=approvedFingerprint,completedAt=DateTimeOffset.UtcNow,versions=fresh.Items.Length,reportsWritten=false,geometrySetsWritten=false});
+            var completion=Path.Combine(importFolder,"completed.json");if(!File.Exists(completion))store.WriteNew(completion,new{approved=approvedFingerprint,completedAt=DateTimeOffset.UtcNow,versions=fresh.Items.Length,reportsWritten=false,geometrySetsWritten=false});
             return completion;
         }
     }
@@ -96,15 +96,15 @@ public sealed class LegacyModelImport
             // The native file is hashed before it is parsed and again after validation, so a file
             // that changes during checking is rejected.
             if(new FileInfo(nativeFile).Length>2_000_000)throw new IOException("LEGACY_NATIVE_LIMIT");var nativeHash=PlatePlanStore.HashFile(nativeFile);
-            using var sf=JsonDocument.Parse(File.ReadAllBytes(nativeFile));var n=sf.RootElement;
-            if(!SameVersion(n.GetProperty("version"),version.Value))throw new IOException("LEGACY_VERSION_NATIVE_MISMATCH");
-            var model34=Identity(kind,model.Name);var version32=Identity(kind,model.Name,version.Name);var receiptId=Identity(kind,"receipt",evidence.GetProperty("id").GetString());
+            using var nativeDocument=JsonDocument.Parse(File.ReadAllBytes(nativeFile));var native=nativeDocument.RootElement;
+            if(!SameVersion(native.GetProperty("version"),version.Value))throw new IOException("LEGACY_VERSION_NATIVE_MISMATCH");
+            var documentId=Identity(kind,model.Name);var revision=Identity(kind,model.Name,version.Name);var receiptId=Identity(kind,"receipt",evidence.GetProperty("id").GetString());
             JsonElement receipt;
             if(partDefinition==null)
-            {var config=new PlateParameters(version.Value.GetProperty("widthMm").GetDouble(),version.Value.GetProperty("heightMm").GetDouble(),version.Value.GetProperty("thicknessMm").GetDouble(),version.Value.GetProperty("holeMm").GetDouble(),version.Value.GetProperty("marginMm").GetDouble());config.Validate();PlateEvidence.Validate(n,config,Scope);receipt=JsonSerializer.SerializeToElement(new PlateReceipt(receiptId,model34,version32,null,config,n.Clone()),PlatePlanStore.Json);}
-            else{var cfg=JsonSerializer.SerializeToElement(new System.Collections.Generic.Dictionary<string,JsonElement>((new string[]{"blank_plate"}.Contains(partDefinition.Kind)?new[]{"widthMm","heightMm","thicknessMm"}:new[]{"profile","lowerDiameterMm","upperDiameterMm","heightMm"}).ToDictionary(k=>k,k=>version.Value.GetProperty(k).Clone())));partDefinition.ValidateEvidence(n,cfg,Scope);receipt=JsonSerializer.SerializeToElement(new Garsaza.Client.Core.Engineering.Parts.PartReceipt(receiptId,partDefinition.Kind,model34,version32,null,cfg,n.Clone()),PlatePlanStore.Json);}
+            {var config=new PlateParameters(version.Value.GetProperty("widthMm").GetDouble(),version.Value.GetProperty("heightMm").GetDouble(),version.Value.GetProperty("thicknessMm").GetDouble(),version.Value.GetProperty("holeMm").GetDouble(),version.Value.GetProperty("marginMm").GetDouble());config.Validate();PlateEvidence.Validate(native,config,Scope);receipt=JsonSerializer.SerializeToElement(new PlateReceipt(receiptId,documentId,revision,null,config,native.Clone()),PlatePlanStore.Json);}
+            else{var cfg=JsonSerializer.SerializeToElement((partDefinition.Kind=="blank_plate"?new[]{"widthMm","heightMm","thicknessMm"}:new[]{"profile","lowerDiameterMm","upperDiameterMm","heightMm"}).ToDictionary(k=>k,k=>version.Value.GetProperty(k).Clone()));partDefinition.ValidateEvidence(native,cfg,Scope);receipt=JsonSerializer.SerializeToElement(new Garsaza.Client.Core.Engineering.Parts.PartReceipt(receiptId,partDefinition.Kind,documentId,revision,null,cfg,native.Clone()),PlatePlanStore.Json);}
             if(PlatePlanStore.HashFile(nativeFile)!=nativeHash)throw new IOException("LEGACY_NATIVE_CHANGED");
-            items.Add(new LegacyImportItem(kind,model.Name,version.Name,model34,version32,receiptId,model.Value.TryGetProperty("head",out var head)&&head.GetString()==version.Name,nativeRel,nativeHash,receipt));
+            items.Add(new LegacyImportItem(kind,model.Name,version.Name,documentId,revision,receiptId,model.Value.TryGetProperty("head",out var head)&&head.GetString()==version.Name,nativeRel,nativeHash,receipt));
         }
         if(PlatePlanStore.HashFile(path)!=beforeHash)throw new IOException("LEGACY_LEDGER_CHANGED_RETRY");
         return new LegacyImportPlan(rel,beforeHash,items.ToArray(),unresolved.ToArray());

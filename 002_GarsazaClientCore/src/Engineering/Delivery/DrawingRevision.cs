@@ -167,7 +167,7 @@ public sealed class DrawingRevision(WorkspaceScope scope, string configuration, 
         // For a delivery the native result is itself the drawing state. Revision receipts keep it
         // under "after".
         JsonElement previous = receipt.Kind == "drawing_delivery" ? receipt.Native : receipt.Native.GetProperty("after");
-        var workflow = new JsonObject
+        var request = new JsonObject
         {
             ["source"] = source,
             ["inputDrawing"] = input.GetProperty("path").GetString(),
@@ -176,7 +176,7 @@ public sealed class DrawingRevision(WorkspaceScope scope, string configuration, 
             ["pdfHash"] = pdf.GetProperty("sha256").GetString(),
             ["environment"] = receipt.Request.TryGetProperty("environment", out var environment) ? JsonNode.Parse(environment.GetRawText()) : null,
         };
-        var plan = Workflow.Prepare(workflow, inputs, null, null, true);
+        var plan = Workflow.Prepare(request, inputs, null, null, true);
         if (migrate)
         {
             // The copy never overwrites. After copying, the hash is checked so that a PDF changed

@@ -55,23 +55,23 @@ internal static class ApplicationLaunchChecks
 
     internal static JsonElement Result(
         ApplicationLaunchBroker broker,
-        string value,
+        string folder,
         ApplicationLaunchRequest request)
     {
-        Write(Path.Combine(value, "application-request.json"), request);
+        Write(Path.Combine(folder, "application-request.json"), request);
         broker.Poll();
-        return Read(Path.Combine(value, "application-result.json"));
+        return Read(Path.Combine(folder, "application-result.json"));
     }
 
-    internal static ApplicationProcess ResultProcess(JsonElement value) => new(
-        value.GetProperty("pid").GetInt32(),
-        value.GetProperty("processStartTicks").GetInt64());
+    internal static ApplicationProcess ResultProcess(JsonElement result) => new(
+        result.GetProperty("pid").GetInt32(),
+        result.GetProperty("processStartTicks").GetInt64());
 
     /// <summary>
     /// True for a failure result with the given error code that also names no process: pid and
     /// start ticks are both 0.
     /// </summary>
-    internal static bool Prepared(JsonElement value, string code) => !value.GetProperty("ok").GetBoolean() &&
+    internal static bool RefusedWithoutProcess(JsonElement value, string code) => !value.GetProperty("ok").GetBoolean() &&
         value.GetProperty("errorCode").GetString() == code &&
         value.GetProperty("pid").GetInt32() == 0 &&
         value.GetProperty("processStartTicks").GetInt64() == 0;
@@ -80,8 +80,8 @@ internal static class ApplicationLaunchChecks
     /// Goes two levels up from the session folder. For …/resolved/computer-use/&lt;id&gt;, this
     /// gives …/resolved/windows.
     /// </summary>
-    internal static string Windows(string value) =>
-        Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(value))!, "windows");
+    internal static string Windows(string folder) =>
+        Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(folder))!, "windows");
 
     [DllImport("user32.dll")] private static extern nint GetForegroundWindow();
 
@@ -980,12 +980,12 @@ internal static class ApplicationLaunchChecks
                     "HANDOFF_REPEATED_REQUEST_REUSES_EDITOR_WITHOUT_SECOND_START");
                 // Replaying the first request id must return the editor identity without calling
                 // ResolveHandoff again: Resolves stays unchanged.
-                var replayAfterForgetting = Result(
+                var firstReplay = Result(
                     resolvedBroker,
                     resolvedFolder,
                     firstRequest);
-                Assert(replayAfterForgetting.GetProperty("started").GetBoolean() &&
-                        ResultProcess(replayAfterForgetting) == firstProcess &&
+                Assert(firstReplay.GetProperty("started").GetBoolean() &&
+                        ResultProcess(firstReplay) == firstProcess &&
                         resolvedPlatform.Starts == 1 &&
                         resolvedPlatform.Resolves == previousResolves,
                     "HANDOFF_FIRST_REQUEST_REPLAY_PRESERVES_EDITOR_IDENTITY");
@@ -1018,7 +1018,7 @@ internal static class ApplicationLaunchChecks
                 var pendingLauncher = pendingPlatform.Launcher;
                 // Without a binding the launcher cannot prove an editor exists. The result is
                 // NOT_READY with zero pid and ticks rather than the launcher's pid.
-                Assert(Prepared(pending, "APPLICATION_HANDOFF_NOT_READY") &&
+                Assert(RefusedWithoutProcess(pending, "APPLICATION_HANDOFF_NOT_READY") &&
                         pendingPlatform.Starts == 1 &&
                         pendingPlatform.Prepares == 1 &&
                         pendingPlatform.IsAlive(pendingLauncher!),
@@ -1028,8 +1028,8 @@ internal static class ApplicationLaunchChecks
                 now += 3 * Stopwatch.Frequency;
                 // Once the launcher has exited and no binding exists, a new request must neither
                 // restart nor resolve any launcher other than the original.
-                var failedReplay = Result(broker, pendingFolder, Handoff(pendingFolder));
-                Assert(Prepared(failedReplay, "APPLICATION_HANDOFF_NOT_READY") &&
+                var newRequestAfterExit = Result(broker, pendingFolder, Handoff(pendingFolder));
+                Assert(RefusedWithoutProcess(newRequestAfterExit, "APPLICATION_HANDOFF_NOT_READY") &&
                         !pendingPlatform.IsAlive(pendingLauncher!) &&
                         pendingPlatform.Starts == 1 &&
                         pendingPlatform.Prepares == 1 &&
@@ -1037,7 +1037,7 @@ internal static class ApplicationLaunchChecks
                     "HANDOFF_EXITED_PENDING_LAUNCHER_NEW_REQUEST_CANNOT_RESTART");
                 var previousResolves = pendingPlatform.Resolves;
                 var sameRequestAfterProcessExit = Result(broker, pendingFolder, pendingRequest);
-                Assert(Prepared(sameRequestAfterProcessExit, "APPLICATION_HANDOFF_NOT_READY") &&
+                Assert(RefusedWithoutProcess(sameRequestAfterProcessExit, "APPLICATION_HANDOFF_NOT_READY") &&
                         pendingPlatform.Starts == 1 &&
                         pendingPlatform.Resolves == previousResolves,
                     "HANDOFF_UNPROVEN_SAME_REQUEST_REPLAY_CANNOT_RESTART_OR_REBIND");
@@ -1048,7 +1048,7 @@ internal static class ApplicationLaunchChecks
                 var timeoutRequest = Handoff(pendingFolder);
                 var timedOut = Result(broker, pendingFolder, timeoutRequest);
                 Assert(ApplicationLaunchBroker.PendingWindowTimeout == TimeSpan.FromSeconds(120) &&
-                        Prepared(timedOut, "APPLICATION_HANDOFF_TIMEOUT") &&
+                        RefusedWithoutProcess(timedOut, "APPLICATION_HANDOFF_TIMEOUT") &&
                         pendingPlatform.Starts == 1 &&
                         pendingPlatform.Prepares == 1,
                     "HANDOFF_120_SECOND_TIMEOUT_RETAINS_COMMITTED_START");
@@ -1058,7 +1058,7 @@ internal static class ApplicationLaunchChecks
                 // shows only the original launcher is ever consulted.
                 pendingPlatform.Bind(otherLauncher, otherEditor);
                 var substituted = Result(broker, pendingFolder, Handoff(pendingFolder));
-                Assert(Prepared(substituted, "APPLICATION_HANDOFF_TIMEOUT") &&
+                Assert(RefusedWithoutProcess(substituted, "APPLICATION_HANDOFF_TIMEOUT") &&
                         pendingPlatform.IsAlive(otherLauncher) &&
                         pendingPlatform.HasVisibleWindow(otherEditor) &&
                         pendingPlatform.ResolvedLaunchers.All(value => value == pendingLauncher) &&
@@ -1095,7 +1095,7 @@ internal static class ApplicationLaunchChecks
                 // The timed-out request id keeps its stored error even after a late editor has
                 // been bound.
                 var timeoutReplay = Result(broker, pendingFolder, timeoutRequest);
-                Assert(Prepared(timeoutReplay, "APPLICATION_HANDOFF_TIMEOUT") &&
+                Assert(RefusedWithoutProcess(timeoutReplay, "APPLICATION_HANDOFF_TIMEOUT") &&
                         pendingPlatform.Starts == 1 &&
                         pendingPlatform.IsAlive(lateEditor),
                     "HANDOFF_TIMEOUT_REPLAY_REMAINS_ERROR_AFTER_LATE_EDITOR");
@@ -1166,7 +1166,7 @@ internal static class ApplicationLaunchChecks
                     await disable;
                     Assert(disabledWhileResolving &&
                             !computer.Current.Enabled &&
-                            Prepared(
+                            RefusedWithoutProcess(
                                 Read(Path.Combine(stoppedFolder, "application-result.json")),
                                 "APPLICATION_LEASE_STOPPED"),
                         "HANDOFF_STOP_PROMPTLY_REVOKES_LEASE_DURING_RESOLUTION");
@@ -1219,7 +1219,7 @@ internal static class ApplicationLaunchChecks
                     HandoffBroker(deadFolder, deadPlatform),
                     deadFolder,
                     Handoff(deadFolder));
-                Assert(Prepared(dead, "APPLICATION_PROCESS_EXITED") &&
+                Assert(RefusedWithoutProcess(dead, "APPLICATION_PROCESS_EXITED") &&
                         editor is not null &&
                         !deadPlatform.IsAlive(editor) &&
                         deadPlatform.IsAlive(deadPlatform.Launcher!) &&

@@ -104,13 +104,13 @@ internal static class ApplicationLaunchFixture
             "", "", null, "provider_key", "", "", null, null, "https://fixture.invalid"));
         var session = host.CreateSession();
         var sessions = new CodexExperimentSessionStore(Path.Combine(root, "sessions"));
-        var ui = new CodexExperimentOptions(
+        var clientOptions = new CodexExperimentOptions(
             executable, Path.Combine(root, "runtime-home"), session.Workspace, Path.Combine(root, "sessions"),
             "garsaza-ai", "https://203.0.113.10/v1/ai", "GARSAZA_AI_SESSION_TOKEN", 5)
         {
             ExecutableArguments = ["--computer-lease-protocol-fixture", "--application-worker", root]
         };
-        var client = new CodexExperimentClient(ui, () => "synthetic-launch-fixture-key-not-used");
+        var client = new CodexExperimentClient(clientOptions, () => "synthetic-launch-fixture-key-not-used");
         await client.StartOrResumeAsync(sessions.Read(session.Id), session.Title);
         HostField("engine").SetValue(host, client);
         HostField("activeSession").SetValue(host, session.Id);

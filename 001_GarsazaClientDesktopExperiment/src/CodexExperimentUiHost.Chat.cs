@@ -177,7 +177,7 @@ internal sealed partial class CodexExperimentUiHost
     private void ProcessEngineEvent(string sessionId, CodexExperimentEvent value)
     {
         RecordTaskLog(sessionId, value);
-        var item = Member(Member(value.Payload, "item"), "type") is { ValueKind: JsonValueKind.String } type ? type.GetString() : null;
+        var itemType = Member(Member(value.Payload, "item"), "type") is { ValueKind: JsonValueKind.String } type ? type.GetString() : null;
         switch (value.Method)
         {
             case "item/tool/call" when value.RequestId is { } request:
@@ -189,10 +189,10 @@ internal sealed partial class CodexExperimentUiHost
             case "item/agentMessage/delta":
                 Emit(sessionId, "progress", value.Text);
                 break;
-            case "item/started" when item is not (null or "userMessage" or "agentMessage" or "reasoning"):
-                Emit(sessionId, "progress", item switch { "commandExecution" => "正在运行命令", "fileChange" => "正在修改文件", _ => "正在使用工具" });
+            case "item/started" when itemType is not (null or "userMessage" or "agentMessage" or "reasoning"):
+                Emit(sessionId, "progress", itemType switch { "commandExecution" => "正在运行命令", "fileChange" => "正在修改文件", _ => "正在使用工具" });
                 break;
-            case "item/completed" when item == "agentMessage" && !string.IsNullOrEmpty(value.Text):
+            case "item/completed" when itemType == "agentMessage" && !string.IsNullOrEmpty(value.Text):
                 AddMessage(sessionId, new("assistant", value.Text, DateTimeOffset.UtcNow));
                 break;
             case "turn/completed" or "garsaza/engine/disconnected" when value.TurnId is { } turnId:

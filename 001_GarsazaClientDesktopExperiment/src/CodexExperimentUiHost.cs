@@ -106,7 +106,7 @@ internal sealed partial class CodexExperimentUiHost : IAsyncDisposable
     /// </summary>
     private ExperimentUiSession SetArchived(string id, bool archived)
     {
-        var path = Existing(id);
+        Existing(id);
         if (!lifecycle.Wait(0)) throw new IOException("SESSION_BUSY");
         try
         {

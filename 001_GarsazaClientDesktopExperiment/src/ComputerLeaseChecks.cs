@@ -107,11 +107,11 @@ internal static class ComputerLeaseChecks {
         var nextGeneration = Generation();
         Assert(Enabled() && nextGeneration != firstGeneration,
             "NEXT_START_CREATES_NEW_GENERATION");
-        var operation = Field(typeof(Garsaza.Client.Core.Experiment.CodexExperimentClient),
+        var operationGate = Field(typeof(Garsaza.Client.Core.Experiment.CodexExperimentClient),
             "operationGate").GetValue(engine) as SemaphoreSlim;
         // Holding the engine's operationGate makes the next send wait before dispatch, so the turn
         // can complete while the message is still queued.
-        await operation!.WaitAsync();
+        await operationGate!.WaitAsync();
         events.Clear();
         Task queued;
         try {
@@ -121,7 +121,7 @@ internal static class ComputerLeaseChecks {
             Assert(!engine.IsBusy && !Enabled(),
                 "ENDING_TURN_REVOKED_WHILE_MESSAGE_WAITED");
         } finally {
-            operation.Release();
+            operationGate.Release();
         }
         await queued;
         var racedState = await Rpc(engine, "fixture/state");
@@ -143,14 +143,14 @@ internal static class ComputerLeaseChecks {
         // The send queues behind the held gate, and the stop runs first; the stop must revoke the
         // lease without changing the generation, and the queued send must then fail rather than
         // start.
-        await operation.WaitAsync();
+        await operationGate.WaitAsync();
         try {
             queued = host.SendAsync(session.Id, "fixture:queued-before-stop");
             await host.StopAsync(session.Id);
             Assert(!Enabled() && Generation() == enabledGeneration && !engine.IsBusy,
                 "STOP_REVOKES_BEFORE_QUEUED_SEND");
         } finally {
-            operation.Release();
+            operationGate.Release();
         }
         var rejected = false;
         try { await queued; } catch (IOException) { rejected = true; }
@@ -190,7 +190,7 @@ internal static class ComputerLeaseChecks {
         try {
             // CurrentCount 0 means the blocked send holds the operation gate, yet it must not get
             // past the unfinished terminal receipt or replace the generation.
-            await UntilAsync(() => operation.CurrentCount == 0);
+            await UntilAsync(() => operationGate.CurrentCount == 0);
             Assert(!blockedSend.IsCompleted && Generation() == terminalGeneration,
                 "DISPATCH_CANNOT_OVERTAKE_TERMINAL_RECEIPT");
         } finally {

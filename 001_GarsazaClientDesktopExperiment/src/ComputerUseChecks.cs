@@ -19,10 +19,10 @@ internal static class ComputerUseChecks
     {
         // A fresh id per run keeps this session's folder apart from any earlier run.
         var sessionId = Guid.NewGuid().ToString("N");
-        var session = Path.Combine(root, "computer-use", sessionId);
-        var controlPath = Path.Combine(session, "control.json");
-        var statePath = Path.Combine(session, "state.json");
-        var screenshot = Path.Combine(session, "latest.png");
+        var sessionFolder = Path.Combine(root, "computer-use", sessionId);
+        var controlPath = Path.Combine(sessionFolder, "control.json");
+        var statePath = Path.Combine(sessionFolder, "state.json");
+        var screenshot = Path.Combine(sessionFolder, "latest.png");
         var events = new List<ExperimentComputerState>();
         // Clone detaches the root element so it stays valid after the document is disposed.
         JsonElement readControl()

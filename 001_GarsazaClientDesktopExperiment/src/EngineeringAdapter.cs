@@ -102,7 +102,7 @@ internal static class DrawingPlanContract
     string[] allowed = kind switch { "line" => ["start", "end"], "circle" => ["center", "radius"], "arc" => ["center", "radius", "startAngle", "endAngle"], "polyline" => ["points", "closed"], "text" => ["position", "height", "text"], "dimension" => ["start", "end", "position"], _ => throw new IOException("PLAN_FEATURE_NOT_SUPPORTED") };
     EngineeringProtocol.Exact(step, ["id", "kind", "label", "layer", .. allowed]);
     Text(step, "layer", 80);
-    foreach (var p in new[] { "start", "end", "center", "position" }.Where(allowed.Contains)) Measure2(p, 2);
+    foreach (var p in new[] { "start", "end", "center", "position" }.Where(allowed.Contains)) MeasureCoordinates(p, 2);
     foreach (var p in new[] { "radius", "startAngle", "endAngle", "height" }.Where(allowed.Contains)) Measure(step.GetProperty(p));
     if (kind == "text") Text(step, "text", 1000);
     // The GetBoolean call rejects a non-boolean "closed" by throwing.
@@ -126,7 +126,7 @@ internal static class DrawingPlanContract
    }
    // Reads a fixed-length coordinate array from the current step, for example "start" with exactly
    // 2 entries, and checks each entry as a measure.
-   void Measure2(string k, int count) { foreach (var n in Array(step, k, count, count)) Measure(n); }
+   void MeasureCoordinates(string k, int count) { foreach (var n in Array(step, k, count, count)) Measure(n); }
   }
   // Coverage is the provenance matrix: every confirmed source fact that Host must draw has to be
   // represented by an actual executable feature. Coverage cannot invent a feature for a missing ID.

@@ -57,7 +57,7 @@ internal static class EngineeringProtocol {
  internal static JsonElement? ValidateState(ExperimentUiSession session,JsonElement? snapshot){
   // A missing snapshot or a JSON null yields null rather than an error; callers needing a state
   // must turn that null into a failure themselves.
-  if(snapshot is not {ValueKind:not JsonValueKind.Null} raw)return null;var v=raw;
+  if(snapshot is not {ValueKind:not JsonValueKind.Null} v)return null;
   if(v.ValueKind!=JsonValueKind.Object||!v.TryGetProperty("schemaVersion",out var version)||version.ValueKind!=JsonValueKind.Number||!version.TryGetInt32(out var number)||number!=1
    || Text(v,"sessionId")!=session.Id||!States.Contains(Text(v,"status"))
    )throw new IOException("ENGINEERING_STATE_INVALID");

@@ -32,8 +32,8 @@ internal static class ComputerLeaseProtocolFixture
                 "initialize" => new { },
                 "skills/list" => new { data = Array.Empty<object>() },
                 "thread/start" or "thread/resume" => new { thread = new { id = "fixture-thread" } },
-                "turn/start" => await Started(parameters).ConfigureAwait(false),
-                "turn/steer" => await Steer(parameters, id).ConfigureAwait(false),
+                "turn/start" => await StartAsync(parameters).ConfigureAwait(false),
+                "turn/steer" => await SteerAsync(parameters, id).ConfigureAwait(false),
                 "turn/interrupt" => await InterruptAsync().ConfigureAwait(false),
                 "fixture/complete" => await CompleteAsync("completed").ConfigureAwait(false),
                 "fixture/state" => new { starts = nextTurn, steers = steerCount, interrupts = interruptCount, active },
@@ -47,7 +47,7 @@ internal static class ComputerLeaseProtocolFixture
             await WriteAsync(new { jsonrpc = "2.0", id = id.Clone(), result = data }).ConfigureAwait(false);
         }
 
-        async Task<object> Started(JsonElement value)
+        async Task<object> StartAsync(JsonElement value)
         {
             // Turn ids start at fixture-turn-1 and never repeat, since nextTurn only increases.
             active = "fixture-turn-" + (++nextTurn);
@@ -61,7 +61,7 @@ internal static class ComputerLeaseProtocolFixture
             }
             return new { turn = new { id = turn, status = "inProgress" } };
         }
-        async Task<object?> Steer(JsonElement value, JsonElement id)
+        async Task<object?> SteerAsync(JsonElement value, JsonElement id)
         {
             // A correction must name the current turn; a stale id, or any id after completion or
             // interrupt, gets an error response instead of a result.

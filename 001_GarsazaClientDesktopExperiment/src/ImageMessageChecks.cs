@@ -23,10 +23,10 @@ internal static class ImageMessageChecks
         check(session.GetProperty("pendingAttachmentPaths").GetArrayLength() == 0);
         // Each number gives a distinct solid colour, so the images differ in content and are not
         // merged as duplicates.
-        async Task<ExperimentUiAttachment> RequireImage(int number) => JsonSerializer.Deserialize<ExperimentUiAttachment>(
+        async Task<ExperimentUiAttachment> ImportImageAsync(int number) => JsonSerializer.Deserialize<ExperimentUiAttachment>(
             JsonSerializer.Serialize(await bridge.DispatchAsync("attachments/importClipboardImage",
                 Json(new { sessionId = session.GetProperty("id").GetString(), pngBase64 = Convert.ToBase64String(PngBytes(number)) }))))!;
-        var one = await RequireImage(1);
+        var one = await ImportImageAsync(1);
         check(File.ReadAllBytes(one.FullPath).SequenceEqual(PngBytes(1)) && Path.GetDirectoryName(one.FullPath)
             == Path.Combine(host.LoadSession(session.GetProperty("id").GetString()!).Workspace, "input"));
         check(host.LoadSession(session.GetProperty("id").GetString()!).PendingAttachmentPaths.SequenceEqual([one.FullPath]));
@@ -72,7 +72,7 @@ internal static class ImageMessageChecks
         // Sending is armed only after this run is accepted and recorded; a non-image prompt remains pure text.
         check(host.PrepareMessage(session.GetProperty("id").GetString()!, "plain message").ImagePaths.Length == 0);
         // Re-importing the same bytes queues the image again, since unqueue left the file on disk.
-        one = await RequireImage(1);
+        one = await ImportImageAsync(1);
         var events = new List<ExperimentUiEvent>(); host.Updated += events.Add;
         // Recording reuses imageOnly, which was prepared before the image was unqueued, and must
         // still attach the same attachment.
@@ -86,7 +86,7 @@ internal static class ImageMessageChecks
         var remaining = new List<ExperimentUiAttachment> { one };
         // One plus images 2 through 9 makes nine files, and selecting all nine must exceed the
         // per-message image limit.
-        for (var i = 2; i <= 9; i++) remaining.Add(await RequireImage(i));
+        for (var i = 2; i <= 9; i++) remaining.Add(await ImportImageAsync(i));
         await rejected(() => Task.Run(() => host.PrepareMessage(session.GetProperty("id").GetString()!, "too many",
             remaining.Select(a => a.FullPath).ToArray())));
         var ninth = host.PrepareMessage(session.GetProperty("id").GetString()!, "ninth image", new[] { remaining[8].FullPath });

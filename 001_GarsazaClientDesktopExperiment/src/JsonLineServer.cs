@@ -72,7 +72,7 @@ internal sealed class JsonLineServer(AgentBridge bridge, TextReader input, TextW
     private async Task HandleAsync(string line, CancellationTokenSource lifetime)
     {
         JsonElement id = default;
-        JsonElement? failedId = null;
+        JsonElement? replyId = null;
         try
         {
             using var document = JsonDocument.Parse(line, new JsonDocumentOptions { MaxDepth = 32 });
@@ -84,7 +84,7 @@ internal sealed class JsonLineServer(AgentBridge bridge, TextReader input, TextW
                 methodElement.ValueKind != JsonValueKind.String) throw new IOException("PROTOCOL_REQUEST_INVALID");
             // The id is cloned because the document it came from is disposed before the error
             // reply is written.
-            failedId = id.Clone();
+            replyId = id.Clone();
             var method = methodElement.GetString() ?? "";
             // The native clipboard request is bounded to the PNG plus base64 frame limit above.  Ordinary
             // control requests keep a small transport ceiling so private/diagnostic methods cannot create
@@ -97,7 +97,7 @@ internal sealed class JsonLineServer(AgentBridge bridge, TextReader input, TextW
             if (method == "settings/save" && parameters.TryGetProperty("apiKey", out var key) && key.ValueKind == JsonValueKind.String)
                 bridge.Secrets.Remember(key.GetString() ?? "");
             var result = await bridge.DispatchAsync(method, parameters, lifetime.Token);
-            Write(new { id = failedId, ok = true, result });
+            Write(new { id = replyId, ok = true, result });
             // Shutdown cancels only after its own reply has been written.
             if (method == "shutdown") lifetime.Cancel();
         }
@@ -108,7 +108,7 @@ internal sealed class JsonLineServer(AgentBridge bridge, TextReader input, TextW
                 exception is JsonException or InvalidOperationException or FormatException or ArgumentException ? "PROTOCOL_REQUEST_INVALID" :
                 exception is IOException ? (Regex.IsMatch(exception.Message, "^[A-Z0-9_]{1,100}$") ? exception.Message : "LOCAL_OPERATION_FAILED") :
                 exception is UnauthorizedAccessException ? "LOCAL_FILE_ACCESS_DENIED" : "AGENT_HOST_REQUEST_FAILED";
-            try { Write(new { id = failedId, ok = false, error = code, message = exception is CustomerAccountException customer ? customer.Message : ProductionEngineeringProjectAdapter.SafeMessage(code) }); }
+            try { Write(new { id = replyId, ok = false, error = code, message = exception is CustomerAccountException customer ? customer.Message : ProductionEngineeringProjectAdapter.SafeMessage(code) }); }
             catch (IOException) { lifetime.Cancel(); }
         }
         finally { slots.Release(); }

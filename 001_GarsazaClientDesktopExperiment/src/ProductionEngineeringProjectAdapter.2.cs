@@ -62,7 +62,7 @@ internal sealed partial class ProductionEngineeringProjectAdapter : IEngineering
             throw new IOException("SOURCE_CHANGED");
         }
         string mcpOp = info["mcpOperationId"]!.GetValue<string>();
-        JsonElement bindings = JsonSerializer.SerializeToElement(info["bindings"], (JsonSerializerOptions?)null);
+        JsonElement bindings = JsonSerializer.SerializeToElement(info["bindings"]);
         VerifyRecoveryBindings(context, mcpOp, command.ObjectId, bindings);
         string evidence = info["evidencePath"]!.GetValue<string>();
         RequireRegistered(context, evidence, info["evidenceSha256"]!.GetValue<string>());
@@ -174,11 +174,11 @@ internal sealed partial class ProductionEngineeringProjectAdapter : IEngineering
         context.AuthorizeReadOnly(operation, command.ObjectId, gen);
         try
         {
-            JsonObject q = Common(state, operation);
-            q["uncertainOperationId"] = mcpOp;
+            JsonObject request = Common(state, operation);
+            request["uncertainOperationId"] = mcpOp;
             JsonElement read = transport.CallAsync(
-                    context, "solidworks_inspect_recovery", q, gen, CancellationToken.None).GetAwaiter().GetResult();
-            Successful(read, "solidworks_inspect_recovery", q);
+                    context, "solidworks_inspect_recovery", request, gen, CancellationToken.None).GetAwaiter().GetResult();
+            Successful(read, "solidworks_inspect_recovery", request);
             VerifyNativeExecutionBinding(context, operation, command.ObjectId, gen, read);
             JsonElement resolutionEvidence = read.GetProperty("evidence").EnumerateArray().Single(e => e.GetProperty("kind").GetString() == "mcp_recovery_resolution").GetProperty("actual");
             bool resolutionRequired = info["mcpResolutionRequired"]!.GetValue<bool>();
@@ -327,7 +327,7 @@ internal sealed partial class ProductionEngineeringProjectAdapter : IEngineering
             ? st.ValueKind == JsonValueKind.Number ? st.GetInt64()
             : st.ValueKind == JsonValueKind.String && long.TryParse(st.GetString(), NumberStyles.None, CultureInfo.InvariantCulture, out long parsed) ? parsed : null
             : null;
-        if (!process.GetProperty("exited").GetBoolean() || !process.TryGetProperty("exitCode", out JsonElement ex) || ex.ValueKind != JsonValueKind.Number)
+        if (!process.GetProperty("exited").GetBoolean() || !process.TryGetProperty("exitCode", out JsonElement exitCode) || exitCode.ValueKind != JsonValueKind.Number)
         {
             throw new IOException("STOP_PROOF_UNAVAILABLE");
         }

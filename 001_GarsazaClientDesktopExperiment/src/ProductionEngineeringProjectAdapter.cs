@@ -238,20 +238,20 @@ sealed partial class ProductionEngineeringProjectAdapter : IEngineeringProjectAd
         var plan = JsonNode.Parse(File.ReadAllText(planPath))!.AsObject();
         var calls = plan["calls"]!.AsArray().Select(p => p!.GetValue<string>()).ToArray();
         string? selected = null;
-        // Sessions are walked newest first, and only those whose run has a started.json count. The
-        // newest started session is kept as a fallback. A session that has no receipt, or whose
+        // Calls are walked newest first, and only those whose run has a started.json count. The
+        // newest started call is kept as a fallback. A call that has no receipt, or whose
         // receipt says "uncertain", and that has no resolution file yet replaces it and ends the
         // search.
-        foreach (var session in calls.Reverse())
+        foreach (var call in calls.Reverse())
         {
-            var run = AuditRun(context, session);
+            var run = AuditRun(context, call);
             if (!File.Exists(Path.Combine(run, "started.json"))) continue;
             // The helper must have exited before its run is inspected, so the receipt and
             // resolution files cannot change underneath this loop.
-            EnsureHelperExited(run); selected ??= session;
+            EnsureHelperExited(run); selected ??= call;
             var receiptPath = Path.Combine(run, "receipt.json");
             if (File.Exists(receiptPath) && JsonNode.Parse(File.ReadAllText(receiptPath))!["status"]!.GetValue<string>() != "uncertain") continue;
-            if (!File.Exists(ResolutionPath(context, session))) { selected = session; break; }
+            if (!File.Exists(ResolutionPath(context, call))) { selected = call; break; }
         }
         if (selected == null) throw new IOException("RECOVERY_BINDING_INVALID");
         var generation = context.CaptureGeneration();

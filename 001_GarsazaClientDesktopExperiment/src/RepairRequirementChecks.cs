@@ -29,14 +29,14 @@ internal static class RepairRequirementChecks {
         // The only user message is in the session, so an initialize call carrying other text must
         // be refused and no project state may be written.
         var prose = await adapter.ModelCallAsync(session, "engineering_initialize_requirement",
-            Dynamic(new { operationId = "bad", objectId = "bracket", messageIndex = 1 }), CancellationToken.None);
+            Element(new { operationId = "bad", objectId = "bracket", messageIndex = 1 }), CancellationToken.None);
         Check("MODEL_PROSE_CANNOT_BECOME_CUSTOMER_SOURCE",
             prose.GetProperty("error").GetProperty("code").GetString() == "CUSTOMER_MESSAGE_REQUIRED" &&
             adapter.Read(session) is null);
-        var args = Dynamic(new { operationId = "initialize", objectId = "bracket", messageIndex = 0 });
+        var args = Element(new { operationId = "initialize", objectId = "bracket", messageIndex = 0 });
         var initialize = await adapter.ModelCallAsync(session, "engineering_initialize_requirement", args, CancellationToken.None);
         JsonElement state = initialize.GetProperty("state");
-        var model = await adapter.ModelCallAsync(session, "engineering_native_code", Dynamic(new {
+        var model = await adapter.ModelCallAsync(session, "engineering_native_code", Element(new {
             requestId = "unconfirmed", objectId = "bracket",
             revision = state.GetProperty("revision").GetString(),
             parameterRevision = state.GetProperty("parameterRevision").GetString(),
@@ -73,14 +73,14 @@ internal static class RepairRequirementChecks {
             // is skipped.
             if (!state.GetProperty("questions").EnumerateArray().Any(q => q.GetProperty("questionId").GetString() == "q-" + pair.Key)) continue;
             var answered = await adapter.CommandAsync(session, new EngineeringCommand("bracket", "answer-" + pair.Key,
-                state.GetProperty("revision").GetString()!, "answer_question", Dynamic(new { questionId = "q-" + pair.Key,
+                state.GetProperty("revision").GetString()!, "answer_question", Element(new { questionId = "q-" + pair.Key,
                     answerId = "customer-" + pair.Key, value = pair.Value, unit = pair.Key == "holeCount" ? "count" : "mm", sourceIds = Array.Empty<string>() })), CancellationToken.None);
             // Each answer bumps the revision, so the next command must carry the state it
             // returned.
             state = answered.State;
         }
         var confirmed = await adapter.CommandAsync(session, new EngineeringCommand("bracket", "confirm",
-            state.GetProperty("revision").GetString()!, "confirm_parameters", Dynamic(new {
+            state.GetProperty("revision").GetString()!, "confirm_parameters", Element(new {
                 parameterRevision = state.GetProperty("parameterRevision").GetString(),
                 sourceRevision = state.GetProperty("sourceRevision").GetString(),
                 parameterKeys = ProductionEngineeringProjectAdapter.ParameterKeys })), CancellationToken.None);
@@ -91,7 +91,7 @@ internal static class RepairRequirementChecks {
         // Enabling then disabling the turn leaves the session stopped, which must block a run even
         // with confirmed parameters.
         adapter.DisableTurn(session.Id);
-        var stopped = await adapter.ModelCallAsync(session, "engineering_native_code", Dynamic(new {
+        var stopped = await adapter.ModelCallAsync(session, "engineering_native_code", Element(new {
             requestId = "stopped", objectId = "bracket", revision = state.GetProperty("revision").GetString(),
             parameterRevision = state.GetProperty("parameterRevision").GetString(), sourceRevision = state.GetProperty("sourceRevision").GetString(),
             application = "autocad", code = "ctx.CreateDrawing();\nctx.Verify();" }), CancellationToken.None);
@@ -141,5 +141,5 @@ internal static class RepairRequirementChecks {
         return new { ok = true, checks, cadTriggered = false, customerTextBypass = false, fixtureOnly = true };
     }
 
-    internal static JsonElement Dynamic(object value) => JsonSerializer.SerializeToElement(value, EngineeringStateStore.Json);
+    internal static JsonElement Element(object value) => JsonSerializer.SerializeToElement(value, EngineeringStateStore.Json);
 }

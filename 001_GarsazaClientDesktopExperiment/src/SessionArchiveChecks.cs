@@ -354,9 +354,9 @@ internal static class SessionArchiveChecks
             await isolatedBridge.DispatchAsync(
                 "sessions/archive", Parameters(new { id = first }));
             // Archiving one session must not disturb the artifacts of the other session.
-            var deletedArtifacts = await isolatedBridge.DispatchAsync(
+            var artifactsAfterArchive = await isolatedBridge.DispatchAsync(
                 "artifacts/list", Parameters(new { sessionId = otherInIsolation }));
-            Check(Json(deletedArtifacts).GetArrayLength() == 0);
+            Check(Json(artifactsAfterArchive).GetArrayLength() == 0);
             var remaining = await isolatedBridge.DispatchAsync(
                 "sessions/list", Parameters(new { }));
             Check(Json(remaining).EnumerateArray().Single().GetProperty("id")

@@ -16,7 +16,7 @@ internal static class TaskLogChecks {
         // The queue persists under root, so entries left by an earlier run would change the
         // pending counts checked below.
         if(Directory.Exists(root))throw new IOException("Use a fresh test directory");
-        var s=new ExperimentUiSettings("",root,"test","fixture-token","","a",DateTimeOffset.UtcNow.AddHours(1),"customer_session","","",null,null,"https://fixture.invalid/v1");
+        var settings=new ExperimentUiSettings("",root,"test","fixture-token","","a",DateTimeOffset.UtcNow.AddHours(1),"customer_session","","",null,null,"https://fixture.invalid/v1");
         string task=new string('a',32);var secret="sk-private-do-not-upload";
         // Every event carries the secret, so any leak shows up in serialized output.
         CodexExperimentEvent Ev(string method,object payload)=>new(method,"thread","turn","item",secret,null,JsonSerializer.SerializeToElement(payload),DateTimeOffset.UtcNow);
@@ -37,17 +37,16 @@ internal static class TaskLogChecks {
         var sent=new List<string>();
         Task<JsonElement> Transport(string token,object body,CancellationToken ct){
             if(!online)throw new HttpRequestException("offline");
-            var text=JsonSerializer.Serialize(body);sent.Add(text);
-            var idsSource=JsonSerializer.SerializeToElement(body);
-            var ids=idsSource.GetProperty("events").EnumerateArray().Select(e=>e.GetProperty("eventId").GetString()).ToArray();
+            sent.Add(JsonSerializer.Serialize(body));
+            var ids=JsonSerializer.SerializeToElement(body).GetProperty("events").EnumerateArray().Select(e=>e.GetProperty("eventId").GetString()).ToArray();
             // Every submitted eventId is echoed as accepted, so a successful flush should leave
             // zero pending.
             return Task.FromResult(JsonSerializer.SerializeToElement(new{acceptedEventIds=ids}));
         }
-        ExperimentUiSettings Settings()=>s;
+        ExperimentUiSettings Settings()=>settings;
         var sync=new TaskLogSync(root,Settings,Transport,false);
         try{
-            sync.Record(TaskLogSync.Owner(s),task,failed);sync.Record(TaskLogSync.Owner(s),task,failed);
+            sync.Record(TaskLogSync.Owner(settings),task,failed);sync.Record(TaskLogSync.Owner(settings),task,failed);
             Assert(JsonSerializer.SerializeToElement(sync.Status()).GetProperty("pending").GetInt32()==1,"local_duplicate_dedup");
             // The transport throws while offline, so this check passes only if FlushAsync absorbs
             // the failure and keeps the entry.
@@ -56,12 +55,12 @@ internal static class TaskLogChecks {
         }finally{await sync.DisposeAsync();}
         // A second instance over the same root acts as a restart: the pending entry must be
         // reloaded from disk.
-        sync=new TaskLogSync(root,()=>s,Transport,false);
+        sync=new TaskLogSync(root,()=>settings,Transport,false);
         try{
             // The queued entry was recorded for account "a", so flushing as "b" must send nothing.
-            online=true;var original=s;s=s with{Account="b"};
+            online=true;var original=settings;settings=settings with{Account="b"};
             await sync.FlushAsync(CancellationToken.None);Assert(sent.Count==0,"account_switch_never_uploads_previous_user_queue");
-            s=original;sync.SetEnabled(false);await sync.FlushAsync(CancellationToken.None);Assert(sent.Count==0,"disabled_prevents_upload");
+            settings=original;sync.SetEnabled(false);await sync.FlushAsync(CancellationToken.None);Assert(sent.Count==0,"disabled_prevents_upload");
             sync.SetEnabled(true);await sync.FlushAsync(CancellationToken.None);
             Assert(sent.Count==1&&!sent[0].Contains(secret)&&JsonSerializer.SerializeToElement(sync.Status()).GetProperty("pending").GetInt32()==0,"restart_resumes_original_user_and_ack_deletes");
         }finally{await sync.DisposeAsync();}

@@ -128,8 +128,7 @@ public sealed class EnvelopeDefinition:PartDefinition
         Need(v.GetProperty("profile").GetString()==profile&&e.GetProperty("profile").GetString()==profile);
         foreach(var k in new[]{"lowerDiameterMm","upperDiameterMm","heightMm"}){Close(v,k,parameters.GetProperty(k).GetDouble());Close(e,k,parameters.GetProperty(k).GetDouble());}
         // Frustum volume pi*h*(d1^2+d1*d2+d2^2)/12; when d1==d2 it reduces to the cylinder
-        // pi*d^2*h/4. Example: d1=d2=10, h=20 gives 300*pi/12*20/20... i.e. pi*20*300/12 = 500*pi,
-        // about 1570.8 mm3.
+        // pi*d^2*h/4. Example: d1=d2=10, h=20 gives pi*20*300/12 = 500*pi, about 1570.8 mm3.
         var d1=parameters.GetProperty("lowerDiameterMm").GetDouble();var d2=parameters.GetProperty("upperDiameterMm").GetDouble();var height=parameters.GetProperty("heightMm").GetDouble(); var volume=Math.PI*height*(d1*d1+d1*d2+d2*d2)/12;
         // Volume tolerance is relative, one part per million of the expected volume, so large
         // parts are not held to an absolute 0.01.
